@@ -1,0 +1,11 @@
+namespace kabala.sdk {
+    /// <summary>
+    /// Bit flags that combine with bitwise OR; e.g. tree plus search is 10.
+    /// </summary>
+    public enum KabalaSpaceflag : long {
+        SHOWONDISKDRIVER = 1,
+        SHOWONTREE = 2,
+        SHOWONDIALOG = 4,
+        SHOWONSEARCH = 8
+    }
+}
