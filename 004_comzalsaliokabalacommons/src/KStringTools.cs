@@ -8,7 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 
 namespace com.zalsalio.kabala.commons {
-    public class KStringTools {
+    public static class KStringTools {
         private static String[] LimitNameStrings = new String[] { @"\", "/", ":", "*", "?", "\"", "<", ">", "|"};
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace com.zalsalio.kabala.commons {
             return "";
         }
 
-        public static String ToMD5(string str) {
+        public static String ToMD5(this string str) {
             MD5CryptoServiceProvider myMD5 = new MD5CryptoServiceProvider();
             // Encoding.Default is the system ANSI code page, so the same non-ASCII text can hash
             // differently on other machines. The output is uppercase hex.
@@ -145,7 +145,7 @@ namespace com.zalsalio.kabala.commons {
             return String.Format("{0:0} B", filesize);
         }
 
-        public static bool stringExit(String[] str, String param) {
+        public static bool stringExit(this String[] str, String param) {
             if (str == null || str.Length == 0 || param == null) {
                 return false;
             }
@@ -218,7 +218,7 @@ namespace com.zalsalio.kabala.commons {
             return tip.Substring(0, tip.Length - str.Length);
         }
 
-        public static bool eq(string s1, string s2) {
+        public static bool eq(this string s1, string s2) {
             if (s1 == null && s2 == null) {
                 return true;
             }

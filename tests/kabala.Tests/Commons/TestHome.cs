@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+
+namespace kabala.Tests.Commons
+{
+    /// <summary>Points every data and log folder of commons at one temp folder, once per run, removed at the end.</summary>
+    public static class TestHome
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "kabala-tests-" + Guid.NewGuid().ToString("N"));
+
+        static TestHome()
+        {
+            Directory.CreateDirectory(Root);
+            foreach (string name in new[] { "log4net.homedir", "leveldb.data.home", "sqlite.data.home", "filedb.data.home" })
+                Environment.SetEnvironmentVariable(name, Path.Combine(Root, name));
+            EventHandler clean = (s, e) => { log4net.LogManager.Shutdown(); try { Directory.Delete(Root, true); } catch (Exception) { } };
+            AppDomain.CurrentDomain.DomainUnload += clean;
+            AppDomain.CurrentDomain.ProcessExit += clean;
+        }
+
+        public static string Dir(string name)
+        {
+            string dir = Path.Combine(Root, name);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
