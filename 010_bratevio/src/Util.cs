@@ -10,7 +10,6 @@ using com.zalsalio.kabala.ui;
 using com.zalsalio.kabala.ui.widget;
 using com.zalsalio.kabala.ui.tray;
 using com.zalsalio.kabala.ui.menu;
-using kabala.sdk.model;
 using bratevio.dokan;
 using CefSharp;
 using com.zalsalio.kabala.ui.window;

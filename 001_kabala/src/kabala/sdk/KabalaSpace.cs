@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using com.zalsalio.kabala.commons;
 using kabala.sdk.bean;
+using kabala.sdk.upload;
 
 namespace kabala.sdk
 {
@@ -99,6 +100,24 @@ namespace kabala.sdk
             // Zero is passed for both timeouts, the same values getnode_strictly uses.
             return KabalaSpace.getnodes(paths, simplifynode_optional, 0, 0, false);
         }
+        /// <summary>
+        /// getnode for a path that may be a display path ("空间/个人/…", space name first);
+        /// a space path (@spaceid/…) is used as it is.
+        /// </summary>
+        public static Spacenode getspacenode(String path)
+        {
+            return KabalaSpace.getnode(toSpacepath(path));
+        }
+
+        private static String toSpacepath(String path)
+        {
+            if (KabalaSession.parseSpaceOfSpath(path) != null)
+            {
+                return path;
+            }
+            return KabalaSession.parseSpathOfShowPath(path);
+        }
+
         public static Spacenode getnode_strictly(String path)
         {
             return KabalaSpace.getnode_strictly(path, true);
@@ -354,6 +373,11 @@ namespace kabala.sdk
         }
 
 
+        public static Spacenode mkdir(String dirpath)
+        {
+            return KabalaSpace.mkdir(dirpath, null);
+        }
+
         /**
 	     * 当创建文件夹时间很久，无法返回节点的时候，需要用getnode判断文件夹是否创建；
 	     * 当执行getnode遇到文件不存在的时候，直接创建文件夹。
@@ -573,6 +597,19 @@ namespace kabala.sdk
             return ResponseJSON.toData<Spacenode>(KHttpSignture.DoPost(KabalaSession.parseSpaceApiOfSpath(paths[0]), paraMap, true));
         }
 
+        /// <summary>
+        /// Latest version, no download name, mime type, expiry or preferred servers.
+        /// </summary>
+        public static Download askdownload(String filepath)
+        {
+            return KabalaSpace.askdownload(filepath, null);
+        }
+
+        public static Download askdownload(String filepath, String versionDatahash)
+        {
+            return KabalaSpace.askdownload(filepath, versionDatahash, null, null, null, null);
+        }
+
         public static Download askdownload(String filepath, String versionDatahash, String downfilename, String downmimetype, String expired, String hopesrvs)
         {
             var paraMap = new System.Collections.Generic.Dictionary<String, Object>();
@@ -627,6 +664,26 @@ namespace kabala.sdk
             paraMap = null;
             return ResponseJSON.toData<UploadObject>(rdata);
 
+        }
+
+        /// <summary>
+        /// Stores base64-encoded content as the file spacepath (created or given a new version),
+        /// through the same exchange as KabalaUploader. spacepath may be a display path
+        /// ("空间/个人/…"), as for getspacenode. The last two arguments have no place in the
+        /// exchange; callers pass "".
+        /// </summary>
+        public static int upload(String spacepath, String base64data, String metajson, String version)
+        {
+            String tmpfile = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllBytes(tmpfile, Convert.FromBase64String(base64data));
+                return new KabalaUploader().upload(tmpfile, null, toSpacepath(spacepath), null);
+            }
+            finally
+            {
+                KFileTools.deleteFile(tmpfile);
+            }
         }
 
         public static UploadObject exchangeupload(String filepath, String uptoken, int partnumber, String baseUrl)

@@ -3,7 +3,6 @@ using DokanNet;
 using DokanNet.Logging;
 using kabala.sdk;
 using kabala.sdk.bean;
-using kabala.sdk.fcache;
 using zalsalio.kabala.kwindeamon;
 using kwindrive.dokan;
 using Microsoft.Win32;

@@ -11,7 +11,6 @@ using OM_LC_COM_Windows;
 using kabala.sdk;
 using System.Windows.Forms;
 using kabala.sdk.upload;
-using kabala.sdk.pojo;
 
 namespace bratevio.dokan.offline
 {

@@ -77,6 +77,10 @@ namespace kabala.sdk.bean {
         /// 元数据
         /// </summary>
         public List<Meta> metas { get; set; }
+        /// <summary>
+        /// 扩展信息(name, nickname), absent on most nodes
+        /// </summary>
+        public Extend extend { get; set; }
 
 
         public Spacenode() {

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 
-namespace galvora.sdk
+namespace kabala.sdk
 {
-    public class GalvoraLogin
+    public class KabalaLogin
     {
         /**
          * endpoint(服务器地址加登录登录接口如: http://127.0.0.1:8881/galvora/open)

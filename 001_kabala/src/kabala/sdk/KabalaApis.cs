@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using com.zalsalio.galvora.commons;
-using galvora.sdk.bean;
+using com.zalsalio.kabala.commons;
+using kabala.sdk.bean;
 using Newtonsoft.Json;
 
-namespace galvora.sdk
+namespace kabala.sdk
 {
-    public class GalvoraApis
+    public class KabalaApis
     {
         public static List<Uid> alluserdatas_cache()
         {
@@ -30,7 +30,7 @@ namespace galvora.sdk
             payload.Add("hasuser", "true");
             payload.Add("hasorg", "true");
             payload.Add("hasrole", "true");
-            String result =KHttpSignture.DoPost(GalvoraSession.getBaseApi(),payload,true);
+            String result =KHttpSignture.DoPost(KabalaSession.getBaseApi(),payload,true);
             if (result == null || result.Length == 0)
             {
                 return null;
@@ -44,7 +44,7 @@ namespace galvora.sdk
             Dictionary<String, Object> payload = new Dictionary<string, object>();
             payload.Add("op", "getuiddata");
             payload.Add("uid", uid);
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
            
             if (result == null || result.Length == 0)
             {
@@ -75,7 +75,7 @@ namespace galvora.sdk
         {
             Dictionary<String, Object> payload = new Dictionary<string, object>();
             payload.Add("op", "allusertrees");
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
            
             if (result == null || result.Length == 0)
             {
@@ -88,7 +88,7 @@ namespace galvora.sdk
         {
             Dictionary<String, Object> payload = new Dictionary<string, object>();
             payload.Add("op", "askoncelogin");
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             if (result == null || result.Length == 0)
             {
                 return null;
@@ -105,7 +105,7 @@ namespace galvora.sdk
             payload.Add("dirpath", Uri.EscapeDataString(dirpath));
             payload.Add("newname", newname);
             payload.Add("filetype", filetype);
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             if (result == null || result.Length == 0)
             {
                 return null;
@@ -119,8 +119,8 @@ namespace galvora.sdk
             payload.Add("op", "globalfilecopy");
             payload.Add("dirpath",  Uri.EscapeDataString(dirpath));
             payload.Add("paths", Uri.EscapeDataString(torespaths));
-            payload.Add("versionable", versionable);
-            string result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            payload.Add("versionable", versionable.ToString());
+            string result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             return true;
         }
         /**
@@ -130,7 +130,7 @@ namespace galvora.sdk
         {
             Dictionary<String, Object> payload = new Dictionary<string, object>();
             payload.Add("op", "kabalaexplorer");
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             if (result == null || result.Length == 0)
             {
                 return null;
@@ -144,7 +144,7 @@ namespace galvora.sdk
         {
             Dictionary<String, Object> payload = new Dictionary<string, object>();
             payload.Add("op", "getbrowserurl");
-            String result = KHttpSignture.DoPost(GalvoraSession.getBaseApi(), payload, true);
+            String result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             if (result == null || result.Length == 0)
             {
                 return null;

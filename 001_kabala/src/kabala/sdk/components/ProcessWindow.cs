@@ -4,14 +4,13 @@ using System.IO;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
-using galvora.sdk.utils;
 using System.Drawing;
 using System.Drawing.Imaging;
-using com.zalsalio.galvora.commons;
-using galvora.sdk.upload;
+using com.zalsalio.kabala.commons;
+using kabala.sdk.upload;
 using Microsoft.Win32;
 
-namespace galvora.sdk.components
+namespace kabala.sdk.components
 {
 	/// <summary>
 	/// A modal progress window that downloads one file on a worker thread and closes itself when
@@ -41,7 +40,7 @@ namespace galvora.sdk.components
 		private long currentsize = 0;
 		private bool b_isOpen;
 
-	    private GalvoraDownload download = null;
+	    private KabalaDownload download = null;
 	    private bool isover = false;
 	    
 		private IContainer components;
@@ -177,7 +176,7 @@ namespace galvora.sdk.components
 					KFileTools.createEmptyFile(m_localpath);
 					DialogResult=DialogResult.OK;
 				}else{
-					GalvoraUploader.ProgressEventReportDelegate progress = delegate(object sender, ProgressEventArgs args) { 
+					KabalaUploader.ProgressEventReportDelegate progress = delegate(object sender, ProgressEventArgs args) { 
 					    	currentsize = args.dataread;
 					        // For example, 512 of 2048 bytes read gives 25.
 					        int postion = (int)(currentsize * 100 / args.datasize);
@@ -189,11 +188,11 @@ namespace galvora.sdk.components
 							this.progressUI.Update();
 						};
 					
-				  	download = new GalvoraDownload();
+				  	download = new KabalaDownload();
 				    int rs =download.download(m_localpath, m_downloadurl,l_size,progress,3,true,"");
 				    // Set before the result is checked, so a later close is no longer cancelled.
 				    isover = true;
-				    if (rs == GalvoraDownload.DOWNLOAD_ABORT) {
+				    if (rs == KabalaDownload.DOWNLOAD_ABORT) {
 				    	KLogs.info("[ProcessWindow] 传输被外部终止",m_localpath,m_downloadurl,l_size);
 				    	DialogResult = DialogResult.Abort;
 				    }else {

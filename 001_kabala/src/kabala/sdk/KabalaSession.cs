@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Newtonsoft.Json;
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using commons;
 using System.Timers;
 
-namespace galvora.sdk
+namespace kabala.sdk
 {
-    public class GalvoraSession
+    public class KabalaSession
     {
 
         private static String endpoint = "";
@@ -20,7 +20,7 @@ namespace galvora.sdk
         {
             try
             {
-                List<SessionSpace> ss = GalvoraSession.listspaces();
+                List<SessionSpace> ss = KabalaSession.listspaces();
                 if (ss != null)
                 {
                     List<String> spaces = new List<string>();
@@ -78,7 +78,7 @@ namespace galvora.sdk
             if (sessionKeepliveTimer == null)
             {
                 sessionKeepliveTimer = new System.Timers.Timer();
-                sessionKeepliveTimer.Elapsed += new ElapsedEventHandler(GalvoraSession.sessionKeeplive);
+                sessionKeepliveTimer.Elapsed += new ElapsedEventHandler(KabalaSession.sessionKeeplive);
                 sessionKeepliveTimer.Enabled = true;
                 sessionKeepliveTimer.Interval = 1*60 * 1000;
                 
@@ -90,7 +90,7 @@ namespace galvora.sdk
 
             KHttpClient.SetHttpReferer(endpoint);
             KUserProfile.SetRunDataHome(KCommonTools.getExeParentPath() + "/datas");
-            KUserProfile.SetUserAccount(GalvoraSession.getAccesskeyUserId());
+            KUserProfile.SetUserAccount(KabalaSession.getAccesskeyUserId());
             KUserProfile.NewThreadClearTempFiles();
             Environment.SetEnvironmentVariable("leveldb.data.home", KUserProfile.GetAccountLevelDbHome());
             Environment.SetEnvironmentVariable("sqlite.data.home", KUserProfile.GetAccountSQLiteHome());
@@ -112,7 +112,7 @@ namespace galvora.sdk
             {
                 throw new Exception("spaces is null");
             }
-            GalvoraSpace.listdir(sss[0].spaceroot, false, false,true);
+            KabalaSpace.listdir(sss[0].spaceroot, false, false,true);
             
         }
 
@@ -175,7 +175,7 @@ namespace galvora.sdk
          */
         public static Int64 getAccesskeyOffsetUnixTime()
         {
-            return KTimeTools.GetUnixTime() - (((0) / 10000000) + sessionOffsetsenonds) * 1000;
+            return KTimeTools.GetUnixTime() + (((0) / 10000000) + sessionOffsetsenonds) * 1000;
         }
         public static List<SessionSpace> listspaces()
         {
@@ -187,7 +187,7 @@ namespace galvora.sdk
          * @param spaceflag
          * @return
          */
-        public static List<SessionSpace> listspaces(GalvoraSpaceflag spaceflag)
+        public static List<SessionSpace> listspaces(KabalaSpaceflag spaceflag)
         {
             List<SessionSpace> rets = new List<SessionSpace>();
             List<SessionSpace> ss = mysession.spaces;

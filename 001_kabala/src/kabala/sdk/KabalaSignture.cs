@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using commons;
 
-namespace galvora.sdk
+namespace kabala.sdk
 {
-    public class GalvoraSignture
+    public class KabalaSignture
     {
 
         /**
@@ -19,12 +19,12 @@ namespace galvora.sdk
      */
         internal static Dictionary<String, String> buildSigntureHeader(String method, String url, Dictionary<String, Object> payload)
         {
-            String accesskeyid = GalvoraSession.getAccesskeyid();
-            String accesskeysecret = GalvoraSession.getAccesskeysecret();
-            String accesskeydomain = GalvoraSession.getAccesskeydomain();
+            String accesskeyid = KabalaSession.getAccesskeyid();
+            String accesskeysecret = KabalaSession.getAccesskeysecret();
+            String accesskeydomain = KabalaSession.getAccesskeydomain();
             Dictionary<String, String> rets = new Dictionary<String, String>();
             //date 格林威治时间
-            String date = KTimeTools.javaLongTime2GMT(GalvoraSession.getAccesskeyOffsetUnixTime()).ToString("r");
+            String date = KTimeTools.javaLongTime2GMT(KabalaSession.getAccesskeyOffsetUnixTime()).ToString("r");
             //represents the canonicalized request;
             String canonicalizedResource = getCanonicalizedResource(url, payload);
 

@@ -4,11 +4,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using galvora.sdk.utils;
-using galvora.sdk.bean;
-using com.zalsalio.galvora.commons;
+using kabala.sdk.bean;
+using com.zalsalio.kabala.commons;
 
-namespace galvora.sdk.components
+namespace kabala.sdk.components
 {
 	/// <summary>
 	/// Description of MyTreeControl.
@@ -63,7 +62,7 @@ namespace galvora.sdk.components
 		    string path = getLastOpenPath();
 		    this.lastOpenPath = path;
 		    
-			List<SessionSpace> spaces = GalvoraSession.listspaces(GalvoraSpaceflag.SHOWONDIALOG);
+			List<SessionSpace> spaces = KabalaSession.listspaces(KabalaSpaceflag.SHOWONDIALOG);
 			for (int i =0;i<spaces.Count;i++) {
 				
 				if (space==null || space.Length<=0 || space.Equals(spaces[i].spaceroot)) {
@@ -290,7 +289,7 @@ namespace galvora.sdk.components
 		    contextMenu.Hide();
 		    if (MessageBox.Show("您确定需要删除该节点吗？","确认", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK) {
 		        TreeNode pNode = this.getSelectNode();
-		        if (GalvoraSpace.deletes(new List<String>(){pNode.Name})) {
+		        if (KabalaSpace.deletes(new List<String>(){pNode.Name})) {
 		            pNode.Nodes.Clear();
 		            pNode.Remove();
                 }
@@ -319,7 +318,7 @@ namespace galvora.sdk.components
 			    
 			    try
 			    {
-			        if (GalvoraSpace.rename(selectNode.Name,i_name,null) != null) {
+			        if (KabalaSpace.rename(selectNode.Name,i_name,null) != null) {
 			            // The new Name is the parent path plus "/" plus the new name, as listdir
 			            // would give it.
 			            selectNode.Name = KFileTools.getParentPath(selectNode.Name)+"/"+i_name;
@@ -346,7 +345,7 @@ namespace galvora.sdk.components
 			    TreeNode selectNode = this.getSelectNode();
 				try
 			    {
-			        if (GalvoraSpace.mkdir(selectNode.Name+"/"+dialog.Value, null) != null) {
+			        if (KabalaSpace.mkdir(selectNode.Name+"/"+dialog.Value, null) != null) {
 		                Spacenode node = new Spacenode();
 			            node.path=selectNode.Name+"/"+dialog.Value;
 			            this.addDirNode(selectNode,node,61);
@@ -490,7 +489,7 @@ namespace galvora.sdk.components
 			List<Spacenode> lsp = null;
 			try
 			{
-				lsp = GalvoraSpace.listdir(spaceName, true, true, true);
+				lsp = KabalaSpace.listdir(spaceName, true, true, true);
 			}catch(Exception e) {
 				KLogs.error(e);
 			}
