@@ -11,11 +11,17 @@ namespace kabala.Tests.Commons
         static TestHome()
         {
             Directory.CreateDirectory(Root);
-            foreach (string name in new[] { "log4net.homedir", "leveldb.data.home", "sqlite.data.home", "filedb.data.home" })
-                Environment.SetEnvironmentVariable(name, Path.Combine(Root, name));
+            SetEnv();
             EventHandler clean = (s, e) => { log4net.LogManager.Shutdown(); try { Directory.Delete(Root, true); } catch (Exception) { } };
             AppDomain.CurrentDomain.DomainUnload += clean;
             AppDomain.CurrentDomain.ProcessExit += clean;
+        }
+
+        /// <summary>Points the env folders at the temp folder (again after code such as KabalaSession.session moved them).</summary>
+        public static void SetEnv()
+        {
+            foreach (string name in new[] { "log4net.homedir", "leveldb.data.home", "sqlite.data.home", "filedb.data.home" })
+                Environment.SetEnvironmentVariable(name, Path.Combine(Root, name));
         }
 
         public static string Dir(string name)
