@@ -123,12 +123,12 @@ namespace kabala.ui
         {
             try
             {
-                jobStat.srcpath = node.path;
                 if (node == null)
                 {
-                    jobStat.skipDatas.Add(new string[] {  node.path });
+                    jobStat.skipDatas.Add(new string[] { "" });
                     return;
                 }
+                jobStat.srcpath = node.path;
                 if (node.lockuser != null && node.lockuser.Length > 0)
                 {
                     throw new Exception(KLanguage.getValue("e.filelocked") + ": " + KabalaApis.getUidName(node.lockuser));

@@ -45,6 +45,7 @@ namespace kabala.ui
         long downloadsize = 0;
         long totalsize = 0;
         CheckFromLocal checkFromLocal;
+        private object lockobj = new object();
         private Form showForm;
         public void setDownloadFormLocal(CheckFromLocal checkFromLocal)
         {
@@ -302,8 +303,8 @@ namespace kabala.ui
                     // still gets its info file when one is requested.
                     if (KFileTools.getMD5(destPath).Equals(node.datahash,StringComparison.CurrentCultureIgnoreCase))
                     {
-                        jobStat.skipDatas.Add(new string[] { srcPath, destPath });
-                        currentsize += node.datasize;
+                        lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                        lock (lockobj) currentsize += node.datasize;
                         downloadsize = 0;
                         if (createInfoFile)
                         {
@@ -340,8 +341,8 @@ namespace kabala.ui
                         }
                         if (isSkip)
                         {
-                            jobStat.skipDatas.Add(new string[] { srcPath, destPath });
-                            currentsize += node.datasize;
+                            lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                            lock (lockobj) currentsize += node.datasize;
                             downloadsize = 0;
                             return ;
                         }
@@ -396,14 +397,14 @@ namespace kabala.ui
                 {
                     Util.createInfoFile(destPath, node);
                 }
-                jobStat.successDatas.Add(new string[] { srcPath, destPath });
-                currentsize += node.datasize;
+                lock (lockobj) jobStat.successDatas.Add(new string[] { srcPath, destPath });
+                lock (lockobj) currentsize += node.datasize;
                 downloadsize = 0;
             }
             catch (Exception e)
             {
                 KLogs.error(e);
-                jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
+                lock (lockobj) jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
 
             }
             

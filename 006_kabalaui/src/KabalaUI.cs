@@ -3,7 +3,7 @@ using kabala.sdk.components;
 using kabala.ui;
 using System.Windows.Forms;
 
-namespace kwinhelper
+namespace kabala.ui
 {
     public class KabalaUI
     {

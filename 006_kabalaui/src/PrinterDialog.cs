@@ -368,7 +368,7 @@ namespace kabala.ui
 
                         KLogs.error(ex);
                         // 使用自定义对话框显示错误
-                        KDialogTools.Error("错误信息", ex.Message);
+                        KDialogTools.Error(ex.Message, "错误信息");
                         btn_print.Enabled = true;
                     });
                 }
@@ -542,7 +542,7 @@ namespace kabala.ui
             }
             catch (Exception error)
             {
-                KDialogTools.Error("打印失败", @error.ToString());
+                KDialogTools.Error(@error.ToString(), "打印失败");
                 
 
                 // If Print() throws after EndPrint has run, these objects are disposed a second

@@ -662,7 +662,7 @@ namespace kabala.ui
                 // Excluded extensions are skipped before hashing, so they are never read.
                 if (KStringTools.stringExit(KParam.upskipfiletypes, ext))
                 {
-                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    lock (lockobj) jobStat.skipDatas.Add(new string[] { localpath, serverpath });
                     return;
                 }
 
@@ -672,8 +672,8 @@ namespace kabala.ui
                 // into currentsize so that the byte progress can reach the total.
                 if (node != null && filehash != null && filehash.Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
-                    currentsize += node.datasize;
+                    lock (lockobj) jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    lock (lockobj) currentsize += node.datasize;
                     uploadsize = 0;
                     if (createInfoFile)
                         Util.createInfoFile(localpath,node);
@@ -695,7 +695,7 @@ namespace kabala.ui
                 {
                     jobStat.successDatas.Add(new string[] { localpath, serverpath });
                 }
-                currentsize += filesize;
+                lock (lockobj) currentsize += filesize;
                 uploadsize = 0;
                 if (createInfoFile)
                     Util.createInfoFile(localpath, node);
@@ -703,7 +703,7 @@ namespace kabala.ui
             catch (Exception e)
             {
                 KLogs.error(e);
-                jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
+                lock (lockobj) jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
             }
         }
 

@@ -5,7 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
-namespace galvora.ui
+namespace kabala.ui
 {
     public static class KStyle
     {
@@ -190,7 +190,7 @@ namespace galvora.ui
             public Control Bottom;
         }
 
-        public static TableLayoutPanel CreateElasticLayoutTopDown(string height, out Panel top, out  Panel bottom)
+        public static TableLayoutPanel CreateElasticLayoutTopDown(string height, ref Panel top, ref  Panel bottom)
         {
             bool percent = false;
             int h = 0;
@@ -244,7 +244,7 @@ namespace galvora.ui
             return root;
         }
 
-        public static TableLayoutPanel CreateElasticLayoutDownTop(string height, out Panel top, out Panel bottom)
+        public static TableLayoutPanel CreateElasticLayoutDownTop(string height, ref Panel top, ref Panel bottom)
         {
             bool percent = false;
             int h = 0;
@@ -298,7 +298,7 @@ namespace galvora.ui
             return root;
         }
 
-        public static TableLayoutPanel CreateElasticLayoutLeftRight(string width, out Panel left, out  Panel right)
+        public static TableLayoutPanel CreateElasticLayoutLeftRight(string width, ref Panel left, ref  Panel right)
         {
             bool percent = false;
             int h = 0;
@@ -344,7 +344,7 @@ namespace galvora.ui
             return root;
         }
 
-        public static TableLayoutPanel CreateElasticLayoutRightLeft(string width, out Panel left, out Panel right)
+        public static TableLayoutPanel CreateElasticLayoutRightLeft(string width, ref Panel left, ref Panel right)
         {
             bool percent = false;
             int h = 0;
