@@ -529,8 +529,9 @@ namespace kabala.ui
                 {
                     string path = localpathArray[i];
                     // Only folders with no subfolders are collected, so each branch is sent once
-                    // at its deepest path. A folder that holds files counts as a leaf too.
-                    folders.AddRange(Directory.GetDirectories(path, "*", SearchOption.AllDirectories).Where(s => Directory.GetDirectories(s, "*", SearchOption.TopDirectoryOnly).Length <= 0).ToList());
+                    // at its deepest path. A folder that holds files counts as a leaf too, and so
+                    // does the selected folder itself when it has no subfolders.
+                    folders.AddRange(Directory.GetDirectories(path, "*", SearchOption.AllDirectories).Concat(new string[] { path }).Where(s => Directory.GetDirectories(s, "*", SearchOption.TopDirectoryOnly).Length <= 0).ToList());
                 }
             }
             try
