@@ -84,10 +84,13 @@ namespace kwindeamon
         /// Redirection is per thread. The value returned through ptr must be passed to
         /// Wow64RevertWow64FsRedirection on the same thread.
         /// </summary>
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern bool Wow64DisableWow64FsRedirection(ref IntPtr ptr);
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "Wow64DisableWow64FsRedirection")]
+        private static extern bool Wow64DisableWow64FsRedirectionNative(ref IntPtr ptr);
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "Wow64RevertWow64FsRedirection")]
+        private static extern bool Wow64RevertWow64FsRedirectionNative(IntPtr ptr);
+        // Off Windows kernel32 has no such entry (EntryPointNotFoundException): logged, there is no redirection there.
+        public static bool Wow64DisableWow64FsRedirection(ref IntPtr ptr) { try { return Wow64DisableWow64FsRedirectionNative(ref ptr); } catch (Exception e) { KLogs.error(e); return false; } }
+        public static bool Wow64RevertWow64FsRedirection(IntPtr ptr) { try { return Wow64RevertWow64FsRedirectionNative(ptr); } catch (Exception e) { KLogs.error(e); return false; } }
 
         [DllImport("Setupapi.dll", EntryPoint = "InstallHinfSection", CallingConvention = CallingConvention.StdCall)]
         private static extern void InstallHinfSection([In] IntPtr hwnd, [In] IntPtr ModuleHandle, [In, MarshalAs(UnmanagedType.LPWStr)] string CmdLineBuffer, Int32 nCmdShow);
@@ -121,7 +124,8 @@ namespace kwindeamon
             get
             {
                 InstallApis.SYSTEM_INFO systemInfo = new InstallApis.SYSTEM_INFO();
-                GetSystemInfo(ref systemInfo);
+                // kernel32 is missing off Windows (DllNotFoundException): the architecture is unknown there.
+                try { GetSystemInfo(ref systemInfo); } catch (Exception e) { KLogs.error(e); return InstallApis.Architecture.Unknown; }
                 return InstallApis.GetArchitecture(ref systemInfo);
             }
         }

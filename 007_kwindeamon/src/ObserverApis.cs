@@ -182,7 +182,8 @@ namespace kwindeamon
                                 p.StartInfo.CreateNoWindow = true;
                                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 p.StartInfo.WorkingDirectory = KCommonTools.getExeParentPath();
-                                p.StartInfo.FileName = exename;
+                                // Full path: Mono looks a relative name up in the current folder, not in WorkingDirectory.
+                                p.StartInfo.FileName = System.IO.Path.Combine(KCommonTools.getExeParentPath(), exename);
                                 if (args != null && args.Length > 0)
                                 {
                                     p.StartInfo.Arguments = " " + args;

@@ -72,7 +72,7 @@ namespace kwindeamon
         }
 
         /// <summary>
-        /// Kills any kdaemon.exe, starts a new one from the program folder, then exits this
+        /// Kills any other kwindeamon.exe, starts a new one from the program folder, then exits this
         /// process. A failure is only logged, and the method returns without exiting.
         /// </summary>
         private static void restart()
@@ -80,7 +80,11 @@ namespace kwindeamon
             KLogs.info("系统错误 重新启动程序");
             try
             {
-                KCommonTools.killUserProcess("kdaemon.exe");
+                // Not this process: it starts the new one, then exits by itself.
+                foreach (int pid in KCommonTools.getPidByName("kwindeamon.exe"))
+                {
+                    if (pid != Process.GetCurrentProcess().Id) KCommonTools.killProcessById(pid);
+                }
 
                 Process p = new Process
                 {
@@ -89,7 +93,7 @@ namespace kwindeamon
                         CreateNoWindow=true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         WorkingDirectory = KCommonTools.getExeParentPath(),
-                        FileName="kdaemon.exe"
+                        FileName=System.IO.Path.Combine(KCommonTools.getExeParentPath(), "kwindeamon.exe")
                     }
                 };
                 p.Start();

@@ -149,7 +149,7 @@ namespace kwindeamon
 
             // dokanctl exit codes are not checked; success is judged only by the service state
             // read afterwards.
-            InstallApis.dokanctlInstall(srcdokan, false);
+            try { InstallApis.dokanctlInstall(srcdokan, false); } catch (Exception e2) { KLogs.error(e2); WriteLine("dokanctl 运行失败 " + e2.Message); }
 
             if (Win32Service.IsInstalled("dokan2"))
             {
@@ -246,7 +246,7 @@ namespace kwindeamon
             var destfile = KFileTools.parseDriverPath(Environment.SystemDirectory + "\\drivers\\dokan2.sys");
             // dokanctl removal runs before the service is uninstalled. A service still running
             // afterwards counts as failure; success takes effect only after a reboot.
-            InstallApis.dokanctlInstall(srcdokan, true);
+            try { InstallApis.dokanctlInstall(srcdokan, true); } catch (Exception e2) { KLogs.error(e2); WriteLine("dokanctl 运行失败 " + e2.Message); }
 
             Win32Service.UnInstallService("dokan2");
             if (Win32Service.IsRuning("dokan2"))
