@@ -11,6 +11,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using System.Threading;
 using System.Text;
 using kwindeamon;
+using kwinhelper;
 using commons;
 
 namespace bratevio
@@ -64,9 +65,9 @@ namespace bratevio
                     {
                         return "http://" + url;
                     }
-                    if (KHttpClient.doGetSize("http://" + url, 1000, 1000) > 0)
+                    if (KHttpClient.doGetSize("https://" + url, 1000, 1000) > 0)
                     {
-                        return "http://" + url;
+                        return "https://" + url;
                     }
                 }
                 return "";
@@ -112,7 +113,9 @@ namespace bratevio
                 if (LoginWindow.window != null)
                 {
                     KGlobal.OfflineMode = true;
+#if DOKAN_OFFLINE // DokanOffline builds with the offline drive (issue 10), which defines DOKAN_OFFLINE
                     bratevio.dokan.offline.DokanOffline.DokanInit(ConfigManager.getLastUserId());
+#endif
                     // The tray is built on the window's UI thread. Hide below is called from this
                     // worker thread, which relies on the cross-thread checks being switched off in
                     // LoginWindow.
@@ -130,6 +133,8 @@ namespace bratevio
 
         public void asyncOpenMainWindow() {
             Thread thread = new Thread(threadOpenWindow);
+            // A window's thread must be STA.
+            thread.SetApartmentState(ApartmentState.STA);
             string[] parameters = new string[0];
             thread.Start(parameters);
         }
@@ -140,7 +145,8 @@ namespace bratevio
         /// </summary>
         public static void threadOpenWindow(object parameters) {
             if (LoginWindow.window != null) {
-                LoginWindow.window.Hide();
+                // Hidden on its own thread: a Hide from this one hangs under Mono.
+                LoginWindow.window.Invoke(new MethodInvoker(LoginWindow.window.Hide));
             }
 
             Application.Run(new MainWindow());
@@ -221,7 +227,7 @@ namespace bratevio
 
         /// <summary>
         /// The upgrade check runs on the calling thread; only the dialogs, the download and the
-        /// login move to new threads. Any status other than the three below starts no login.
+        /// login move to new threads. A status other than optional or forced logs in at once.
         /// </summary>
         public void asyncLogin(string protocol, string address, string username, string password, string logintype)
         {
@@ -238,7 +244,8 @@ namespace bratevio
             //检查升级
             LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + KLanguage.getValue("k.1011") + "...\")", false);
             int status = KUpgrade.checkUpgrade(server, appname, version);
-            if (KUpgrade.UpgradeModel_NO == status)
+            // No upgrade, or a status the client does not know: the login goes on.
+            if (KUpgrade.UpgradeModel_Optional != status && KUpgrade.UpgradeModel_Force != status)
             {
                 //异步登陆
                 LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + KLanguage.getValue("k.1012") + "...\")", false);

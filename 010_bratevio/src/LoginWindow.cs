@@ -132,7 +132,9 @@ namespace bratevio
 
         private void LoginWindow_Load(object sender, EventArgs e)
         {
+            try {
             this.SetForm();
+            } catch (Exception ex) { KLogs.error(ex); } // user32 is absent outside Windows: the style stays as it is
         }
 
        
@@ -190,8 +192,9 @@ namespace bratevio
 
         public static void closeWindow()
         {
-            // Hides instead of closing, so the FormClosed handlers do not run here.
-            LoginWindow.window.Hide();
+            // Hides instead of closing, so the FormClosed handlers do not run here. Hidden on the
+            // window's thread: a Hide from the page's thread hangs under Mono.
+            LoginWindow.window.Invoke(new MethodInvoker(LoginWindow.window.Hide));
             Program.shutdownIPC();
             KCommonTools.exit();
         }

@@ -130,7 +130,9 @@ namespace bratevio
                     KLogs.info("注册注册开始");
                     RegistryAccessRule registryRule = new RegistryAccessRule(Environment.UserDomainName + "\\" + Environment.UserName, RegistryRights.FullControl, AccessControlType.Allow);
                     RegistrySecurity registrySecurity = new RegistrySecurity();
+                    try {
                     registrySecurity.AddAccessRule(registryRule);
+                    } catch (Exception ex) { KLogs.error(ex); } // Windows accounts only: outside Windows the name maps to no account
 
                     var cobj = KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.ClassesRoot, "khelper", "");
                     // The protocol keys are written only when the khelper default value is missing
@@ -386,7 +388,7 @@ namespace bratevio
             KLogs.error(e.ExceptionObject as Exception, "系统错误-UnhandledException", str, e.IsTerminating);
             // One dump file per exception type, e.g. NullReferenceException.dmp in the
             // executable's folder.
-            string dumpFileName = String.Format("{0}.dmp", ex.GetType().Name);
+            string dumpFileName = String.Format("{0}.dmp", (e.ExceptionObject ?? new object()).GetType().Name);
             MiniDump.Write(Path.Combine(KCommonTools.getExeParentPath(), dumpFileName));
             // The process is restarted only when the runtime is about to end it. Other cases are
             // only logged and dumped.

@@ -57,6 +57,7 @@ namespace bratevio {
         /// log and exit, with no web portal, cache, settings or session teardown.
         /// </summary>
         public void initoffline() {
+            dropStartIcon();
             tray = new NotifyIcon();
             tray.Icon = new Icon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"), 16, 16);
             tray.Visible = true;
@@ -101,6 +102,7 @@ namespace bratevio {
         /// grouping open actions, tools and the exit actions.
         /// </summary>
         public void init() {
+            dropStartIcon();
             tray = new NotifyIcon();
             if (mainWindow != null){
                 mainWindow.Resize += new EventHandler(MainWindow_Resize);
@@ -207,6 +209,150 @@ namespace bratevio {
             tray.Text = commons.KLanguage.getValue("k.drivername");
             flickerTimes = 0;
             flickerEnable = false;
+        }
+
+        /// <summary>
+        /// Control on the thread that owns the tray icon (initTray's own thread, then the one that
+        /// ran init or initoffline), through which the icon is used whatever thread asks.
+        /// </summary>
+        private static Control ui = null;
+        private static object balloonlock = new object();
+        private static DateTime lastBalloon = DateTime.MinValue;
+        private const int BalloonInterval = 3000;
+
+        /// <summary>
+        /// The tray icon from the start, before login, on a UI thread of its own (the login
+        /// dialog's loop ends when login hides it); init or initoffline replace it with the icon
+        /// that carries the menu.
+        /// </summary>
+        public static void initTray(){
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread t = new Thread(() => {
+                bool created = false;
+                try{
+                    Control c = new Control();
+                    c.CreateControl();
+                    IntPtr handle = c.Handle;
+                    tray = new NotifyIcon();
+                    tray.Icon = new Icon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"), 16, 16);
+                    tray.Text = commons.KLanguage.getValue("k.drivername");
+                    tray.ContextMenuStrip = trayMenu;
+                    tray.Visible = true;
+                    // Left to the program's end, not to the finalizer: under Mono that one would
+                    // still reach for the display connection, already closed then, and fail the exit.
+                    GC.SuppressFinalize(tray);
+                    ui = c;
+                    created = true;
+                }catch (Exception e){
+                    KLogs.error(e);
+                }finally{
+                    ready.Set();
+                }
+                if (created){
+                    Application.Run();
+                }
+            });
+            t.IsBackground = true;
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.WaitOne();
+        }
+
+        /// <summary>
+        /// The start icon of initTray gives way to the one init or initoffline make on the calling
+        /// thread: it is removed on its own thread, and from here on the icon's calls go to the
+        /// calling thread.
+        /// </summary>
+        private static void dropStartIcon(){
+            NotifyIcon start = tray;
+            Control startOwner = ui;
+            Control c = new Control();
+            c.CreateControl();
+            IntPtr handle = c.Handle;
+            ui = c;
+            if (start == null){
+                return;
+            }
+            if (startOwner != null && startOwner.InvokeRequired){
+                startOwner.BeginInvoke(new MethodInvoker(start.Dispose));
+            }else{
+                start.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Runs an action on the thread that owns the tray icon, as a click on its menu does.
+        /// </summary>
+        internal static void invoke(MethodInvoker action){
+            if (ui != null && ui.InvokeRequired){
+                ui.BeginInvoke(action);
+            }else{
+                action();
+            }
+        }
+
+        public static void ShowSuccessInfo(string text){
+            ShowSuccessInfo("", text);
+        }
+
+        public static void ShowSuccessInfo(string title, string text){
+            showBalloon(title, text, ToolTipIcon.Info, false);
+        }
+
+        public static void ShowTipsInfo(string title, string text){
+            showBalloon(title, text, ToolTipIcon.Info, false);
+        }
+
+        public static void ShowErrorInfo(string title, string text){
+            showBalloon(title, text, ToolTipIcon.Error, false);
+        }
+
+        public static void ShowErrorInfoIgnoreTime(string text){
+            ShowErrorInfoIgnoreTime("", text);
+        }
+
+        public static void ShowErrorInfoIgnoreTime(string title, string text){
+            showBalloon(title, text, ToolTipIcon.Error, true);
+        }
+
+        public static void ShowSuccessInfoIgnoreTime(string text){
+            ShowSuccessInfoIgnoreTime("", text);
+        }
+
+        public static void ShowSuccessInfoIgnoreTime(string title, string text){
+            showBalloon(title, text, ToolTipIcon.Info, true);
+        }
+
+        public static void error(string text){
+            showBalloon("", text, ToolTipIcon.Error, false);
+        }
+
+        /// <summary>
+        /// A balloon on the tray icon. Without ignoreTime it is dropped when another was shown
+        /// less than 3 s before; the IgnoreTime forms always show.
+        /// </summary>
+        private static void showBalloon(string title, string text, ToolTipIcon icon, bool ignoreTime){
+            KLogs.info("tray", title, text);
+            lock (balloonlock){
+                if (!ignoreTime && (DateTime.Now - lastBalloon).TotalMilliseconds < BalloonInterval){
+                    return;
+                }
+                lastBalloon = DateTime.Now;
+            }
+            if (ui == null || tray == null){
+                return;
+            }
+            try{
+                ui.BeginInvoke(new MethodInvoker(() => {
+                    try{
+                        tray.ShowBalloonTip(BalloonInterval, title ?? "", text == null || text.Length == 0 ? " " : text, icon);
+                    }catch (Exception e){
+                        KLogs.error(e);
+                    }
+                }));
+            }catch (Exception e){
+                KLogs.error(e);
+            }
         }
 
         void MainWindow_Resize(object sender, EventArgs e){

@@ -6,35 +6,23 @@ using kabala.sdk;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using com.zalsalio.kabala.ui;
-using com.zalsalio.kabala.ui.widget;
-using com.zalsalio.kabala.ui.tray;
-using com.zalsalio.kabala.ui.menu;
+#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
+#endif
 using CefSharp;
-using com.zalsalio.kabala.ui.window;
 using System.Threading;
 using kabala.sdk.bean;
-using bratevio.kaspace;
 using System.ServiceProcess;
 using CefSharp.WinForms;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
-using bratevio.data;
 using CefSharp.Handler;
-using bratevio.cef;
-using bratevio.html;
 using System.Web;
-using com.zalsalio.kabala.ui.controls;
 using bratevio.filesync;
-using bratevio.ocx;
-using bratevio.http;
 using System.Security.Cryptography;
-using bratevio.hook;
 using System.Management;
 using EasyHook;
 using kwindeamon;
-using com.zalsalio.kabala.opensdk;
 using log4net.Repository.Hierarchy;
 using log4net.Config;
 using System.Security.AccessControl;
@@ -140,10 +128,12 @@ namespace bratevio
         /// Does nothing when the mount path is not an existing directory.
         /// </summary>
         public static void openDriver() {
+#if DOKAN
             if (KFileTools.isDir(DokanPath.GetDokanDriver())) {
                 System.Diagnostics.Process.Start(DokanPath.GetDokanDriver());
                 return;
             }
+#endif
         }
 
         /// <summary>
@@ -331,7 +321,9 @@ namespace bratevio
 
                     CommonForm cache = new CommonForm(KCommonTools.getExeParentPath() + "/page/cache.html", KLanguage.getValue("k.tray.cache"));
                     // The page script reaches the control object under the name "cacheclient".
+#if DOKAN
                     cache.RegisterJsObject("cacheclient", new bratevio.dokan.CacheControl(cache));
+#endif
                     cache.Width = 1024; cache.Height = 700; cache.TopMost = true;
                     cache.BringToFront(); cache.Show();
                     return;
@@ -506,9 +498,14 @@ namespace bratevio
                  */
                 RegistryAccessRule rules = new RegistryAccessRule(Environment.UserDomainName + "\\" + Environment.UserName, RegistryRights.FullControl, AccessControlType.Allow);
                 RegistrySecurity security = new RegistrySecurity();
+                try {
                 security.AddAccessRule(rules);
-                Microsoft.Win32.RegistryKey rsg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                } catch (Exception ex) { KLogs.error(ex); } // Windows accounts only: outside Windows the name maps to no account
+                // Created when missing, as in a new (non-Windows) registry; on Windows it opens the existing key.
+                Microsoft.Win32.RegistryKey rsg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+                try {
                 rsg.SetAccessControl(security);
+                } catch (Exception ex) { KLogs.error(ex); } // registry ACLs are Windows only
                 rsg.SetValue("bratevio", "\"" + KCommonTools.getExePath() + "\" bootstart");
                 rsg.Close();
                 KLogs.info("注册开启自启动成功");

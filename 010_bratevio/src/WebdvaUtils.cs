@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using bratevio.http;
 using System.Runtime.InteropServices;
 using com.zalsalio.kabala.commons;
 using Microsoft.Win32;
