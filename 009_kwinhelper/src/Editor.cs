@@ -14,7 +14,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using kabala.sdk;
-using Environment = com.zalsalio.kabala.commons.Environment;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace kwinhelper
@@ -48,6 +47,7 @@ namespace kwinhelper
         public static bool FindFileName(string filename, bool strict)
         {
             var f = false;
+            try {
             EnumWindows(new WNDENUMPROC((hWnd, lParam) =>
             {
                 // Titles longer than 256 characters are cut, so strict matching can miss long
@@ -74,6 +74,7 @@ namespace kwinhelper
                 }
                 return true;
             }), 0);
+            } catch (Exception e) { KLogs.error(e); } // no EnumWindows outside Windows: no window found
             return f;
         }
         private string localpath = "";
@@ -194,7 +195,7 @@ namespace kwinhelper
             //检查修改助手是否正在辅助该文件
             try
             {
-                String Port = KWinSession.ParseSessionIpcPort("ipc://kabalahelper");
+                String Port = "ipc://" + KWinSession.ParseSessionIpcPort("kwinhelper");
                 string spacepathMd5 = KStringTools.ToMD5(spacepath);
                 IPCKabalaHelper helper = (IPCKabalaHelper)Activator.GetObject(typeof(IPCKabalaHelper), Port + "/" + spacepathMd5);
                 // If the remote call succeeds, another helper still serves this file and the
@@ -341,7 +342,7 @@ namespace kwinhelper
                 }
                 // The local copy matches an older cloud version and has no swap record, so a fresh
                 // download is taken without asking.
-                if (Util.isHistoryDatahash(localmd5, EditNode))
+                if (Program.isHistoryDatahash(localmd5, EditNode))
                 {
                     //本地不一致云端,而且能找到本地文件的历史版本 说明可以重新下载
                     //此处不能询问,本地文件可能没有修改.文件被打开后无法删除.
@@ -469,7 +470,7 @@ namespace kwinhelper
             using (Process p = new Process())
             {
                 p.StartInfo = start;
-                p.Start();
+                try { p.Start(); } catch (Exception e) { KLogs.error(e); } // Mono cannot open a document in its program: the user opens it
 
                 //强制等待直到桌面出现文件名高亮 60秒超时
                 long atime = KTimeTools.GetUnixTime();
@@ -611,7 +612,7 @@ namespace kwinhelper
                     RetryIndex++;
                     if (RetryIndex >= MaxRetry)
                     {
-                        string msg = string.Format(KLanguage.getValue("k.title.edit.error"), EditNode.getShowName());
+                        string msg = string.Format(KLanguage.getValue("k.title.edit.error"), EditNode.getShowName(), e.Message);
                         Tray.ShowSuccessInfoIgnoreTime("", msg);
                         return;
                     }

@@ -40,6 +40,7 @@ namespace kwinhelper
         {
             bool find = false;
             int pid = -1;
+            try {
             KfsEditor.EnumWindows((IntPtr hWnd, int lParam) =>
             {
                 StringBuilder s = new StringBuilder(256);
@@ -62,6 +63,7 @@ namespace kwinhelper
                 }
                 return true;
             }, 0);
+            } catch (Exception e) { KLogs.error(e); } // no EnumWindows outside Windows: no window found
             processId = pid;
             return find;
 
@@ -201,7 +203,7 @@ namespace kwinhelper
             using (Process xProcess = new Process())
             {
                 xProcess.StartInfo = myProcessStartInfo;
-                xProcess.Start();
+                try { xProcess.Start(); } catch (Exception e) { KLogs.error(e); } // Mono cannot open a document in its program: the user opens it
                 string ext = KFileTools.getFileExt(this._cachefile);
 
                 long time = KTimeTools.GetUnixTime();

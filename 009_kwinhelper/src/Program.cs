@@ -2,6 +2,7 @@ using commons;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.sdk.components;
+using kabala.ui;
 using kwinhelper;
 using System;
 using System.Collections.Generic;
@@ -453,7 +454,7 @@ namespace kwinhelper
             }
         }
 
-        private static void startWebserver()
+        internal static void startWebserver()
         {
             httpListener.Prefixes.Add("http://localhost:31211/");//卡巴驱动网址
             httpListener.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
@@ -668,7 +669,7 @@ namespace kwinhelper
                     //写数据
                     response.OutputStream.Write(retbytes, 0, retbytes.Length);
                     response.OutputStream.Flush();
-                    response.StatusCode = 200;
+                    try { response.StatusCode = 200; } catch (Exception e) { KLogs.error(e); } // Mono refuses a status after the body is sent (200 is already sent)
                     response.Close();
                 }
             }
@@ -796,7 +797,7 @@ namespace kwinhelper
             }
         }
 
-        private static Boolean isHistoryDatahash(String md5, Spacenode node)
+        internal static Boolean isHistoryDatahash(String md5, Spacenode node)
         {
             if (node.versions.Count <= 1)
             {
@@ -821,7 +822,7 @@ namespace kwinhelper
                 {
                     return;
                 }
-                Application objApp = (Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                Application objApp = new Application();
                 MailItem mailBody = (MailItem)objApp.CreateItem(OlItemType.olMailItem);
                 foreach (String[] ff in flist)
                 {
