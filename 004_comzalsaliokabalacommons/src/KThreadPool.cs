@@ -14,6 +14,8 @@ namespace commons
         private class Pool
         {
             public readonly Queue<KJob> todo = new Queue<KJob>();
+            // One count per queued job. Not Monitor.Wait: Mono's Environment.Exit hangs while two threads wait on one monitor.
+            public readonly Semaphore queued = new Semaphore(0, int.MaxValue);
             public int doing;
         }
 
@@ -49,7 +51,7 @@ namespace commons
             lock (p)
             {
                 p.todo.Enqueue(job);
-                Monitor.Pulse(p);
+                p.queued.Release();
             }
         }
 
@@ -70,9 +72,9 @@ namespace commons
             while (true)
             {
                 KJob job;
+                p.queued.WaitOne();
                 lock (p)
                 {
-                    while (p.todo.Count == 0) Monitor.Wait(p);
                     job = p.todo.Dequeue();
                     p.doing++;
                 }

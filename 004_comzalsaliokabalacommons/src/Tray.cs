@@ -104,6 +104,9 @@ namespace commons
                         icon.Icon = File.Exists(ico) ? new Icon(ico, 16, 16) : SystemIcons.Application;
                         icon.Text = KLanguage.getValue("k.drivername");
                         icon.Visible = true;
+                        // Left to the program's end, not to the finalizer: under Mono that one runs at
+                        // exit, after the display connection is closed, and fails the exit (code 255).
+                        GC.SuppressFinalize(icon);
                         created = c;
                     }
                     catch (Exception e)
