@@ -924,6 +924,9 @@ namespace com.zalsalio.kabala.commons
                     writer = httpRequest.GetRequestStream();
                     writer.Write(data, 0, data.Length);
                 }
+                // A POST without a body says so: Mono's request sends no length of its own, and a
+                // server may refuse a POST without one (411 Length Required).
+                else if (method == "post") httpRequest.ContentLength = 0;
                 // The status is passed on unchanged. Error codes turn into exceptions only in
                 // KHttpResponse.getResponseString.
                 httpresponse = KHttpClient.getHttpResponse(httpRequest);

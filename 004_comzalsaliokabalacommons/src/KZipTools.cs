@@ -7,12 +7,13 @@ namespace com.zalsalio.kabala.commons
     public class KZipTools
     {
         /// <summary>
-        /// Zips every file below srcDir into zipFile (replaced if present). Files are read while
-        /// other processes may still write them, as log files are.
+        /// Zips every file below srcDir into zipFile (replaced if present, its folder made if
+        /// missing). Files are read while other processes may still write them, as log files are.
         /// </summary>
         public static void doZip(string srcDir, string zipFile)
         {
             KFileTools.deleteFile(zipFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(zipFile)));
             string root = Path.GetFullPath(srcDir).TrimEnd('/', '\\');
             using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
             {

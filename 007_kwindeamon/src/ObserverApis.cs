@@ -298,7 +298,8 @@ namespace kwindeamon
                                         CreateNoWindow=true,
                                         WindowStyle = ProcessWindowStyle.Hidden,
                                         WorkingDirectory = KCommonTools.getExeParentPath(),
-                                        FileName="kwindeamon.exe"
+                                        // Full path: Mono looks a relative name up in the current folder, not in WorkingDirectory.
+                                        FileName=System.IO.Path.Combine(KCommonTools.getExeParentPath(), "kwindeamon.exe")
                                     }
                                 };
                                 p.Start();

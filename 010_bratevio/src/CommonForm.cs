@@ -75,8 +75,10 @@ namespace bratevio
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            // Cancelling the close keeps the form and its browser alive; the window is only
-            // hidden.
+            // The second close, from the thread below once the browser is gone, closes the form.
+            if (chromeBrowser.IsDisposed) return;
+            // The first close is cancelled: the window is hidden at once, and the thread below
+            // closes the browser and then the form.
             e.Cancel = true;
             this.Hide();
             new Thread(() =>
@@ -98,12 +100,14 @@ namespace bratevio
 
                 }
                 this.Close();
-            });
+            }).Start();
         }
 
         private void CommonForm_Load(object sender, EventArgs e)
         { 
+            try {
             this.SetForm();
+            } catch (Exception ex) { KLogs.error(ex); } // user32 is absent outside Windows: the style stays as it is
         }
 
         public void RegisterJsObject(string name, object objectToBind)

@@ -62,9 +62,9 @@ namespace bratevio
                     return true;
                 }
                 DirectoryInfo dirinfo = new DirectoryInfo(path);
-                // Only entries whose last access time is after the given Unix time count as
+                // Only entries whose last write time is after the given Unix time count as
                 // changed since the last scan.
-                if (KTimeTools.GetUnixTime(dirinfo.LastAccessTime) > unixTime)
+                if (KTimeTools.GetUnixTime(dirinfo.LastWriteTime) > unixTime)
                 {
                     return true;
                 }
@@ -81,7 +81,7 @@ namespace bratevio
                     return true;
                 }
                 DirectoryInfo dirinfo = new DirectoryInfo(path);
-                if (KTimeTools.GetUnixTime(dirinfo.LastAccessTime) > unixTime)
+                if (KTimeTools.GetUnixTime(dirinfo.LastWriteTime) > unixTime)
                 {
                     return true;
                 }

@@ -106,7 +106,7 @@ namespace bratevio
         /// comma-separated ignoreType list. A path without an extension is judged only by
         /// Util.IsIgnorePath.
         /// </summary>
-        private static bool isIgnorePath(FileSyncObject driverobject,String path) {
+        internal static bool isIgnorePath(FileSyncObject driverobject,String path) {
             if (Util.IsIgnorePath(path)) {
                 return true;
             }
@@ -318,7 +318,9 @@ namespace bratevio
                     {
                         index++;
                         String localpath = com.zalsalio.kabala.commons.KFileTools.parsePath(space + '/' + spacepath.Substring(local.Length));
-                        kabala.sdk.bean.Spacenode spaceNode = null;
+                        // BothFiles holds local paths, so here spacepath is the local path and
+                        // localpath the cloud one; the calls below take them in that order.
+                        kabala.sdk.bean.Spacenode spaceNode = stat.GetSpaceNodeInLeveldb(localpath);
                         ConsumerType compareType = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload,spacepath, localpath, spaceNode);
                         if (compareType == ConsumerType.DownloadFile)
                         {

@@ -2,15 +2,19 @@ using com.zalsalio.kabala.commons;
 using CefSharp;
 using CefSharp.WinForms;
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using commons;
+using bratevio.filesync;
 
 namespace bratevio
 {
     /// <summary>
     /// The window opened after login (LoginControl.threadOpenWindow): settings, sync folders and
     /// transfers on page/main.html. Closing it only hides it; the tray's settings item shows it
-    /// again, and the program ends through the tray's exit.
+    /// again, and the program ends through the tray's exit. The page's objects: driverclient (the
+    /// main page's UIControl, as the login page has its LoginControl) and configclient (the
+    /// settings, ConfigManager).
     /// </summary>
     public class MainWindow : Form
     {
@@ -27,6 +31,10 @@ namespace bratevio
             chromeBrowser = new ChromiumWebBrowser(KCommonTools.getExeParentPath() + "/page/main.html");
             chromeBrowser.Dock = DockStyle.Fill;
             chromeBrowser.KeyboardHandler = new CEFKeyBoardHander();
+            BindingOptions options = new BindingOptions();
+            options.CamelCaseJavascriptNames = false;
+            chromeBrowser.JavascriptObjectRepository.Register("driverclient", new UIControl(), false, options);
+            chromeBrowser.JavascriptObjectRepository.Register("configclient", new ConfigManager(), false, options);
             this.Controls.Add(chromeBrowser);
 
             this.FormClosing += MainWindow_FormClosing;
@@ -35,6 +43,62 @@ namespace bratevio
             KGlobal.mainWindow = this;
             // The full tray menu; its settings item shows this window.
             new Tray(this).init();
+            startAfterLogin();
+        }
+
+        /// <summary>
+        /// What runs once logged in (the session has set the account's data folders): the sync
+        /// tables, the sync folders of the settings with their watchers, the cleanups of expired
+        /// logs and of the stores of folders no longer synced, the job loop, the periodic compare,
+        /// the memory trimmer and the link to the watchdog.
+        /// </summary>
+        private void startAfterLogin()
+        {
+            FileSyncDatabase.CreateTableOfNotExist();
+            startSyncFolders();
+            FileErrorTask.cleanExpireLogs();
+            FileExecLogs.cleanExpireLogs();
+            FileSyncInfo.ClearFileSyncLeveldb();
+            FileJob.Startup();
+            FileSyncCompareTask.startTask();
+            CacheManage.init();
+            kwindeamon.ObserverApis.KeepliveObserverOnProcess();
+        }
+
+        /// <summary>
+        /// The sync folders saved as running (status 1), as UIControl.UpsetSyncConfig starts one:
+        /// an empty sync type is two-way; a folder that cannot be watched is logged and left out.
+        /// </summary>
+        private void startSyncFolders()
+        {
+            foreach (Dictionary<string, object> config in ConfigManager.ListSyncConfigs())
+            {
+                try
+                {
+                    if (!"1".Equals(config["status"].ToString()))
+                    {
+                        continue;
+                    }
+                    FileSyncObject localFileDriver = new FileSyncObject();
+                    localFileDriver.id = config["id"].ToString();
+                    localFileDriver.local = KFileTools.parsePath(config["localPath"].ToString());
+                    localFileDriver.space = KFileTools.parsePath(config["spacePath"].ToString());
+                    localFileDriver.status = true;
+                    localFileDriver.ignoreType = config["ignoreType"].ToString();
+                    string syncType = config["syncType"].ToString();
+                    localFileDriver.syncType = syncType.Length == 0 ? FileSyncType.UploadAndDownload : (FileSyncType)int.Parse(syncType);
+                    if (localFileDriver.needWatcher())
+                    {
+                        localFileDriver.fileWatcher = new FileWatcher(localFileDriver, new FileWatcherEventImpl());
+                    }
+                    FileSync.fileSyncDrivers.Add(localFileDriver);
+                    KLogs.info("同步文件夹已启动", localFileDriver.local, localFileDriver.space, localFileDriver.syncType);
+                }
+                catch (Exception e)
+                {
+                    KLogs.error(e, KJsonTools.ObjectToJson(config));
+                }
+            }
         }
 
         private void MainWindow_FormClosing(object sender, FormClosingEventArgs e)

@@ -250,6 +250,8 @@ namespace bratevio
                         // SingleCall creates a new IPCDefaultService for every remote call, so no
                         // state is kept between calls.
                         RemotingConfiguration.RegisterWellKnownServiceType(typeof(IPCDefaultService), "defaultService", WellKnownObjectMode.SingleCall);
+                        // The Explorer hook's service (copy, move, delete on the drive) on the same channel.
+                        RemotingConfiguration.RegisterWellKnownServiceType(typeof(winhook.HookService), "hookService", WellKnownObjectMode.SingleCall);
                         listenflag = true;
                         KLogs.info("云盘管道服务注册成功(" + retry + ")");
                     }

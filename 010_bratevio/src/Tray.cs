@@ -514,8 +514,8 @@ namespace bratevio {
                 p.StartInfo.CreateNoWindow = true;//指定不显示程序窗口
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;//设置窗口模式为隐藏
                 p.StartInfo.WorkingDirectory = KCommonTools.getExeParentPath();
-                // Resolved against WorkingDirectory, which is set to the executable's folder.
-                p.StartInfo.FileName = "bratevio.exe";
+                // Full path: Mono looks a relative name up in the current folder, not in WorkingDirectory.
+                p.StartInfo.FileName = System.IO.Path.Combine(KCommonTools.getExeParentPath(), "bratevio.exe");
                 p.StartInfo.Arguments = " relogin ";
                 p.Start();
             }

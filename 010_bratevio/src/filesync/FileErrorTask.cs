@@ -114,7 +114,7 @@ namespace bratevio.filesync
                 {
                     // The task is queued before the error row is deleted, so a failure between the
                     // two steps leaves the error in place rather than losing it.
-                    FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), ConsumerOrder.TryErrorOrder, log[3]);
+                    FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), (int)ConsumerOrder.TryErrorOrder, log[3]);
                     removeErrorLogsById(id);
                 }
             }

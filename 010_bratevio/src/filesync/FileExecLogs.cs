@@ -1,5 +1,4 @@
 using com.zalsalio.kabala.commons;
-using com.zalsalio.kabala.sdk.filesystem;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +13,8 @@ namespace bratevio.filesync
         /// of one path share an entry.
         /// </summary>
         public static string GetLastSwapDatahash(string localpath) {
-            return KLeveldb.get("datahash", KStringTools.ParsePath(localpath));
+            // "" for a path never exchanged (the store gives null), as the callers read its Length.
+            return KLeveldb.get("datahash", KStringTools.ParsePath(localpath)) ?? "";
         }
         /// <summary>
         /// A null or empty hash removes the entry rather than storing an empty value, so a later

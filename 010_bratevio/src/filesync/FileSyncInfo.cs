@@ -1,5 +1,4 @@
 using com.zalsalio.kabala.commons;
-using com.zalsalio.kabala.sdk.filesystem;
 using System;
 using System.Collections.Generic;
 using System.Linq;

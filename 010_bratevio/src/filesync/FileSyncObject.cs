@@ -47,6 +47,13 @@ namespace bratevio.filesync
         /// </summary>
         Auto,
         OnlyDraw ,
-        OnlyUpload
+        OnlyUpload,
+        /// <summary>
+        /// Compared two-way, as Auto (FileSyncCompareTask.compareNodesWithFull).
+        /// </summary>
+        Cache,
+        // The same values under the names the sync engine uses.
+        UploadAndDownload = Auto,
+        OnlyDownload = OnlyDraw
     }
 }
