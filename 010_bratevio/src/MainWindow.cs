@@ -12,7 +12,7 @@ namespace bratevio
     /// <summary>
     /// The window opened after login (LoginControl.threadOpenWindow): settings, sync folders and
     /// transfers on page/main.html. Closing it only hides it; the tray's settings item shows it
-    /// again, and the program ends through the tray's exit. The page's objects: driverclient (the
+    /// again, and the program ends through the tray's exit. The page's objects: UIControl (the
     /// main page's UIControl, as the login page has its LoginControl) and configclient (the
     /// settings, ConfigManager).
     /// </summary>
@@ -33,7 +33,7 @@ namespace bratevio
             chromeBrowser.KeyboardHandler = new CEFKeyBoardHander();
             BindingOptions options = new BindingOptions();
             options.CamelCaseJavascriptNames = false;
-            chromeBrowser.JavascriptObjectRepository.Register("driverclient", new UIControl(), false, options);
+            chromeBrowser.JavascriptObjectRepository.Register("UIControl", new UIControl(), false, options);
             chromeBrowser.JavascriptObjectRepository.Register("configclient", new ConfigManager(), false, options);
             this.Controls.Add(chromeBrowser);
 

@@ -36,6 +36,7 @@ namespace CefSharp.WinForms
         public Task<JavascriptResponse> EvaluateScriptAsync(string script)
         {
             Console.Out.WriteLine("[cef] " + address + ": " + script);
+            PageCalls.scripted(script);
             return Task.FromResult(new JavascriptResponse());
         }
 

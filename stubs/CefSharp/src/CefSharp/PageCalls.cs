@@ -4,7 +4,9 @@
 // each `object.method(arg1, arg2, ...)` with JSON literal arguments. On a background thread, in order, each
 // call waits until an object of that name is registered and its page is loaded, then calls the public method
 // of that name (any case, same number of arguments) with the arguments converted to its parameter types,
-// and writes `[cef] call object.method -> <result as JSON>` to Console.Out.
+// and writes `[cef] call object.method -> <result as JSON>` to Console.Out. A call written
+// `after:<text> object.method(...)` first waits, as a page's callback would, until the program has run a
+// script holding <text> in a page since the call before it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +24,7 @@ namespace CefSharp
         private static readonly Dictionary<string, KeyValuePair<ChromiumWebBrowser, object>> objects = new Dictionary<string, KeyValuePair<ChromiumWebBrowser, object>>();
         private static readonly HashSet<ChromiumWebBrowser> pages = new HashSet<ChromiumWebBrowser>();
         private static bool started;
+        private static readonly List<string> scripts = new List<string>();
 
         internal static void register(ChromiumWebBrowser browser, string name, object obj)
         {
@@ -60,6 +63,15 @@ namespace CefSharp
                 {
                     objects.Remove(name);
                 }
+            }
+        }
+
+        internal static void scripted(string script)
+        {
+            lock (sync)
+            {
+                scripts.Add(script);
+                Monitor.PulseAll(sync);
             }
         }
 
@@ -103,8 +115,24 @@ namespace CefSharp
 
         private static void run(List<string> calls)
         {
-            foreach (string call in calls)
+            int seen = 0;
+            foreach (string line in calls)
             {
+                string call = line;
+                if (call.StartsWith("after:"))
+                {
+                    int space = call.IndexOf(' ');
+                    string text = call.Substring(6, space - 6);
+                    call = call.Substring(space + 1).Trim();
+                    lock (sync)
+                    {
+                        while (scripts.FindIndex(seen, s => s.Contains(text)) < 0)
+                        {
+                            Monitor.Wait(sync);
+                        }
+                        seen = scripts.Count;
+                    }
+                }
                 int open = call.IndexOf('(');
                 int close = call.LastIndexOf(')');
                 int dot = open > 0 ? call.LastIndexOf('.', open) : -1;
@@ -126,6 +154,10 @@ namespace CefSharp
                     target = entry.Value;
                 }
                 Console.Out.WriteLine("[cef] call " + name + "." + method + " -> " + invoke(target, method, call.Substring(open + 1, close - open - 1)));
+                lock (sync)
+                {
+                    seen = scripts.Count;
+                }
             }
         }
 
