@@ -142,7 +142,7 @@ namespace kabalaoutlook
                 Spacenode spacenode = KabalaSpace.getnode(selectpath);
                 if (spacenode == null || !spacenode.isfile)
                 {
-                    return;
+                    continue;
                 }
                 string downloadUrl = KabalaSpace.askdownload(selectpath, spacenode.datahash, "", "", "" + 7 * 24 * 3600, "").url;
                 if (insertlink)
@@ -230,8 +230,6 @@ namespace kabalaoutlook
 
                 KFileTools.deleteDirs(KFileTools.getParentPath(localpath));
 
-                progressUI.Hide();
-                progressUI.Close();
                 try
                 {
                     getIPCService().RefershDriverCache(filepath);
@@ -241,6 +239,8 @@ namespace kabalaoutlook
                     KLogs.error(e);
                 }
             }
+            progressUI.Hide();
+            progressUI.Close();
             KDialogTools.Info("邮件归档成功", "提示");
         }
 

@@ -127,7 +127,7 @@ namespace kabalaoutlook
                 filepath = filedir + "\\" + System.IO.Path.GetFileName(filename);
                 String smails = null;
                 listView1.Items[0].Selected = true;
-                foreach (ListViewItem listViewItem in listView1.Items[0].Selected ? listView1.Items : listView1.SelectedItems)
+                foreach (ListViewItem listViewItem in listView1.Items[0].Selected ? (IEnumerable)listView1.Items : listView1.SelectedItems)
                 {
                     if (listViewItem == listView1.Items[0])
                     {
@@ -145,7 +145,7 @@ namespace kabalaoutlook
                 f.WriteLine("收件人：" + mailItem.To);
                 f.WriteLine("抄送人：" + mailItem.CC);
                 f.WriteLine("密送人：" + mailItem.BCC);
-                f.WriteLine("发件人：" + mailItem.SendUsingAccount);
+                f.WriteLine("发件人：" + mailItem.SendUsingAccount?.DisplayName);
                 f.WriteLine("发件人邮箱：" + mailItem.SenderEmailAddress);
                 f.WriteLine("邮件主题：" + mailItem.Subject);
                 f.WriteLine("发送日期：" + mailItem.SentOn);

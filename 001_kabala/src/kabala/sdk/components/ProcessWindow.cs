@@ -229,8 +229,10 @@ namespace kabala.sdk.components
 				try {
 					if (this.form!=null) {
 						KLogs.info("processwindow 关闭窗口");
-						this.form.Close();
-						this.form.Dispose();
+						// Closed on the window's own thread (this one is the download's worker, started
+						// before the window is shown).
+						while (!this.form.IsHandleCreated) Thread.Sleep(50);
+						this.form.BeginInvoke(new MethodInvoker(delegate { this.form.Close(); this.form.Dispose(); }));
 					}
 				} catch (Exception ex) {
 					KLogs.error(ex);
