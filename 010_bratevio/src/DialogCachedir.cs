@@ -1,6 +1,4 @@
-#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
-#endif
 using System;
 using System.Windows.Forms;
 using com.zalsalio.kabala.commons;

@@ -3,9 +3,7 @@ using commons;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.sdk.upload;
-#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
-#endif
 using bratevio.filesync;
 using System;
 using System.Collections.Generic;
@@ -132,12 +130,10 @@ namespace bratevio
                     content = content +"\r\n"+ ((Exception)data).Message;
                 }
                 // 过滤掉工作目录的文件
-#if DOKAN
                 if (DokanPath.InDokanWorkDirectory(document.local) && content.IndexOf(KLanguage.getValue("e.fileused"))>=0)
                 {
                     return;
                 }
-#endif
                 Tray.ShowErrorInfo(KLanguage.getValue("k.uploadfailed"), content);
             }
         }
@@ -219,7 +215,6 @@ namespace bratevio
                 // Cached drive entries are cleared after every outcome, including Skip and Fail,
                 // so the drive re-reads the cloud state. Renames and moves clear both the old and
                 // the new path.
-#if DOKAN
                 switch (document.type)
                 {
                     case ConsumerType.RenameFile:
@@ -244,7 +239,6 @@ namespace bratevio
                         DokanFile.CleanFileCache(document.space);
                         break;
                 }
-#endif
             }
             catch (Exception e)
             {
@@ -322,7 +316,6 @@ namespace bratevio
                     spacenode = KabalaSpace.getnode(spacepath, true);
                 }
                 // 开始执行上传
-#if DOKAN
                 if (KParam.Driver_UploadedClean && DokanPath.InDokanWorkDirectory(document.local))
                 {
                     //最大重试次数
@@ -342,7 +335,6 @@ namespace bratevio
                         return result;
                     }
                 }
-#endif
                 int state = new KabalaUploader().upload(local, filemd5, spacepath, spacenode, null);
                 // The sizes and times are read after the upload and sent to listeners as the sync
                 // record, along with the uploader state.
@@ -357,24 +349,20 @@ namespace bratevio
                     result.result = FileJobResult.Ok;
                     result.sender = data;
                     // 工作文件，并且是已经上传的工作文件，执行清理操作
-#if DOKAN
                     if (KParam.Driver_UploadedClean && DokanPath.InDokanWorkDirectory(local) && !DokanWritelog.FileIsUsed(local))
                     {
                         DokanIO.DeleteFileToRecycled(-1, local);
                     }
-#endif
                 }
                 else if(state==KabalaUploader.UPLOADRESULT_SKIP || state==KabalaUploader.UPLOADRESULT_NOEXIST)
                 {
                     result.result = FileJobResult.Skip;
                     result.sender = data;
                     // 工作文件，并且是已经上传的工作文件，执行清理操作
-#if DOKAN
                     if (KParam.Driver_UploadedClean && DokanPath.InDokanWorkDirectory(local) && !DokanWritelog.FileIsUsed(local))
                     {
                         DokanIO.DeleteFileToRecycled(-1, local);
                     }
-#endif
                 }
                 else
                 {

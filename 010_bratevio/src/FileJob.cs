@@ -2,9 +2,7 @@ using com.zalsalio.kabala.commons;
 using commons;
 using kabala.sdk.bean;
 using kabala.sdk.upload;
-#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
-#endif
 using bratevio.filesync;
 using bratevio.transfer;
 using System;
@@ -51,12 +49,10 @@ namespace bratevio
         public static FileJobExecuteEvent GetJobCallback(FileSyncDocument fsdoc)
         {
             // 云盘磁盘
-#if DOKAN
             if (DokanPath.InDokanWorkDirectory(fsdoc.local))
             {
                 return new DokanFileJobCallback();
             }
-#endif
             // 同步磁盘
             string fid = FileSync.GetSyncObjectIdFromLocalPath(fsdoc.local);
             if (fid == null || fid.Length == 0)
@@ -83,13 +79,11 @@ namespace bratevio
                     // gives 3 and is kept.
                     if (KStringTools.eq(KFileTools.getName(document.local), "desktop.ini"))
                     {
-#if DOKAN
                         if (DokanPath.InDokanWorkDirectory(document.local))
                         {
                             string[] paths = document.local.Substring(DokanPath.GetDokanWorkDirectory().Length + 1).Split(Path.DirectorySeparatorChar);
                             return paths.Length <= 2;
                         }
-#endif
                     }
                     else
                     {

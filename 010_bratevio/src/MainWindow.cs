@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using commons;
 using bratevio.filesync;
+using bratevio.dokan;
 
 namespace bratevio
 {
@@ -50,7 +51,8 @@ namespace bratevio
         /// What runs once logged in (the session has set the account's data folders): the sync
         /// tables, the sync folders of the settings with their watchers, the cleanups of expired
         /// logs and of the stores of folders no longer synced, the job loop, the periodic compare,
-        /// the memory trimmer and the link to the watchdog.
+        /// the memory trimmer, the link to the watchdog, and the drive (DokanCtrl.DokanInit). A
+        /// drive that cannot be mounted (no Dokan driver) is said in the tray; the rest runs on.
         /// </summary>
         private void startAfterLogin()
         {
@@ -63,6 +65,15 @@ namespace bratevio
             FileSyncCompareTask.startTask();
             CacheManage.init();
             kwindeamon.ObserverApis.KeepliveObserverOnProcess();
+            try
+            {
+                DokanCtrl.DokanInit();
+            }
+            catch (Exception e)
+            {
+                KLogs.error(e);
+                Tray.ShowErrorInfo(KLanguage.getValue("k.drivername"), "虚拟盘加载失败: " + e.Message);
+            }
         }
 
         /// <summary>

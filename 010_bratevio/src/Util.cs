@@ -6,9 +6,7 @@ using kabala.sdk;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
-#endif
 using CefSharp;
 using System.Threading;
 using kabala.sdk.bean;
@@ -128,12 +126,10 @@ namespace bratevio
         /// Does nothing when the mount path is not an existing directory.
         /// </summary>
         public static void openDriver() {
-#if DOKAN
             if (KFileTools.isDir(DokanPath.GetDokanDriver())) {
                 System.Diagnostics.Process.Start(DokanPath.GetDokanDriver());
                 return;
             }
-#endif
         }
 
         /// <summary>
@@ -321,9 +317,7 @@ namespace bratevio
 
                     CommonForm cache = new CommonForm(KCommonTools.getExeParentPath() + "/page/cache.html", KLanguage.getValue("k.tray.cache"));
                     // The page script reaches the control object under the name "cacheclient".
-#if DOKAN
                     cache.RegisterJsObject("cacheclient", new bratevio.dokan.CacheControl(cache));
-#endif
                     cache.Width = 1024; cache.Height = 700; cache.TopMost = true;
                     cache.BringToFront(); cache.Show();
                     return;

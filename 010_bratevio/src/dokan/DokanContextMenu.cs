@@ -80,7 +80,9 @@ namespace bratevio.dokan
                         string dokanpath = DokanPath.ParseDokanFromVirtual(virtualpaths[i]);
                         spaceRemoteFiles[i] = DokanPath.ParseSpaceFromDokan(dokanpath);
                     }
+#if DOKAN_OFFLINE
                     offline.DokanOffline.DoDownloads(spaceRemoteFiles);
+#endif
                     return;
                 }
                 // Limits how many files one command may queue; folders are expanded file by file

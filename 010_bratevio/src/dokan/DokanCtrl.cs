@@ -15,7 +15,9 @@ using DokanNet.Logging;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.ui;
+#if DOKAN_OFFLINE // DokanOffline builds with the offline drive (issue 10), which defines DOKAN_OFFLINE
 using bratevio.dokan.offline;
+#endif
 using bratevio.driversystem.hook;
 
 namespace bratevio.dokan
@@ -276,12 +278,14 @@ namespace bratevio.dokan
                 KLogs.error(e);
             }
 
+#if DOKAN_OFFLINE
             // 当虚拟磁盘被使用时
             if (!DokanOffline.CheckOffline())
             {
                 KDialogTools.Error("请先完成离线数据的同步,才能使用 " + DokanPath.GetDokanDriver().Substring(0, 1) + " 盘.", "错误提示");
                 return;
             }
+#endif
             // An existing drive at that letter only raises a dialog. Startup continues, and the
             // mount below will then likely fail.
             if (KFileTools.isDir(DokanPath.GetDokanDriver()))
@@ -314,7 +318,7 @@ namespace bratevio.dokan
                         // log.
                         dokanCreateFlag = dokanCreateFlag | DokanNet.DokanOptions.DebugMode | DokanNet.DokanOptions.AllowIpcBatching;
                     }
-                    Dokan.Init();
+                    Dokan dokan = null;
 
                     OnlineFsctrl onlineFsctrl = new OnlineFsctrl();
                     KFileSystemInterface ifs = new RemoteFileSystem(onlineFsctrl);
@@ -331,16 +335,17 @@ namespace bratevio.dokan
 
                     try
                     {
-                        using (DokanInstance dokanInstance = Dokan.CreateFileSystem(dokanfs, DokanPath.GetDokanDriver()
-                            , dokanCreateFlag
-                            , KParam.DriverSingleThread
-                            , logger))
+                        using (DokanInstance dokanInstance = new DokanInstanceBuilder(dokan = new Dokan(logger)).ConfigureLogger(() => logger)
+                            .ConfigureOptions(o => { o.MountPoint = DokanPath.GetDokanDriver(); o.Options = dokanCreateFlag; o.SingleThread = KParam.DriverSingleThread; })
+                            .Build(dokanfs))
                         {
                             // Reached only once the mount succeeded, which switches the app out of
                             // offline mode.
+#if DOKAN_OFFLINE
                             DokanOffline.RuningOffline(false);
+#endif
                             // Blocks this thread for as long as the drive stays mounted.
-                            Dokan.WaitForFileSystemClosed(dokanInstance, uint.MaxValue);
+                            dokanInstance.WaitForFileSystemClosed(uint.MaxValue);
                         }
                     }
                     catch (Exception ex)
@@ -353,7 +358,7 @@ namespace bratevio.dokan
                         throw ex;
                     }
 
-                    Dokan.Shutdown();
+                    dokan.Dispose();
                 }
                 catch (Exception e)
                 {

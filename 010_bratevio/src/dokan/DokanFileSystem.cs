@@ -9,7 +9,6 @@ using DokanNet;
 using com.zalsalio.kabala.commons;
 using bratevio.dokan;
 using System.Threading;
-using bratevio.kwebcef;
 
 using static DokanNet.FormatProviders;
 using FileAccess = DokanNet.FileAccess;
@@ -36,11 +35,11 @@ namespace bratevio.dokan
         {
             this.fileSystem = fileSystem;
         }
-        public KContext DokanInfo2KContext(IDokanFileInfo info)
+        public static KContext DokanInfo2KContext(IDokanFileInfo info)
         {
             return new KContext(info.ProcessId);
         }
-        public KContext DokanInfo2KContext(IDokanFileInfo info , Boolean IsDirectory)
+        public static KContext DokanInfo2KContext(IDokanFileInfo info , Boolean IsDirectory)
         {
             return new KContext(info.ProcessId,IsDirectory);
         }
@@ -119,9 +118,9 @@ namespace bratevio.dokan
             // still open while it is being removed.
             DokanPrint(info, "Cleanup", filename);
             ReleasContext(info);
-            // DeleteOnClose is set by DeleteFile and DeleteDirectory. The actual removal only
+            // DeletePending is set by DeleteFile and DeleteDirectory. The actual removal only
             // happens here, when the last handle is cleaned up.
-            if (info.DeleteOnClose)
+            if (info.DeletePending)
             {
                 if(info.IsDirectory)
                 {
@@ -395,13 +394,13 @@ namespace bratevio.dokan
         {
             DokanPrint(info, "DeleteDirectory", filename);
 
-            // Refusing here keeps DeleteOnClose unset, so Cleanup never deletes the root or its
+            // Refusing here keeps DeletePending unset, so Cleanup never deletes the root or its
             // direct children.
             if (IsDriverRoot(filename))
             {
                 return DokanResult.AccessDenied;
             }
-            info.DeleteOnClose = true;
+            info.DeletePending = true;
             return DokanResult.Success;
 
         }
@@ -411,7 +410,7 @@ namespace bratevio.dokan
             DokanPrint(info, "DeleteFile", filename);
             // The flag is set without checking existence. Cleanup asks the store to delete, and a
             // missing file is left to the store.
-            info.DeleteOnClose = true;//有就删除 没有就拉倒
+            info.DeletePending = true;//有就删除 没有就拉倒
             return DokanResult.Success;
         }
         [HandleProcessCorruptedStateExceptions]
@@ -475,11 +474,11 @@ namespace bratevio.dokan
         [HandleProcessCorruptedStateExceptions]
         public NtStatus FindFiles(string filename, out IList<FileInformation> files, IDokanFileInfo info )
         {
-            // Unaccepted processes get a null list with Success, so they see an empty directory
+            // Unaccepted processes get an empty list with Success, so they see an empty directory
             // rather than an error.
             if (DokanProcess.IsAcceptListFile(info.ProcessId) == false)
             {
-                files = null;
+                files = new List<FileInformation>();
             }
             else
             {
@@ -791,7 +790,7 @@ namespace bratevio.dokan
             return DokanResult.Success;
         }
         [HandleProcessCorruptedStateExceptions]
-        public NtStatus Mounted(IDokanFileInfo info)
+        public NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             DokanPrint(info, "Mounted", "");
 
@@ -1015,7 +1014,7 @@ namespace bratevio.dokan
 
             if (DokanProcess.IsAcceptListFile(info.ProcessId) == false)
             {
-                files = null;
+                files = new List<FileInformation>();
             }
             else
             {

@@ -61,7 +61,7 @@ namespace bratevio.dokan
         /// <param name="spacepath">空间文件路径</param>
         /// <param name="reportDelegate">如果指定的话就需要指定上传的时候通知更新进度</param>
         /// <param name="onDesktop">是否推送至桌面</param>
-        public static void AsyncUploadFromCache(int process, string localpath, string spacepath, bool onDesktop, KabalaUploader.ProgressEventReportDelegate reportDelegate)
+        public static void AsyncUploadFromCache(int process, string localpath, string spacepath, bool onDesktop, KabalaUploader.ProgressEventReportDelegate reportDelegate = null)
         {
             // The path is flagged as waiting for upload before the queue check, so the flag is set
             // even when the string overload then skips queueing.

@@ -1,9 +1,6 @@
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.sdk.bean;
-using kabala.ui.extend;
-using kabala.ui.extend.components;
-using kabala.ui.syncth;
 using bratevio.driversystem.hook;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,5 @@
 using com.zalsalio.kabala.commons;
-using kabala.ui.extend;
-using kabala.ui.extend.log4net.log;
 using bratevio.driversystem.hook;
-using bratevio.driversystem.safety;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

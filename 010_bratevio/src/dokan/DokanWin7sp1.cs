@@ -4,7 +4,6 @@ using log4net;
 using System;
 using System.Management;
 using System.Web;
-using kabala.ui.extend;
 using System.Diagnostics;
 using kabala.sdk.components;
 using System.Windows.Forms;

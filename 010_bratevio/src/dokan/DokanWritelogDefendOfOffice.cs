@@ -1,10 +1,8 @@
 using System;
 using com.zalsalio.kabala.commons;
-using kabala.commons;
 using System.Collections.Generic;
 using kabala.sdk;
 using kabala.sdk.bean;
-using cn.pelromex.kabala;
 using System.IO;
 
 /// <summary>

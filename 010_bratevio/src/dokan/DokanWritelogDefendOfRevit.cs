@@ -1,6 +1,4 @@
-using cn.pelromex.kabala;
 using com.zalsalio.kabala.commons;
-using kabala.commons;
 using kabala.sdk.bean;
 using System;
 using System.Collections.Generic;

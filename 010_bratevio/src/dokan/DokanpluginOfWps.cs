@@ -1,5 +1,4 @@
 using com.zalsalio.kabala.commons;
-using kabala.ui.extend;
 using System;
 using System.Collections.Generic;
 

@@ -737,7 +737,7 @@ namespace bratevio.dokan
                 }
                 OpenConflictDialog dialog = new OpenConflictDialog(localpath, snode, laststrVersion, mydownload, myupload);
                 dialog.Visible = false;
-                DialogResult result = KDialog.ShowDialongOnMain(kabala.ui.KGlobal.mainWindow, dialog);
+                DialogResult result = KDialog.ShowDialongOnMain(KGlobal.mainWindow, dialog);
                 DokanCtrl.kinfo("[" + openid + "] DoReadyFileByBoth OpenConflictDialog。");
                 if (result == DialogResult.OK)
                 {
@@ -796,7 +796,7 @@ namespace bratevio.dokan
 
             OpenConflictDialog dialog2 = new OpenConflictDialog(localpath, snode, laststrVersion, mydownload, myupload);
             dialog2.Visible = false;
-            DialogResult result2 = KDialog.ShowDialongOnMain(kabala.ui.KGlobal.mainWindow, dialog2);
+            DialogResult result2 = KDialog.ShowDialongOnMain(KGlobal.mainWindow, dialog2);
             if (result2 == DialogResult.OK)
             {
                
@@ -844,7 +844,7 @@ namespace bratevio.dokan
                 // 他人ロック
                 ProcessLockWindow myform = new ProcessLockWindow(snode, KFileTools.isFile(localpath));
                 myform.Visible = false;
-                DialogResult result = KDialog.ShowDialongOnMain(kabala.ui.KGlobal.mainWindow, myform);
+                DialogResult result = KDialog.ShowDialongOnMain(KGlobal.mainWindow, myform);
                 if (result != DialogResult.Yes)
                 {
                     return false;

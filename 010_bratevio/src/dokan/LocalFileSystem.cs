@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
+using FileAccess = System.IO.FileAccess;
 
 namespace bratevio.dokan {
     class LocalFileSystem : KFileSystemInterface {

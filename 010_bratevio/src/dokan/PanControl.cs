@@ -5,7 +5,6 @@ using kabala.sdk;
 using kabala.sdk.bean;
 using kwindeamon;
 using bratevio.filesync;
-using bratevio.space.search;
 using OfficeOpenXml;
 using OfficeOpenXml.DataValidation;
 using OfficeOpenXml.Style;

@@ -7,7 +7,6 @@ using DokanNet;
 using FILE_ACCESS = DokanNet.FileAccess;
 using System.Threading;
 using commons;
-using check;
 
 namespace bratevio.dokan {
     /// <summary>

@@ -4,9 +4,7 @@ using System.IO;
 using System.Threading;
 using com.zalsalio.kabala.commons;
 using bratevio;
-#if DOKAN // bratevio.dokan builds with the drive (issues 8, 9), which defines DOKAN
 using bratevio.dokan;
-#endif
 
 namespace winhook
 {
@@ -25,7 +23,6 @@ namespace winhook
             {
                 return false;
             }
-#if DOKAN
             for (int i = 0; i < spacepaths.Length; i++)
             {
                 if (DokanFile.IsSpaceRoot(spacepaths[i]))
@@ -33,7 +30,6 @@ namespace winhook
                     return true;
                 }
             }
-#endif
             return false;
         }
 
@@ -64,8 +60,6 @@ namespace winhook
             }
             List<string> systempaths = new List<string>();
             List<string> localpaths = new List<string>();
-            // Without the drive (DOKAN) no path is on it: Explorer does every operation itself.
-#if DOKAN
             // Stays true when dirpath is empty, which only a delete reaches here.
             bool targetIsLocal = true;
             if (dirpath != null && dirpath.Length > 0)
@@ -213,7 +207,6 @@ namespace winhook
                 }
             }
 
-#endif
             // Reached for local-to-local copies and moves, deletes with no cloud paths, and
             // operations not named above.
             return true;

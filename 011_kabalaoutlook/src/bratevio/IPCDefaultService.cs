@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-#if DOKAN
 using bratevio.dokan;
-#endif
 using com.zalsalio.kabala.commons;
 
 namespace bratevio
@@ -29,10 +27,8 @@ namespace bratevio
         /// </summary>
         public void RefershDriverCache(string url)
         {
-#if DOKAN
             DokanFile.CleanFileCache(url);
             DokanFile.CleanDirCache(url);
-#endif
         }
 
         /// <summary>
