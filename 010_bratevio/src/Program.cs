@@ -252,6 +252,11 @@ namespace bratevio
                         RemotingConfiguration.RegisterWellKnownServiceType(typeof(IPCDefaultService), "defaultService", WellKnownObjectMode.SingleCall);
                         // The Explorer hook's service (copy, move, delete on the drive) on the same channel.
                         RemotingConfiguration.RegisterWellKnownServiceType(typeof(winhook.HookService), "hookService", WellKnownObjectMode.SingleCall);
+                        // The Explorer overlay handlers' service (002, 003, 005, 008), one name each.
+                        RemotingConfiguration.RegisterWellKnownServiceType(typeof(IconService), "iconServiceUploaded", WellKnownObjectMode.SingleCall);
+                        RemotingConfiguration.RegisterWellKnownServiceType(typeof(IconService), "iconServiceConflict", WellKnownObjectMode.SingleCall);
+                        RemotingConfiguration.RegisterWellKnownServiceType(typeof(IconService), "iconServiceLock", WellKnownObjectMode.SingleCall);
+                        RemotingConfiguration.RegisterWellKnownServiceType(typeof(IconService), "iconServiceWaiting", WellKnownObjectMode.SingleCall);
                         listenflag = true;
                         KLogs.info("云盘管道服务注册成功(" + retry + ")");
                     }

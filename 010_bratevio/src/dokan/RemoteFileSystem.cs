@@ -54,9 +54,9 @@ namespace bratevio.dokan
         /// <summary>
         /// An open of a server file from CreateFile goes through the open-time logic first
         /// (KabalaSystemUI.DoReadyFile: download, conflict and lock checks); the cache file is
-        /// then read-only when the user may not change the file. A write open is refused
-        /// (DokanIOException, AccessDenied) for a file locked by another user, and for a read-only
-        /// one. A file the cache did not have yet is a new file in the write log.
+        /// then made read-only when the user may not change the file. A write open is refused
+        /// (DokanIOException) for a file locked by another user, and for a read-only one (made so
+        /// here, by a guard, or by the user through SetFileAttributes). A file the cache did not have yet is a new file in the write log.
         /// </summary>
         public Stream OpenStream(KContext context, string dokanpath, string dokancmd, FileMode mode, System.IO.FileAccess access, FileShare share, FileOptions options, FileAttributes attributes)
         {
@@ -88,7 +88,10 @@ namespace bratevio.dokan
                     Record("OpenStream", context, dokanpath, NtStatus.AccessDenied, "DoReadyFile");
                     throw new DokanIOException(NtStatus.AccessDenied, "文件未就绪 " + dokanpath);
                 }
-                KFileTools.setFileOnlyRead(localpath, !writeable);
+                if (!writeable)
+                {
+                    KFileTools.setFileOnlyRead(localpath, true);
+                }
                 if (lockable)
                 {
                     DokanWritelog.SetWriteLogLocked(pid, spacepath);

@@ -1,0 +1,51 @@
+// Stands in for Explorer's icon-overlay host (explorer.exe loading a shell icon-overlay handler), not
+// available here: a short program that loads the handler dll named first on its command line, creates its
+// handler class (the class implementing IShellIconOverlayIdentifier, which each dll declares itself), asks
+// it once for its icon (GetOverlayInfo, with a MAX_PATH buffer as Explorer gives) and its priority
+// (GetPriority), then calls IsMemberOf for every path given after it, with the path's attributes, and
+// prints each answer ("overlay" for S_OK, else "no overlay" and the code).
+//
+//   explorer.exe <handler.dll> path...
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace explorerhost
+{
+    static class Program
+    {
+        const int MAX_PATH = 260;
+
+        static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: explorer.exe <handler.dll> path...");
+                return 2;
+            }
+            Assembly dll = Assembly.LoadFrom(Path.GetFullPath(args[0]));
+            Type type = Array.Find(dll.GetTypes(), t => t.IsClass && t.GetInterface("IShellIconOverlayIdentifier") != null);
+            object handler = Activator.CreateInstance(type);
+
+            IntPtr buffer = Marshal.AllocHGlobal(MAX_PATH * 2);
+            Marshal.Copy(new byte[MAX_PATH * 2], 0, buffer, MAX_PATH * 2);
+            object[] info = { buffer, MAX_PATH, 0, 0u };
+            int hr = (int)type.GetMethod("GetOverlayInfo").Invoke(handler, info);
+            Console.WriteLine("{0} GetOverlayInfo: hr=0x{1:X8} icon={2} index={3} flags={4}", type.FullName, hr, Marshal.PtrToStringUni(buffer), info[2], info[3]);
+            Marshal.FreeHGlobal(buffer);
+
+            object[] priority = { 0 };
+            hr = (int)type.GetMethod("GetPriority").Invoke(handler, priority);
+            Console.WriteLine("{0} GetPriority: hr=0x{1:X8} priority={2}", type.FullName, hr, priority[0]);
+
+            for (int i = 1; i < args.Length; i++)
+            {
+                uint attributes = File.Exists(args[i]) || Directory.Exists(args[i]) ? (uint)File.GetAttributes(args[i]) : 0;
+                int ret = (int)type.GetMethod("IsMemberOf").Invoke(handler, new object[] { args[i], attributes });
+                Console.WriteLine("{0} IsMemberOf {1}: {2}", type.FullName, args[i], ret == 0 ? "overlay" : "no overlay (" + ret + ")");
+            }
+            return 0;
+        }
+    }
+}
