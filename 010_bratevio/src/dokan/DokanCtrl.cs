@@ -335,6 +335,8 @@ namespace bratevio.dokan
 
                     try
                     {
+                        // The Dokan object is made in this try: without the driver (no dokan2.dll)
+                        // its constructor throws, and the catch below starts the repair.
                         using (DokanInstance dokanInstance = new DokanInstanceBuilder(dokan = new Dokan(logger)).ConfigureLogger(() => logger)
                             .ConfigureOptions(o => { o.MountPoint = DokanPath.GetDokanDriver(); o.Options = dokanCreateFlag; o.SingleThread = KParam.DriverSingleThread; })
                             .Build(dokanfs))
