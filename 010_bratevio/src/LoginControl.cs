@@ -113,9 +113,15 @@ namespace bratevio
                 if (LoginWindow.window != null)
                 {
                     KGlobal.OfflineMode = true;
-#if DOKAN_OFFLINE // DokanOffline builds with the offline drive (issue 10), which defines DOKAN_OFFLINE
-                    bratevio.dokan.offline.DokanOffline.DokanInit(ConfigManager.getLastUserId());
-#endif
+                    try
+                    {
+                        bratevio.dokan.offline.DokanOffline.DokanInit(ConfigManager.getLastUserId());
+                    }
+                    catch (Exception e)
+                    {
+                        // A drive that cannot be mounted (no Dokan driver) is logged; offline mode runs on.
+                        KLogs.error(e);
+                    }
                     // The tray is built on the window's UI thread. Hide below is called from this
                     // worker thread, which relies on the cross-thread checks being switched off in
                     // LoginWindow.

@@ -3,16 +3,27 @@
 // saved user.xml as `bratevio.exe restart` does, builds the drive's file system as
 // DokanCtrl.DokanInit does (OnlineFsctrl, RemoteFileSystem, DokanFileSystem, with the write log and
 // the job loop that upload), and makes the calls the driver makes for each command of its command
-// line, for a calling process it plays. It prints each call's answer.
+// line, for a calling process it plays. It prints each call's answer. Once the drive is "mounted" it
+// starts, as DokanInit does then, the context-menu server (DokanHookSocket) that Explorer's menu
+// talks to; the commands it runs open their windows on the main window, so this program keeps one
+// (KGlobal.mainWindow, bratevio.exe's window without its page objects), and with `answer` it plays the user
+// in those windows. With `offline` first it builds the offline drive instead, as DokanOffline.DokanInit does
+// (OfflineFsctrl, OfflineFileSystem on the cache), without signing in.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using bratevio;
 using bratevio.dokan;
+using bratevio.dokan.offline;
+using bratevio.driversystem.hook;
 using bratevio.filesync;
 using com.zalsalio.kabala.commons;
 using DokanNet;
@@ -24,7 +35,8 @@ namespace dokanhost
     static class Program
     {
         private const string Usage =
-@"usage: mono dokanhost.exe command... (run in a program folder where bratevio.exe has signed in)
+@"usage: mono dokanhost.exe [offline] command... (run in a program folder where bratevio.exe has signed in)
+  offline          (first) the offline drive: the cache and its journal offline.log, no sign-in
   as NAME          the calls come from a new process named NAME (a copy of /bin/sleep), e.g. explorer, notepad
   pid N            the calls come from process N (at start: this program's own process)
   end              ends the process started by as (the write log then replays what it wrote)
@@ -34,11 +46,18 @@ namespace dokanhost
   mkdir PATH       make a folder                 rm PATH           delete a file or folder
   mv PATH NEWPATH  rename or move                wait SECONDS      let the write log and the uploads run
   attrib PATH readonly|normal   set the file's attributes (Explorer's read-only box)
+  offlinecache     the product's offline option on (KParam.enableOffline): the context menu's
+                   download (DokanContextMenu) then fills the cache for the offline drive
+  answer FOLDER    from now on play the user in the windows the context-menu commands open:
+                   the first button of a message or question (OK, Yes), FOLDER in the cloud
+                   picker (as it shows it: ""My files/dir"") and OK
+  cache            open the cache window (the tray's cache item); its page's calls: CEFSTUB_CALLS
 PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of the root).";
 
         private static DokanFileSystem fs;
         private static int pid;
         private static Process played;
+        private static bool offline;
 
         [STAThread]
         static int Main(string[] args)
@@ -55,6 +74,10 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
             ConfigManager.initParam();
             commons.KLanguage.initLanguage(KParam.DefaultLanguage);
             KGlobal.InitSyslogs();
+            if (args[0] == "offline")
+            {
+                return Offline(args.Skip(1).ToArray());
+            }
             if (!LoginControl.renewLogin())
             {
                 Console.WriteLine("login failed: sign in with bratevio.exe in this folder first (its saved user.xml)");
@@ -70,26 +93,16 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
             DokanWritelog.Init();
             fs = new DokanFileSystem(new RemoteFileSystem(new OnlineFsctrl()));
             pid = Process.GetCurrentProcess().Id;
+            StartMainWindow();
 
             int rc = 0;
             try
             {
                 Mount();
-                for (int i = 0; i < args.Length; i++)
-                {
-                    string cmd = args[i];
-                    string[] a = Take(args, ref i, Arity(cmd));
-                    if (a == null)
-                    {
-                        Console.WriteLine(Usage);
-                        rc = 1;
-                        break;
-                    }
-                    if (!Run(cmd, a))
-                    {
-                        rc = 3;
-                    }
-                }
+                // What DokanInit starts once the drive is there.
+                DokanHookSocket.StartServer();
+                HookWatcher.launcherExplorerWatcher();
+                rc = Commands(args);
             }
             finally
             {
@@ -99,13 +112,66 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
             return rc;
         }
 
+        /// <summary>
+        /// `offline` first: the offline drive as DokanOffline.DokanInit builds it (the login page's
+        /// offline mode, LoginControl.startoffline), without signing in (offline: no server): the
+        /// last signed-in account of this folder, the cache's store OfflineFileSystem and its
+        /// journal OfflineFsctrl (offline.log). Then the same commands.
+        /// </summary>
+        private static int Offline(string[] args)
+        {
+            offline = true;
+            KGlobal.OfflineMode = true;
+            commons.KUserProfile.SetUserAccount(ConfigManager.getLastUserId());
+            Environment.SetEnvironmentVariable("leveldb.data.home", commons.KUserProfile.GetAccountLevelDbHome());
+            Environment.SetEnvironmentVariable("sqlite.data.home", commons.KUserProfile.GetAccountSQLiteHome());
+            Environment.SetEnvironmentVariable("filedb.data.home", commons.KUserProfile.GetAccountFileDbHome());
+            fs = new DokanFileSystem(new OfflineFileSystem(DokanPath.GetDokanWorkDirectory(), new OfflineFsctrl()));
+            pid = Process.GetCurrentProcess().Id;
+            int rc = 0;
+            try
+            {
+                Mount();
+                rc = Commands(args);
+                // The journal is written by OfflineFsctrl's queue thread, which names the calling
+                // process: it is given a moment before that process ends.
+                Thread.Sleep(1000);
+            }
+            finally
+            {
+                End();
+            }
+            Environment.Exit(rc);
+            return rc;
+        }
+
+        private static int Commands(string[] args)
+        {
+            int rc = 0;
+            for (int i = 0; i < args.Length; i++)
+            {
+                string cmd = args[i];
+                string[] a = Take(args, ref i, Arity(cmd));
+                if (a == null)
+                {
+                    Console.WriteLine(Usage);
+                    return 1;
+                }
+                if (!Run(cmd, a))
+                {
+                    rc = 3;
+                }
+            }
+            return rc;
+        }
+
         private static int Arity(string cmd)
         {
             switch (cmd)
             {
-                case "end": return 0;
+                case "end": case "offlinecache": case "cache": return 0;
                 case "write": case "mv": case "attrib": return 2;
-                case "as": case "pid": case "ls": case "cat": case "stat": case "mkdir": case "rm": case "wait": return 1;
+                case "as": case "pid": case "ls": case "cat": case "stat": case "mkdir": case "rm": case "wait": case "answer": return 1;
             }
             return -1;
         }
@@ -162,6 +228,7 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
                 case "as": return As(a[0]);
                 case "pid": pid = int.Parse(a[0]); Console.WriteLine("pid " + pid + " (" + KCommonTools.getPidName(pid) + ")"); return true;
                 case "end": End(); return true;
+                case "offlinecache": KParam.enableOffline = true; Console.WriteLine("offlinecache: the context menu's download caches for the offline drive"); return true;
                 case "ls": return List(DokanPathOf(a[0]));
                 case "cat": return Read(DokanPathOf(a[0]));
                 case "stat": return Stat(DokanPathOf(a[0]));
@@ -171,6 +238,8 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
                 case "mv": return Move(DokanPathOf(a[0]), DokanPathOf(a[1]));
                 case "attrib": return SetAttributes(DokanPathOf(a[0]), a[1] == "readonly" ? FileAttributes.ReadOnly : FileAttributes.Normal);
                 case "wait": Thread.Sleep(int.Parse(a[0]) * 1000); Console.WriteLine("waited " + a[0] + " s"); return true;
+                case "answer": Answer(a[0]); return true;
+                case "cache": Util.OpenCache(); Console.WriteLine("cache window"); return true;
             }
             return false;
         }
@@ -211,6 +280,120 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
                 Console.WriteLine("end: " + e.Message);
             }
             played = null;
+        }
+
+        /// <summary>
+        /// bratevio.exe's main window (KGlobal.mainWindow), on which the commands show their
+        /// windows: the Form with the page's browser, without the page objects and without the
+        /// start after login that MainWindow's constructor runs (this program does the drive's
+        /// part of that start itself).
+        /// </summary>
+        private static void StartMainWindow()
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread t = new Thread(() =>
+            {
+                MainWindow window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(window, null);
+                // The page's browser (the stand-in), so that the scripts the jobs run in the main page go somewhere.
+                FieldInfo browser = typeof(MainWindow).GetField("chromeBrowser", BindingFlags.NonPublic | BindingFlags.Instance);
+                browser.SetValue(window, Activator.CreateInstance(browser.FieldType, KCommonTools.getExeParentPath() + "/page/main.html"));
+                window.Text = commons.KLanguage.getValue("k.drivername");
+                window.Shown += (s, e) => { KGlobal.mainWindow = window; ready.Set(); };
+                Application.Run(window);
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.WaitOne();
+        }
+
+        /// <summary>Plays the user in each window that opens from now on (see the usage).</summary>
+        private static void Answer(string folder)
+        {
+            HashSet<Form> answered = new HashSet<Form>();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(300);
+                    List<Form> forms;
+                    try
+                    {
+                        forms = Application.OpenForms.Cast<Form>().Where(f => f != KGlobal.mainWindow && f.Visible && !f.IsDisposed).ToList();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue;
+                    }
+                    foreach (Form form in forms)
+                    {
+                        if (answered.Add(form))
+                        {
+                            try
+                            {
+                                form.BeginInvoke((MethodInvoker)(() => AnswerWindow(form, folder)));
+                            }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine("[user] " + e.Message);
+                            }
+                        }
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            Console.WriteLine("answer: " + folder);
+        }
+
+        private static void AnswerWindow(Form form, string folder)
+        {
+            string type = form.GetType().Name;
+            if (type == "MessageBoxForm")
+            {
+                FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                Console.WriteLine("[user] message: " + (text == null ? form.Text : text.GetValue(form)) + " -> " + All<Button>(form)[0].Text);
+                All<Button>(form)[0].PerformClick();
+            }
+            else if (type == "KabalaBrowserDialog")
+            {
+                TreeNode node = null;
+                foreach (TreeView tree in All<TreeView>(form))
+                {
+                    string[] names = folder.Split('/');
+                    node = tree.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == names[0]);
+                    if (node == null) continue;
+                    TabPage page = tree.Parent as TabPage;
+                    if (page != null) ((TabControl)page.Parent).SelectedTab = page;
+                    for (int i = 1; node != null && i < names.Length; i++)
+                    {
+                        node.Expand();
+                        node = node.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == names[i]);
+                    }
+                    if (node != null) tree.SelectedNode = node;
+                    break;
+                }
+                Console.WriteLine("[user] picker: " + (node == null ? "not found " : "picked ") + folder);
+                All<Button>(form).First(b => b.Text == commons.KLanguage.getValue("k.ok")).PerformClick();
+            }
+            else if (form.AcceptButton != null)
+            {
+                Console.WriteLine("[user] question: " + string.Join(" ", All<Label>(form).Select(l => l.Text)) + " -> " + ((Button)form.AcceptButton).Text);
+                ((Button)form.AcceptButton).PerformClick();
+            }
+            else
+            {
+                Console.WriteLine("[user] window: " + type + " " + form.Text);
+            }
+        }
+
+        private static List<T> All<T>(Control root) where T : Control
+        {
+            List<T> found = new List<T>();
+            foreach (Control c in root.Controls)
+            {
+                if (c is T) found.Add((T)c);
+                found.AddRange(All<T>(c));
+            }
+            return found;
         }
 
         private static void Close(string path, MockDokanFileInfo info)
@@ -282,6 +465,10 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
             }
             Close(path, info);
             Console.WriteLine("stat " + path + ": " + Name(st) + " " + fi.Attributes + " " + fi.Length + " bytes");
+            if (offline)
+            {
+                return Ok(st);
+            }
             string spacepath = DokanPath.ParseSpaceFromDokan(path);
             Spacenode node = DokanFile.GetSpaceNode(spacepath, true);
             Console.WriteLine("  server " + spacepath + ": " + (node == null ? "none"

@@ -4,10 +4,16 @@
 // it once for its icon (GetOverlayInfo, with a MAX_PATH buffer as Explorer gives) and its priority
 // (GetPriority), then calls IsMemberOf for every path given after it, with the path's attributes, and
 // prints each answer ("overlay" for S_OK, else "no overlay" and the code).
+// It also plays Explorer's context menu on the drive: `menu` sends the command chosen on the paths given
+// to the drive's context-menu server (bratevio's DokanHookSocket, 127.0.0.1 port 31213: one line
+// "command|path|path...", answered by one line "ok" or "error ...") and prints the answer.
 //
 //   explorer.exe <handler.dll> path...
+//   explorer.exe menu <command> path...
 using System;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -19,10 +25,14 @@ namespace explorerhost
 
         static int Main(string[] args)
         {
-            if (args.Length < 1)
+            if (args.Length < 1 || (args[0] == "menu" && args.Length < 3))
             {
-                Console.Error.WriteLine("usage: explorer.exe <handler.dll> path...");
+                Console.Error.WriteLine("usage: explorer.exe <handler.dll> path...\n       explorer.exe menu <command> path...");
                 return 2;
+            }
+            if (args[0] == "menu")
+            {
+                return Menu(args);
             }
             Assembly dll = Assembly.LoadFrom(Path.GetFullPath(args[0]));
             Type type = Array.Find(dll.GetTypes(), t => t.IsClass && t.GetInterface("IShellIconOverlayIdentifier") != null);
@@ -46,6 +56,20 @@ namespace explorerhost
                 Console.WriteLine("{0} IsMemberOf {1}: {2}", type.FullName, args[i], ret == 0 ? "overlay" : "no overlay (" + ret + ")");
             }
             return 0;
+        }
+
+        /// <summary>Sends "command|path|..." to the context-menu server and prints its answer; 0 when it is "ok".</summary>
+        static int Menu(string[] args)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", 31213))
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] request = new UTF8Encoding(false).GetBytes(string.Join("|", args, 1, args.Length - 1) + "\n");
+                stream.Write(request, 0, request.Length);
+                string answer = new StreamReader(stream, new UTF8Encoding(false)).ReadLine();
+                Console.WriteLine("menu " + string.Join(" ", args, 1, args.Length - 1) + ": " + answer);
+                return answer == "ok" ? 0 : 1;
+            }
         }
     }
 }

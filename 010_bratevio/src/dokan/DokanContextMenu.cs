@@ -59,7 +59,6 @@ namespace bratevio.dokan
             // the cloud.
             string space_path = DokanPath.ParseSpaceFromVirtual(lastpath);
             KLogs.info("右键上传文件",space_path, KJsonTools.ObjectToJson(selectfiles));
-            KDialogTools.message("doUpload Context");
             KabalaSystemUI.DoUploads(selectfiles.ToArray(), space_path);
         }
   
@@ -80,9 +79,7 @@ namespace bratevio.dokan
                         string dokanpath = DokanPath.ParseDokanFromVirtual(virtualpaths[i]);
                         spaceRemoteFiles[i] = DokanPath.ParseSpaceFromDokan(dokanpath);
                     }
-#if DOKAN_OFFLINE
                     offline.DokanOffline.DoDownloads(spaceRemoteFiles);
-#endif
                     return;
                 }
                 // Limits how many files one command may queue; folders are expanded file by file

@@ -15,9 +15,7 @@ using DokanNet.Logging;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.ui;
-#if DOKAN_OFFLINE // DokanOffline builds with the offline drive (issue 10), which defines DOKAN_OFFLINE
 using bratevio.dokan.offline;
-#endif
 using bratevio.driversystem.hook;
 
 namespace bratevio.dokan
@@ -278,14 +276,12 @@ namespace bratevio.dokan
                 KLogs.error(e);
             }
 
-#if DOKAN_OFFLINE
             // 当虚拟磁盘被使用时
             if (!DokanOffline.CheckOffline())
             {
                 KDialogTools.Error("请先完成离线数据的同步,才能使用 " + DokanPath.GetDokanDriver().Substring(0, 1) + " 盘.", "错误提示");
                 return;
             }
-#endif
             // An existing drive at that letter only raises a dialog. Startup continues, and the
             // mount below will then likely fail.
             if (KFileTools.isDir(DokanPath.GetDokanDriver()))
@@ -343,9 +339,7 @@ namespace bratevio.dokan
                         {
                             // Reached only once the mount succeeded, which switches the app out of
                             // offline mode.
-#if DOKAN_OFFLINE
                             DokanOffline.RuningOffline(false);
-#endif
                             // Blocks this thread for as long as the drive stays mounted.
                             dokanInstance.WaitForFileSystemClosed(uint.MaxValue);
                         }

@@ -319,10 +319,9 @@ namespace bratevio.dokan
                         }
                         info.Context = fileSystem.OpenStream(DokanInfo2KContext(info),filename, "CreateFile", mode,
                             writeAccess ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite,share, options, attributes);
-                        // This cast assumes OpenStream always returns a DokanNetStream. Any other
-                        // type throws here, and the catch below then releases the Context and
-                        // returns AccessDenied.
-                        DokanPrint(info, "CreateFile", filename, "CreateFile Access [" + ((DokanNetStream)(info.Context)).streamid + "] = " + access.ToString() + ",Share = " + share.ToString() + ",Mode = "+ mode.ToString() + ",Options = " + options.ToString() + ",Attributes = " + attributes.ToString());
+                        // Only the online store's DokanNetStream has a stream id; other stores'
+                        // streams log an empty one.
+                        DokanPrint(info, "CreateFile", filename, "CreateFile Access [" + (info.Context as DokanNetStream)?.streamid + "] = " + access.ToString() + ",Share = " + share.ToString() + ",Mode = "+ mode.ToString() + ",Options = " + options.ToString() + ",Attributes = " + attributes.ToString());
                         // An Open/Create on an existing file still opens it, but reports
                         // AlreadyExists. That status is how the driver learns the file was opened
                         // rather than created.

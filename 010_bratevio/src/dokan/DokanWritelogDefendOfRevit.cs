@@ -311,8 +311,17 @@ namespace bratevio.dokan
         private static bool IsFileStucturedStorage(string fileName)
         {
             // StgIsStorageFile returns S_OK (0) only for a structured storage file. Any other
-            // result counts as not one.
-            return StgIsStorageFile(fileName) == 0;
+            // result counts as not one; the call is Windows-only: where it fails it is logged
+            // and the file counts as not one.
+            try
+            {
+                return StgIsStorageFile(fileName) == 0;
+            }
+            catch (Exception ex)
+            {
+                KLogs.error(ex, fileName);
+                return false;
+            }
         }
     }
 }

@@ -300,10 +300,16 @@ namespace bratevio.dokan
         [HandleProcessCorruptedStateExceptions]
         public static void NotifyItemRefersh(string fullPath)
         {
-            // Unlike the two notifiers above, this one has no try/catch. Path.GetFullPath
-            // exceptions, such as a bad path, reach the caller.
-            SHChangeNotify(SHChangeNotifyEvents.UpdateItem,
-                SHChangeNotifyFlags.PathA, Marshal.StringToHGlobalAnsi(Path.GetFullPath(fullPath)), IntPtr.Zero);
+            // The shell call is Windows-only: where it fails it is logged, as above.
+            try
+            {
+                SHChangeNotify(SHChangeNotifyEvents.UpdateItem,
+                    SHChangeNotifyFlags.PathA, Marshal.StringToHGlobalAnsi(Path.GetFullPath(fullPath)), IntPtr.Zero);
+            }
+            catch (Exception ex)
+            {
+                KLogs.error(ex, fullPath);
+            }
         }
         #endregion file icon sync
 

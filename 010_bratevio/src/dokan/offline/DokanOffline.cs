@@ -3,8 +3,6 @@ using DokanNet;
 using DokanNet.Logging;
 using kabala.sdk;
 using kabala.sdk.bean;
-using zalsalio.kabala.kwindeamon;
-using kwindrive.dokan;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -12,9 +10,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using zalsalio.kabala.kwindeamon.dhelper;
 using com.zalsalio.kabala.commons;
-using zalsalio.kabala.kwindeamon.dokan.HOM;
 
 namespace bratevio.dokan.offline
 {
@@ -30,15 +26,15 @@ namespace bratevio.dokan.offline
         {
             if (cachepath == null || cachepath.Length == 0)
             {
-                cachepath = ConfigManager.getCacheDir();
+                cachepath = DokanPath.GetDokanWorkDirectory();
             }
             return cachepath;
         }
 
         public static string ParseDokanCachePath(string dokanpath)
         {
-            // Uses cachepath as it stands, so it stays empty until it has been initialised.
-            return KFileTools.parseDriverPath(cachepath + dokanpath);
+            // The drive's work folder (the cache the online drive and the sync use).
+            return KFileTools.parseDriverPath(InitCachePath() + dokanpath);
         }
 
         public static bool InDokanRoot(string dokanpath)
@@ -80,7 +76,7 @@ namespace bratevio.dokan.offline
                 Environment.SetEnvironmentVariable("leveldb.data.home", KUserProfile.GetAccountLevelDbHome());
                 Environment.SetEnvironmentVariable("sqlite.data.home", KUserProfile.GetAccountSQLiteHome());
                 Environment.SetEnvironmentVariable("filedb.data.home", KUserProfile.GetAccountFileDbHome());
-                cachepath = ConfigManager.getCacheDir();
+                cachepath = DokanPath.GetDokanWorkDirectory();
                 DokanWin7sp1.clean();
                 try
                 {
@@ -91,7 +87,7 @@ namespace bratevio.dokan.offline
                         consoleLogger = new DokanCtrl.MyDokanConsole();
                         opt = opt | DokanOptions.DebugMode | DokanOptions.CaseSensitive;
                     }
-                    Dokan.Init();
+                    Dokan dokan = null;
 
                     OfflineFsctrl ftrl = new OfflineFsctrl();
                     KFileSystemInterface opfs = new OfflineFileSystem(cachepath, ftrl);
@@ -105,12 +101,15 @@ namespace bratevio.dokan.offline
                     }
                     try
                     {
-                        using (var inst = Dokan.CreateFileSystem(dokanfs, DokanPath.GetDokanDriver(),
-                        options: opt, singleThread: KParam.DriverSingleThread, logger: consoleLogger))
+                        // The Dokan object is made in this try: without the driver (no dokan2.dll)
+                        // its constructor throws, and the catch below starts the repair.
+                        using (var inst = new DokanInstanceBuilder(dokan = new Dokan(consoleLogger)).ConfigureLogger(() => consoleLogger)
+                        .ConfigureOptions(o => { o.MountPoint = DokanPath.GetDokanDriver(); o.Options = opt; o.SingleThread = KParam.DriverSingleThread; })
+                        .Build(dokanfs))
                         {
                             // The offline flag is written only after the mount succeeds.
                             RuningOffline(true);
-                            Dokan.WaitForFileSystemClosed(inst, uint.MaxValue);
+                            inst.WaitForFileSystemClosed(uint.MaxValue);
                         }
                     }
                     catch (Exception e)
@@ -124,11 +123,12 @@ namespace bratevio.dokan.offline
                         }).Start();
                         throw e;
                     }
-                    Dokan.Shutdown();
+                    dokan.Dispose();
                 }
                 catch (Exception ex)
                 {
                     KLogs.error(ex);
+                    tscanlocaletf = ex;
                 }
             });
             tscanlocalet.Start();
@@ -137,8 +137,7 @@ namespace bratevio.dokan.offline
             long start_time = KTimeTools.GetUnixTime();
             while ((KTimeTools.GetUnixTime() - start_time) <= wait_time)
             {
-                // tscanlocaletf is never assigned in this method, so this branch never runs as
-                // shown.
+                // A failed mount (set by the thread above) ends the wait at once.
                 if (tscanlocaletf != null)
                 {
                     if (!DokanWin7sp1.detectWindows7())
@@ -431,7 +430,7 @@ namespace bratevio.dokan.offline
             {
                 return SyncResult.EXIST;
             }
-            if (!KFileTools.isDir(logger.path))
+            if (!KFileTools.isDir(DokanPath.ParseLocalFromDokan(logger.path)))
             {
                 return SyncResult.LOCALNOTEXIST;
             }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
+using FileAccess = System.IO.FileAccess;
 
 namespace bratevio.dokan.offline
 {
@@ -109,7 +110,7 @@ namespace bratevio.dokan.offline
             string local = DokanOffline.ParseDokanCachePath(dokanpath);
             // OfflineStream carries the process id and the drive path so that AfterWriteFile can
             // journal the write against the drive path instead of the cache path.
-            return new OfflineStream(context.processId, dokanpath, local,mode,access,share, 4096, options);
+            return new OfflineStream(context.processId, dokanpath, local,mode,access,share, 4096, options) { fsctrl = fsctrl };
         }
         public NtStatus DeleteDirectory(KContext context, string dokanpath)
         {

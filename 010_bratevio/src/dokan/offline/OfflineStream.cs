@@ -4,6 +4,7 @@ using DokanNet;
 using commons;
 using Microsoft.Win32.SafeHandles;
 using System.Security.AccessControl;
+using FileAccess = System.IO.FileAccess;
 
 namespace bratevio.dokan.offline
 {
@@ -15,12 +16,20 @@ namespace bratevio.dokan.offline
     {
         public int processid { set; get; }
         public string dokanpath { get; set; }
+        /// <summary>The store's journal: writes through Write (the managed mode) reach it as the native mode's do.</summary>
+        public IFsctrl fsctrl { get; set; }
 
         public OfflineStream(int processid, string dokanpath,string localpath,FileMode mode,FileAccess access,FileShare share, Int32 buffersize, FileOptions options)
             : base(localpath, mode, access, share, 4096, options)
         {
             this.processid = processid;
             this.dokanpath = dokanpath;
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            base.Write(buffer, offset, count);
+            fsctrl.AfterWriteFile(this, (uint)count);
         }
 
     }
