@@ -29,7 +29,7 @@ namespace kabala.Tests.Drive
     {
         private readonly ServerFixture fx;
         private readonly List<Process> started = new List<Process>();
-        private readonly string folder = Guid.NewGuid().ToString("N");
+        private static readonly string folder = Guid.NewGuid().ToString("N");
 
         public WritelogTests(ServerFixture fx)
         {
@@ -45,6 +45,8 @@ namespace kabala.Tests.Drive
             {
                 p.Kill();
             }
+            // The uploads queued here are not for the job loop of the other tests.
+            FileSyncTask.RemoveSyncTask(FileSyncTask.getSyncTask().Where(d => d.local.Contains(folder)).Select(d => d.id).ToList());
         }
 
         /// <summary>A running process named name.</summary>
