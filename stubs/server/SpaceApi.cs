@@ -273,7 +273,7 @@ namespace kabalaserver
                 n.versions.Insert(0, v);
             }
             v.showversion = v.version.ToString();
-            n.cnum = store.Next();
+            store.dirty = true;
             return n;
         }
 

@@ -151,7 +151,7 @@ namespace kabalaserver
             return db.nodes.Values.Where(n => Under(n.path, p) && n.path.IndexOf('/', len) < 0).ToList();
         }
 
-        /// <summary>Next change number; every change of a node's content or place gets a new one.</summary>
+        /// <summary>Next node number: a node keeps the one it was made with through uploads and moves.</summary>
         public long Next() { dirty = true; return ++db.seq; }
 
         public NodeRec Add(string path, bool isfile, string uid)
@@ -180,7 +180,7 @@ namespace kabalaserver
             }
             db.nodes.Remove(old);
             n.path = newPath;
-            n.cnum = Next();
+            dirty = true;
             db.nodes[newPath] = n;
         }
 

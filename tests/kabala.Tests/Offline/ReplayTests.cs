@@ -84,11 +84,8 @@ namespace kabala.Tests.Offline
         [Fact]
         public void FileChangedOnBothSidesIsAConflict()
         {
-            Cloud("v1");
-            Spacenode node = Cloud("v2 from the cloud");
-            // The copy's base: this node (its number) as it was at v1.
-            node.versions.RemoveAt(0);
-            DokanIO.SetLocalSwapInfo(Cached("edited offline"), node);
+            DokanIO.SetLocalSwapInfo(Cached("edited offline"), Cloud("v1"));
+            Cloud("v2 from the cloud");
 
             Assert.Equal(SyncResult.CONFLICT, Decide());
         }
