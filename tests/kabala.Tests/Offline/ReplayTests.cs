@@ -89,5 +89,21 @@ namespace kabala.Tests.Offline
 
             Assert.Equal(SyncResult.CONFLICT, Decide());
         }
+
+        [Fact]
+        public void ExplorerRowsAreReplayedOnTheServer()
+        {
+            string dir = dokanpath.Replace(".txt", "");
+            string renamed = dokanpath.Replace(".txt", "-renamed.txt");
+            Directory.CreateDirectory(DokanPath.ParseLocalFromDokan(dir));
+            var made = new OfflineSyncHelper.Logger() { path = dir, op = "createdirectory", isfile = false };
+            Cloud("v1");
+
+            Assert.Equal(SyncResult.CREATED, OfflineSyncHelper.DoSyncExplorerCreateDirectory(made));
+            Assert.Equal(SyncResult.EXIST, OfflineSyncHelper.DoSyncExplorerCreateDirectory(made));
+            Assert.Equal(SyncResult.RENAME, OfflineSyncHelper.DoSyncExplorerRenameFile(new OfflineSyncHelper.Logger() { path = dokanpath, newpath = renamed, op = "rename", isfile = true }));
+            Assert.Equal(SyncResult.MOVE, OfflineSyncHelper.DoSyncExplorerMoveFile(new OfflineSyncHelper.Logger() { path = renamed, newpath = dir + "\\" + name, op = "move", isfile = true }));
+            Assert.NotNull(KabalaSpace.getnode_strictly(DokanPath.ParseSpaceFromDokan(dir + "\\" + name), false));
+        }
     }
 }
