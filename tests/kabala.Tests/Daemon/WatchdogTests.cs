@@ -43,7 +43,11 @@ namespace kabala.Tests.Daemon
         private Process StartDaemon()
         {
             // Started from another folder: the daemon must find bratevio.exe in its own.
-            Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "kwindeamon.exe") + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "kwindeamon.exe") + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
+            // The IPC sockets live in the temp folder: the daemon's must be this process's, whatever
+            // TEMP an earlier test left set (Mono reads TEMP once, at the first GetTempPath).
+            start.EnvironmentVariables["TMPDIR"] = Path.GetTempPath();
+            Process p = Process.Start(start);
             started.Add(p);
             return p;
         }

@@ -97,6 +97,8 @@ namespace kabala.Tests.Main
             Assert.Equal(ConsumerType.DownloadFile, FileSyncCompare.GetFileCompareConsumer(file, cloud + "/a.txt", node));
             Assert.Equal(ConsumerType.Continue, FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyUpload, file, cloud + "/a.txt", node));
             File.WriteAllText(file, "version 2");
+            // Same size: the cached md5 stands until the modification time changes.
+            File.SetLastWriteTime(file, DateTime.Now.AddMinutes(1));
             Assert.Equal(ConsumerType.Continue, FileSyncCompare.GetFileCompareConsumer(file, cloud + "/a.txt", node));
         }
 
