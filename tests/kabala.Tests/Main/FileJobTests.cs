@@ -76,7 +76,8 @@ namespace kabala.Tests.Main
 
             FileJob.addJob(new FileSyncDocument(file, cloud + "/b.txt", ConsumerType.DownloadFile));
 
-            WaitFor(() => FileExecLogs.Count(file) == 1);
+            // The job's end logs it, then keeps its hash.
+            WaitFor(() => FileExecLogs.Count(file) == 1 && FileExecLogs.GetLastSwapDatahash(file).Length > 0);
             Assert.Equal("from the cloud", File.ReadAllText(file));
             Assert.Equal(KFileTools.getMD5(file), FileExecLogs.GetLastSwapDatahash(file), StringComparer.OrdinalIgnoreCase);
         }
