@@ -3,8 +3,9 @@ using System;
 namespace com.zalsalio.kabala.commons
 {
     /// <summary>
-    /// Program parameters with their defaults. initParam sets them back to these; the programs then
-    /// overwrite some from the user's settings (user.xml).
+    /// Program parameters, read by initParam from the install folder's config/param.xml (one element
+    /// per option, named as its field; comma lists for the lists); a missing file or element keeps the
+    /// default. The programs then overwrite some from the user's settings (user.xml).
     /// </summary>
     public class KParam
     {
@@ -72,50 +73,80 @@ namespace com.zalsalio.kabala.commons
 
         public static void initParam(string basePath)
         {
-            USERAGENT_HTTP = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) KabalaDriver/1.0";
-            USERAGENT_CLIENT = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) KabalaClient/1.0";
-            Http_ConnectionTimeout = 10000;
-            Http_ReadTimeout = 60000;
-            UseProxy = false;
-            ProxyUrl = "";
-            ProxyUsername = "";
-            ProxyPassword = "";
-            DefaultLanguage = "zh-CN";
-            DefaultProtocol = "http://";
-            DefaultServer = "";
-            LoginAfter = "0";
-            CloseOperationMsg = false;
-            showendpoint = false;
-            enableSync = false;
-            enableOffline = false;
-            enableWebdriver = false;
-            encryptcache = false;
-            downencrypt = false;
-            compatibleEncryptOffice = false;
-            IsLocalHook = false;
-            DriverNativeBuffMode = false;
-            DriverSingleThread = false;
-            Driver_ForbidOnMoveFolder = false;
-            Driver_IgnoreLocalChangeOnOpen = false;
-            Driver_UploadDetectionConflict = false;
-            Driver_UploadedClean = false;
-            Driver_DelayUpload = "";
-            Driver_IgnoreLocalProcessName = "";
-            Driver_IgnoreProcessListDir = "";
-            Driver_IgnoreSeverProcessName = "";
-            Driver_ZipProcess = "";
-            Driver_ImSofts = new string[0];
-            Driver_OpenRedirectProcess = new string[0];
-            Driver_PdfStrictWrite = new string[0];
-            editorLocalProcess = new string[0];
-            upskipfiletypes = new string[0];
-            JobThreadCount = 3;
-            MaxFilembNotify = 0;
-            SyncInterval = 5;
-            triggerMemoryCleanSize = 0;
-            Title = "Kabala";
-            Customer = "";
-            Logs = new string[0];
+            string file = basePath + "/config/param.xml";
+            USERAGENT_HTTP = get(file, "USERAGENT_HTTP", "Mozilla/5.0 (Windows NT 10.0; Win64; x64) KabalaDriver/1.0");
+            USERAGENT_CLIENT = get(file, "USERAGENT_CLIENT", "Mozilla/5.0 (Windows NT 10.0; Win64; x64) KabalaClient/1.0");
+            Http_ConnectionTimeout = get(file, "Http_ConnectionTimeout", 10000);
+            Http_ReadTimeout = get(file, "Http_ReadTimeout", 60000);
+            UseProxy = get(file, "UseProxy", false);
+            ProxyUrl = get(file, "ProxyUrl", "");
+            ProxyUsername = get(file, "ProxyUsername", "");
+            ProxyPassword = get(file, "ProxyPassword", "");
+            DefaultLanguage = get(file, "DefaultLanguage", "zh-CN");
+            DefaultProtocol = get(file, "DefaultProtocol", "http://");
+            DefaultServer = get(file, "DefaultServer", "");
+            LoginAfter = get(file, "LoginAfter", "0");
+            CloseOperationMsg = get(file, "CloseOperationMsg", false);
+            showendpoint = get(file, "showendpoint", false);
+            enableSync = get(file, "enableSync", false);
+            enableOffline = get(file, "enableOffline", false);
+            enableWebdriver = get(file, "enableWebdriver", false);
+            encryptcache = get(file, "encryptcache", false);
+            downencrypt = get(file, "downencrypt", false);
+            compatibleEncryptOffice = get(file, "compatibleEncryptOffice", false);
+            IsLocalHook = get(file, "IsLocalHook", false);
+            DriverNativeBuffMode = get(file, "DriverNativeBuffMode", false);
+            DriverSingleThread = get(file, "DriverSingleThread", false);
+            Driver_ForbidOnMoveFolder = get(file, "Driver_ForbidOnMoveFolder", false);
+            Driver_IgnoreLocalChangeOnOpen = get(file, "Driver_IgnoreLocalChangeOnOpen", false);
+            Driver_UploadDetectionConflict = get(file, "Driver_UploadDetectionConflict", false);
+            Driver_UploadedClean = get(file, "Driver_UploadedClean", false);
+            Driver_DelayUpload = get(file, "Driver_DelayUpload", "");
+            Driver_IgnoreLocalProcessName = get(file, "Driver_IgnoreLocalProcessName", "");
+            Driver_IgnoreProcessListDir = get(file, "Driver_IgnoreProcessListDir", "");
+            Driver_IgnoreSeverProcessName = get(file, "Driver_IgnoreSeverProcessName", "");
+            Driver_ZipProcess = get(file, "Driver_ZipProcess", "");
+            Driver_ImSofts = get(file, "Driver_ImSofts", new string[0]);
+            Driver_OpenRedirectProcess = get(file, "Driver_OpenRedirectProcess", new string[0]);
+            Driver_PdfStrictWrite = get(file, "Driver_PdfStrictWrite", new string[0]);
+            editorLocalProcess = get(file, "editorLocalProcess", new string[0]);
+            upskipfiletypes = get(file, "upskipfiletypes", new string[0]);
+            JobThreadCount = get(file, "JobThreadCount", 3);
+            MaxFilembNotify = get(file, "MaxFilembNotify", 0);
+            SyncInterval = get(file, "SyncInterval", 5);
+            triggerMemoryCleanSize = get(file, "triggerMemoryCleanSize", 0L);
+            Title = get(file, "Title", "Kabala");
+            Customer = get(file, "Customer", "");
+            Logs = get(file, "Logs", new string[0]);
+        }
+
+        /// <summary>The option's element in the settings file (config/param.xml), else the default.</summary>
+        private static string get(string file, string name, string def)
+        {
+            string value = KXmlTools.getElement(file, "/param/" + name);
+            return value.Length > 0 ? value : def;
+        }
+
+        private static bool get(string file, string name, bool def)
+        {
+            return bool.Parse(get(file, name, def.ToString()));
+        }
+
+        private static int get(string file, string name, int def)
+        {
+            return int.Parse(get(file, name, def.ToString()));
+        }
+
+        private static long get(string file, string name, long def)
+        {
+            return long.Parse(get(file, name, def.ToString()));
+        }
+
+        /// <summary>A comma list.</summary>
+        private static string[] get(string file, string name, string[] def)
+        {
+            string value = get(file, name, "");
+            return value.Length > 0 ? Array.ConvertAll(value.Split(','), v => v.Trim()) : def;
         }
 
         public static bool HasLog(string logName)

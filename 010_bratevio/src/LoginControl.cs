@@ -122,16 +122,15 @@ namespace bratevio
                         // A drive that cannot be mounted (no Dokan driver) is logged; offline mode runs on.
                         KLogs.error(e);
                     }
-                    // The tray is built on the window's UI thread. Hide below is called from this
-                    // worker thread, which relies on the cross-thread checks being switched off in
-                    // LoginWindow.
+                    // The tray is built on the window's UI thread, and the window hidden there too:
+                    // a Hide from this worker thread hangs under Mono.
                     LoginWindow.window.BeginInvoke(new MethodInvoker(delegate ()
                     {
                         Tray tray = new Tray(null);
                         tray.initoffline();
                     }));
                     LoginWindow.invokeJS("CSharpJS_ResetOffline()", false);
-                    LoginWindow.window.Hide(); 
+                    LoginWindow.window.Invoke(new MethodInvoker(LoginWindow.window.Hide));
                 }
             });
             thread.Start();

@@ -46,8 +46,6 @@ namespace dokanhost
   mkdir PATH       make a folder                 rm PATH           delete a file or folder
   mv PATH NEWPATH  rename or move                wait SECONDS      let the write log and the uploads run
   attrib PATH readonly|normal   set the file's attributes (Explorer's read-only box)
-  offlinecache     the product's offline option on (KParam.enableOffline): the context menu's
-                   download (DokanContextMenu) then fills the cache for the offline drive
   answer FOLDER    from now on play the user in the windows the context-menu commands open:
                    the first button of a message or question (OK, Yes), FOLDER in the cloud
                    picker (as it shows it: ""My files/dir"") and OK
@@ -169,7 +167,7 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
         {
             switch (cmd)
             {
-                case "end": case "offlinecache": case "cache": return 0;
+                case "end": case "cache": return 0;
                 case "write": case "mv": case "attrib": return 2;
                 case "as": case "pid": case "ls": case "cat": case "stat": case "mkdir": case "rm": case "wait": case "answer": return 1;
             }
@@ -228,7 +226,6 @@ PATH is a drive path: \space\dir\file or /space/dir/file (a space is a folder of
                 case "as": return As(a[0]);
                 case "pid": pid = int.Parse(a[0]); Console.WriteLine("pid " + pid + " (" + KCommonTools.getPidName(pid) + ")"); return true;
                 case "end": End(); return true;
-                case "offlinecache": KParam.enableOffline = true; Console.WriteLine("offlinecache: the context menu's download caches for the offline drive"); return true;
                 case "ls": return List(DokanPathOf(a[0]));
                 case "cat": return Read(DokanPathOf(a[0]));
                 case "stat": return Stat(DokanPathOf(a[0]));

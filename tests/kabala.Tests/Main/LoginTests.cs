@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using bratevio;
+using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.Tests.Commons;
 using kabala.Tests.Sdk;
@@ -98,6 +99,28 @@ namespace kabala.Tests.Main
             finally
             {
                 rsaServer.Stop();
+            }
+        }
+
+        [Fact]
+        public void SettingsFileOfTheInstallFolderTurnsOfflineModeOn()
+        {
+            string install = TestHome.Dir("param-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(install, "config"));
+            File.WriteAllText(Path.Combine(install, "config/param.xml"),
+                "<param><enableOffline>true</enableOffline><Driver_PdfStrictWrite>acrord32, foxit</Driver_PdfStrictWrite></param>");
+            try
+            {
+                Assert.Equal("false", new LoginControl().checkoffline());
+                KParam.initParam(install);
+                Assert.Equal("true", new LoginControl().checkoffline());
+                Assert.Equal(new[] { "acrord32", "foxit" }, KParam.Driver_PdfStrictWrite);
+                // Options the file leaves out keep their defaults.
+                Assert.Equal(3, KParam.JobThreadCount);
+            }
+            finally
+            {
+                KParam.initParam();
             }
         }
 
