@@ -123,13 +123,22 @@ namespace kabala.Tests.Outlook
         private static void PickFolder(string folder)
         {
             KabalaBrowserDialog dialog = JobWindows.WaitForm<KabalaBrowserDialog>();
-            dialog.Invoke((MethodInvoker)(() =>
+            bool picked = false;
+            for (DateTime end = DateTime.Now.AddMilliseconds(JobWindows.Timeout); !picked && DateTime.Now < end; Thread.Sleep(50))
             {
-                TreeView tree = All<TreeView>(dialog).First(v => folder.StartsWith(v.Nodes[0].Name + "/"));
-                ((TabControl)tree.Parent.Parent).SelectedTab = (TabPage)tree.Parent;
-                tree.SelectedNode = tree.Nodes[0].Nodes[folder];
-                All<Button>(dialog).Single(b => b.Text == commons.KLanguage.getValue("k.ok")).PerformClick();
-            }));
+                dialog.Invoke((MethodInvoker)(() =>
+                {
+                    // Visible already while its Load still builds the buttons and the trees.
+                    Button ok = All<Button>(dialog).FirstOrDefault(b => b.Text == commons.KLanguage.getValue("k.ok"));
+                    TreeView tree = All<TreeView>(dialog).FirstOrDefault(v => v.Nodes.Count > 0 && folder.StartsWith(v.Nodes[0].Name + "/"));
+                    if (ok == null || tree == null || tree.Nodes[0].Nodes[folder] == null) return;
+                    ((TabControl)tree.Parent.Parent).SelectedTab = (TabPage)tree.Parent;
+                    tree.SelectedNode = tree.Nodes[0].Nodes[folder];
+                    ok.PerformClick();
+                    picked = true;
+                }));
+            }
+            Assert.True(picked, "the picker did not show " + folder);
         }
 
         /// <summary>Waits for the message box, presses its button and gives its text.</summary>
