@@ -273,9 +273,10 @@ namespace bratevio
                                 }
                                 else
                                 {
-                                    // Type conflicts between file and directory are only logged
-                                    // and left out of every list.
+                                    // Type conflicts between file and directory are logged, marked
+                                    // as in conflict (the overlay) and left out of every list.
                                     kinfo("对比冲突-本地是目录云端是文件", lnode.path, serverpath);
+                                    FileSyncStatus.AddOrUpdate(lnode.path, FileStatus.conflict);
                                 }
                             }
                             else
@@ -283,6 +284,7 @@ namespace bratevio
                                 if (!lnode.isdir)
                                 {
                                     kinfo("对比冲突-本地文件云端是目录", lnode.path, serverpath);
+                                    FileSyncStatus.AddOrUpdate(lnode.path, FileStatus.conflict);
                                 }
                             }
                         }
@@ -427,6 +429,7 @@ namespace bratevio
                                 else
                                 {
                                     kinfo("对比冲突-本地是目录云端是文件", lnode.path, serverpath);
+                                    FileSyncStatus.AddOrUpdate(lnode.path, FileStatus.conflict);
                                 }
                             }
                             else
@@ -434,6 +437,7 @@ namespace bratevio
                                 if (!lnode.isdir)
                                 {
                                     kinfo("对比冲突-本地文件云端是目录", lnode.path, serverpath);
+                                    FileSyncStatus.AddOrUpdate(lnode.path, FileStatus.conflict);
                                 }
                             }
                         }

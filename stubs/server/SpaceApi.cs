@@ -28,7 +28,7 @@ namespace kabalaserver
                     foreach (string p in Strings(c.S("paths")))
                     {
                         NodeRec n = store.Get(p);
-                        if (n != null && Visible(n.path, s)) r.Add(NodeJson(n, simple, !simple));
+                        if (n != null && Visible(n.path, s)) r.Add(NodeJson(n, !simple));
                     }
                     return r;
                 }
@@ -37,7 +37,7 @@ namespace kabalaserver
                     NodeRec dir = NeedDir(c.S("dirpath"), s);
                     bool files = c.B("hasfile", true), dirs = c.B("hasdir", true), simple = c.B("simplifynode", false);
                     List<NodeRec> list = Sorted(store.Children(dir.path).Where(n => n.isfile ? files : dirs), c.S("sortfield"), c.B("sortasc", true));
-                    return Paged(list, c.S("pagepath"), c.L("limit", 0), n => NodeJson(n, simple, c.B("hasmeta", !simple)));
+                    return Paged(list, c.S("pagepath"), c.L("limit", 0), n => NodeJson(n, c.B("hasmeta", !simple)));
                 }
                 case "kqueryfiles":
                 case "kquerydirs":
@@ -54,13 +54,13 @@ namespace kabalaserver
                     q = asc ? q.OrderBy(n => n.path, StringComparer.OrdinalIgnoreCase) : q.OrderByDescending(n => n.path, StringComparer.OrdinalIgnoreCase);
                     long limit = c.L("limit", 0);
                     if (limit > 0) q = q.Take((int)limit);
-                    return new JArray(q.Select(n => NodeJson(n, simple, !simple)));
+                    return new JArray(q.Select(n => NodeJson(n, !simple)));
                 }
                 case "domkdirs":
                 {
                     NodeRec n = MakeDirs(Store.Norm(c.S("dirpath")), s);
                     SetMetas(n, c.S("meta"));
-                    return NodeJson(n, false, true);
+                    return NodeJson(n, true);
                 }
                 case "dorename":
                 {
@@ -74,7 +74,7 @@ namespace kabalaserver
                     if (there != null && there != n) throw new ApiError(1, "exists: " + to);
                     store.Relocate(n, to);
                     SetMetas(n, c.S("meta"));
-                    return NodeJson(n, false, true);
+                    return NodeJson(n, true);
                 }
                 case "dodeletes":
                 {
@@ -114,7 +114,7 @@ namespace kabalaserver
                     {
                         string hash = (string)fn["datahash"] ?? "";
                         if (!store.HasBlob(hash)) throw new ApiError(1, "no data with hash " + hash);
-                        r.Add(NodeJson(Commit(Store.Norm((string)fn["path"]), hash, new FileInfo(store.BlobFile(hash)).Length, s, true, true), false, true));
+                        r.Add(NodeJson(Commit(Store.Norm((string)fn["path"]), hash, new FileInfo(store.BlobFile(hash)).Length, s, true, true), true));
                     }
                     return r;
                 }
@@ -127,7 +127,7 @@ namespace kabalaserver
                         SetMetas(n, c.S("meta"));
                         first = first ?? n;
                     }
-                    return first == null ? null : NodeJson(first, false, true);
+                    return first == null ? null : NodeJson(first, true);
                 }
                 case "kaskdownload":
                 case "askpdfdownload":
@@ -170,7 +170,7 @@ namespace kabalaserver
                     n.locktype = c.S("locktype").Length > 0 ? c.S("locktype") : "lock-exclusive";
                     n.locktime = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
                     store.dirty = true;
-                    return NodeJson(n, false, true);
+                    return NodeJson(n, true);
                 }
                 case "unlockfile":
                 {
@@ -178,12 +178,12 @@ namespace kabalaserver
                     NotLockedByOther(n, s);
                     n.lockuser = n.locktime = n.locktype = "";
                     store.dirty = true;
-                    return NodeJson(n, false, true);
+                    return NodeJson(n, true);
                 }
                 case "dozip":
-                    return NodeJson(Zip(Strings(c.S("paths")), Store.Norm(c.S("outputpath")), s), false, true);
+                    return NodeJson(Zip(Strings(c.S("paths")), Store.Norm(c.S("outputpath")), s), true);
                 case "dounzip":
-                    return NodeJson(Unzip(Need(c.S("filepath"), s, true), Store.Norm(c.S("outputdir")), s), false, true);
+                    return NodeJson(Unzip(Need(c.S("filepath"), s, true), Store.Norm(c.S("outputdir")), s), true);
                 case "kaskupload": return AskUpload(c);
                 case "kexchangeupload": return ExchangeUpload(c);
                 case "kqueryuploaded": return QueryUploaded(c);
@@ -345,7 +345,7 @@ namespace kabalaserver
             return rel => re.IsMatch(byName ? Store.Name(rel) : rel);
         }
 
-        JObject NodeJson(NodeRec n, bool simplify, bool metas)
+        JObject NodeJson(NodeRec n, bool metas)
         {
             string space = Store.SpaceOf(n.path);
             JObject o = new JObject
@@ -353,7 +353,7 @@ namespace kabalaserver
                 ["path"] = n.path, ["showpath"] = SpaceName(space) + n.path.Substring(space.Length + 1), ["isfile"] = n.isfile,
                 ["ctime"] = n.ctime, ["cnum"] = n.cnum, ["cuser"] = n.cuser, ["lockuser"] = n.lockuser, ["locktime"] = n.locktime
             };
-            if (n.isfile) o["versions"] = new JArray(n.versions.Take(simplify ? 1 : int.MaxValue).Select(v => JObject.FromObject(v)));
+            if (n.isfile) o["versions"] = new JArray(n.versions.Select(v => JObject.FromObject(v)));
             if (metas) o["metas"] = new JArray(n.metas.Select(m => JObject.FromObject(m)));
             MetaRec nick = n.metas.FirstOrDefault(m => m.key == "nickname");
             o["extend"] = new JObject { ["name"] = n.path.Contains("/") ? Store.Name(n.path) : SpaceName(space), ["nickname"] = nick == null ? "" : nick.value };

@@ -140,7 +140,7 @@ namespace kabalaserver
             if (c.S("version").Length > 0 && n.versions[0].datahash == hash) n.versions[0].showversion = c.S("version");
             SetMetas(n, c.S("meta"));
             DropUpload(u);
-            return NodeJson(n, false, true);
+            return NodeJson(n, true);
         }
 
         /// <summary>PUT or POST /kabala/upload/&lt;uptoken&gt;/&lt;i&gt;: raw body or multipart part "file".</summary>

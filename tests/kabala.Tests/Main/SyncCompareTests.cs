@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using bratevio;
 using bratevio.filesync;
@@ -90,8 +91,8 @@ namespace kabala.Tests.Main
         {
             Put("a.txt", "version 1");
             Put("a.txt", "version 2");
-            // The full node: it carries the older versions.
-            Spacenode node = KabalaSpace.getnode(cloud + "/a.txt");
+            // The node as the compare reads it: a page of the folder's simplified file nodes, with the older versions.
+            Spacenode node = KabalaSpace.queryfiles(cloud, "", 0, 100, "", "", true, true).Single(n => n.path == cloud + "/a.txt");
             string file = Local("a.txt", "version 1");
 
             Assert.Equal(ConsumerType.DownloadFile, FileSyncCompare.GetFileCompareConsumer(file, cloud + "/a.txt", node));
@@ -100,6 +101,22 @@ namespace kabala.Tests.Main
             // Same size: the cached md5 stands until the modification time changes.
             File.SetLastWriteTime(file, DateTime.Now.AddMinutes(1));
             Assert.Equal(ConsumerType.Continue, FileSyncCompare.GetFileCompareConsumer(file, cloud + "/a.txt", node));
+        }
+
+        [Fact]
+        public void FileWhereTheCloudHasAFolderIsMarkedInConflict()
+        {
+            KabalaSpace.mkdir(cloud + "/y", null);
+            string file = Local("y", "a file");
+            FileSync.fileSyncDrivers.Add(new FileSyncObject { id = KStringTools.randomId(), local = local, space = cloud, status = true, ignoreType = "", syncType = FileSyncType.UploadAndDownload });
+
+            FileSyncCompare.GetDiffObjectFromDirectoryCompare(local, cloud).Clear();
+
+            // What the overlay handler asks bratevio.exe: the file, and its folder through it.
+            IconService icons = new IconService();
+            Assert.True(icons.conflict(file));
+            Assert.True(icons.conflict(local));
+            Assert.False(icons.uploaded(file));
         }
 
         [Fact]
