@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
-using System.Windows.Forms;
 
 namespace kabala.Tests.Commons
 {
@@ -17,10 +15,6 @@ namespace kabala.Tests.Commons
             EventHandler clean = (s, e) => { log4net.LogManager.Shutdown(); try { Directory.Delete(Root, true); } catch (Exception) { } };
             AppDomain.CurrentDomain.DomainUnload += clean;
             AppDomain.CurrentDomain.ProcessExit += clean;
-            // The balloon tray (commons.Tray) gets no UI thread of its own here: under Mono its message
-            // loop can take the X event a dialog's scroll waits for (ScrollWindow), which stops every
-            // window of the run. Its balloons are dropped (a post to a control without a window fails, logged).
-            typeof(global::commons.Tray).GetField("ui", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Control());
         }
 
         /// <summary>Points the env folders at the temp folder (again after code such as KabalaSession.session moved them).</summary>

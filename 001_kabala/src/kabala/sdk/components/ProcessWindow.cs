@@ -50,6 +50,12 @@ namespace kabala.sdk.components
 
 		    }
 		
+		private volatile bool workerDone = false;
+
+		private void closeWindow() {
+			if (!this.form.IsDisposed) { this.form.Close(); this.form.Dispose(); }
+		}
+
 		private string m_downloadurl="";
 		private string m_localpath="";
 		private Form form = null;
@@ -87,6 +93,7 @@ namespace kabala.sdk.components
 			}
 
 			this.FormClosing+= this.ProcessWindow_FormClosing;
+			this.Shown += delegate { if (workerDone) closeWindow(); };
 			
 			this.TopMost=true;
 			this.BringToFront();
@@ -230,9 +237,10 @@ namespace kabala.sdk.components
 					if (this.form!=null) {
 						KLogs.info("processwindow 关闭窗口");
 						// Closed on the window's own thread (this one is the download's worker, started
-						// before the window is shown).
-						while (!this.form.IsHandleCreated) Thread.Sleep(50);
-						this.form.BeginInvoke(new MethodInvoker(delegate { this.form.Close(); this.form.Dispose(); }));
+						// before the window is shown): now while it shows, else by Shown once it does;
+						// a window closed already (its DialogResult set above) has nothing left to close.
+						workerDone = true;
+						if (this.form.IsHandleCreated) this.form.BeginInvoke(new MethodInvoker(closeWindow));
 					}
 				} catch (Exception ex) {
 					KLogs.error(ex);
