@@ -470,7 +470,7 @@ namespace kwinhelper
             Match m = reg.Match(body);
             if (m.Success)
             {
-                return m.Value.Substring(m.Value.IndexOf("=") + 1);
+                return m.Groups[2].Value;
             }
             return "";
         }

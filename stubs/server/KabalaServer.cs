@@ -209,6 +209,7 @@ namespace kabalaserver
                 case "/kabala/space": Verify(c); return SpaceApi(c);
                 case "/kabalaupgrade": return UpgradeApi(c);
             }
+            if (lp.StartsWith("/kabala/share/")) return ShareApi(c, Tail(c.path));
             if (lp.StartsWith("/galvora/helper/session/")) return HelperSession(c, Tail(c.path));
             if (lp.StartsWith("/galvora/helper/token/")) { Verify(c); return HelperToken(c, Tail(c.path)); }
             throw new ApiError(404, "no such service " + c.path);

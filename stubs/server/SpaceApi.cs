@@ -1,6 +1,7 @@
 // Stands in for the product's cloud server: the space API (signed POSTs to /kabala/space, op=...),
 // the copy service (/kabala and /galvora op=globalfilecopy), download links (/kabala/data/<ticket>,
-// /kabala/view/<ticket>) and the KFS edit URL (/kabala/kfs/<ticket>?op=info|down|save|quit|cancel).
+// /kabala/view/<ticket>), the KFS edit URL (/kabala/kfs/<ticket>?op=info|down|save|quit|cancel) and the
+// anonymous API of a shared folder (/kabala/share/<key>).
 // Paths are "@<spaceid>/dir/name"; the user sees the space "@<uid>" (My files) and "@team" (Team
 // files). Error codes in the envelope: 1 bad request / not found / exists, 2 upload data error,
 // 3 locked by another user.
@@ -162,6 +163,13 @@ namespace kabalaserver
                     t.cnum = n.cnum;
                     return c.origin + "/kabala/kfs/" + t.id;
                 }
+                case "doshare":
+                {
+                    // an anonymous share of a folder: its API (ShareApi) takes the key in its URL
+                    NodeRec dir = NeedDir(c.S("dirpath"), s);
+                    TicketRec t = NewTicket("share", s.uid, dir.path, null, 7 * 86400);
+                    return new JObject { ["key"] = t.id, ["api"] = c.origin + "/kabala/share/" + t.id };
+                }
                 case "lockfile":
                 {
                     NodeRec n = Need(c.S("filepath"), s, true);
@@ -193,6 +201,44 @@ namespace kabalaserver
         }
 
         // ---------------------------------------------------------------- rules
+
+        /// <summary>The anonymous API of a folder shared by doshare (/kabala/share/&lt;key&gt;, unsigned): getnodes,
+        /// klistdir and kaskdownload on the folder and what lies under it.</summary>
+        JToken ShareApi(Call c, string key)
+        {
+            TicketRec t = Ticket(key, "share");
+            switch (c.S("op"))
+            {
+                case "getnodes":
+                    return new JArray(Strings(c.S("paths")).Select(p => Shared(t, p)).Where(n => n != null).Select(n => NodeJson(n, !c.B("simplifynode", false))));
+                case "klistdir":
+                {
+                    NodeRec dir = Shared(t, c.S("dirpath"));
+                    if (dir == null || dir.isfile) throw new ApiError(1, "not a shared folder: " + c.S("dirpath"));
+                    return new JArray(store.Children(dir.path).Select(n => NodeJson(n, !c.B("simplifynode", false))));
+                }
+                case "kaskdownload":
+                {
+                    NodeRec n = Shared(t, c.S("filepath"));
+                    if (n == null || !n.isfile) throw new ApiError(1, "not a shared file: " + c.S("filepath"));
+                    TicketRec d = NewTicket("down", t.uid, n.path, n.versions[0].datahash, 86400);
+                    d.name = Store.Name(n.path);
+                    return new JObject
+                    {
+                        ["url"] = c.origin + "/kabala/data/" + d.id, ["datahash"] = d.datahash, ["downname"] = d.name,
+                        ["datasrv"] = "local", ["datasize"] = n.versions[0].datasize.ToString(), ["expiredtime"] = d.expires.ToString()
+                    };
+                }
+            }
+            throw new ApiError(1, "unknown op " + c.S("op"));
+        }
+
+        /// <summary>The node at path when it is the shared folder or lies under it, else null.</summary>
+        NodeRec Shared(TicketRec share, string path)
+        {
+            NodeRec n = store.Get(path);
+            return n != null && (n.path.Equals(share.path, StringComparison.OrdinalIgnoreCase) || n.path.StartsWith(share.path + "/", StringComparison.OrdinalIgnoreCase)) ? n : null;
+        }
 
         static bool Visible(string path, SessionRec s) { string sp = Store.SpaceOf(path); return sp == TeamSpace || sp == s.uid; }
 

@@ -84,14 +84,15 @@ namespace kabalaoutlook
             Environment.SetEnvironmentVariable("log4net.homedir", KFileTools.parsePath(KFileTools.getParentPath(ExecFile) + "/outlooklogs"));
             string BasePath = KFileTools.getParentPath(ExecFile);
             string userFile = BasePath + "/datas/" + Environment.UserName + "/savedir/config/user.xml";
-            if (!KFileTools.isFile(userFile))
+            string access = KCodeTools.desbase64Decrypt(KXmlTools.getElement(userFile, "/kabala/login/access"));
+            // No saved login, or one the client has signed out of (its access emptied).
+            if (!KFileTools.isFile(userFile) || access.Length == 0)
             {
                 KDialogTools.message("请使用云盘客户端登录后使用");
                 return false;
             }
             string proto = KCodeTools.desbase64Decrypt(KXmlTools.getElement(userFile, "/kabala/login/protocol"));
             string server = KCodeTools.desbase64Decrypt(KXmlTools.getElement(userFile, "/kabala/login/server"));
-            string access = KCodeTools.desbase64Decrypt(KXmlTools.getElement(userFile, "/kabala/login/access"));
             string fullserver = "";
             if (server.StartsWith("https://") || server.StartsWith("http://"))
             {

@@ -75,6 +75,23 @@ namespace kabala.Tests.Outlook
         }
 
         [Fact]
+        public void LoadConfigAsksForTheClientsLoginAfterItSignedOut()
+        {
+            EndSession();
+            commons.KUserProfile.SetRunDataHome(install + "/datas");
+            ConfigManager.saveLoginData("http://", new Uri(fx.Endpoint).Authority, "admin", "admin123", "Password", JsonConvert.SerializeObject(fx.Login("admin", "admin123")));
+            // The client's sign-out or exit: user.xml stays, its session emptied.
+            ConfigManager.destoryLogin();
+            bool loaded = true;
+
+            Thread t = JobWindows.Start(() => loaded = MailControl.loadConfig());
+
+            Assert.Equal("请使用云盘客户端登录后使用", AnswerMessage());
+            Assert.True(t.Join(JobWindows.Timeout));
+            Assert.False(loaded);
+        }
+
+        [Fact]
         public void SaveMailsAsMsgPutsEachMailInTheChosenFolder()
         {
             string folder = NewFolder();
