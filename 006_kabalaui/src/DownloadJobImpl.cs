@@ -45,7 +45,6 @@ namespace kabala.ui
         long downloadsize = 0;
         long totalsize = 0;
         CheckFromLocal checkFromLocal;
-        private object lockobj = new object();
         private Form showForm;
         public void setDownloadFormLocal(CheckFromLocal checkFromLocal)
         {
@@ -303,8 +302,8 @@ namespace kabala.ui
                     // still gets its info file when one is requested.
                     if (KFileTools.getMD5(destPath).Equals(node.datahash,StringComparison.CurrentCultureIgnoreCase))
                     {
-                        lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
-                        lock (lockobj) currentsize += node.datasize;
+                        jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                        currentsize += node.datasize;
                         downloadsize = 0;
                         if (createInfoFile)
                         {
@@ -341,8 +340,8 @@ namespace kabala.ui
                         }
                         if (isSkip)
                         {
-                            lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
-                            lock (lockobj) currentsize += node.datasize;
+                            jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                            currentsize += node.datasize;
                             downloadsize = 0;
                             return ;
                         }
@@ -397,14 +396,14 @@ namespace kabala.ui
                 {
                     Util.createInfoFile(destPath, node);
                 }
-                lock (lockobj) jobStat.successDatas.Add(new string[] { srcPath, destPath });
-                lock (lockobj) currentsize += node.datasize;
+                jobStat.successDatas.Add(new string[] { srcPath, destPath });
+                currentsize += node.datasize;
                 downloadsize = 0;
             }
             catch (Exception e)
             {
                 KLogs.error(e);
-                lock (lockobj) jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
+                jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
 
             }
             

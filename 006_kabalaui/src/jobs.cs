@@ -529,9 +529,8 @@ namespace kabala.ui
                 {
                     string path = localpathArray[i];
                     // Only folders with no subfolders are collected, so each branch is sent once
-                    // at its deepest path. A folder that holds files counts as a leaf too, and so
-                    // does the selected folder itself when it has no subfolders.
-                    folders.AddRange(Directory.GetDirectories(path, "*", SearchOption.AllDirectories).Concat(new string[] { path }).Where(s => Directory.GetDirectories(s, "*", SearchOption.TopDirectoryOnly).Length <= 0).ToList());
+                    // at its deepest path. A folder that holds files counts as a leaf too.
+                    folders.AddRange(Directory.GetDirectories(path, "*", SearchOption.AllDirectories).Where(s => Directory.GetDirectories(s, "*", SearchOption.TopDirectoryOnly).Length <= 0).ToList());
                 }
             }
             try
@@ -663,7 +662,7 @@ namespace kabala.ui
                 // Excluded extensions are skipped before hashing, so they are never read.
                 if (KStringTools.stringExit(KParam.upskipfiletypes, ext))
                 {
-                    lock (lockobj) jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
                     return;
                 }
 
@@ -673,8 +672,8 @@ namespace kabala.ui
                 // into currentsize so that the byte progress can reach the total.
                 if (node != null && filehash != null && filehash.Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    lock (lockobj) jobStat.skipDatas.Add(new string[] { localpath, serverpath });
-                    lock (lockobj) currentsize += node.datasize;
+                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    currentsize += node.datasize;
                     uploadsize = 0;
                     if (createInfoFile)
                         Util.createInfoFile(localpath,node);
@@ -696,7 +695,7 @@ namespace kabala.ui
                 {
                     jobStat.successDatas.Add(new string[] { localpath, serverpath });
                 }
-                lock (lockobj) currentsize += filesize;
+                currentsize += filesize;
                 uploadsize = 0;
                 if (createInfoFile)
                     Util.createInfoFile(localpath, node);
@@ -704,7 +703,7 @@ namespace kabala.ui
             catch (Exception e)
             {
                 KLogs.error(e);
-                lock (lockobj) jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
+                jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
             }
         }
 

@@ -612,7 +612,7 @@ namespace kwinhelper
                     RetryIndex++;
                     if (RetryIndex >= MaxRetry)
                     {
-                        string msg = string.Format(KLanguage.getValue("k.title.edit.error"), EditNode.getShowName(), e.Message);
+                        string msg = string.Format(KLanguage.getValue("k.title.edit.error"), EditNode.getShowName());
                         Tray.ShowSuccessInfoIgnoreTime("", msg);
                         return;
                     }

@@ -264,8 +264,8 @@ namespace bratevio {
                 loginafter = KParam.LoginAfter;
             }
 
-            rt.Add("userId", KabalaSession.session()?.userid);
-            rt.Add("username", KabalaSession.session()?.username);
+            rt.Add("userId", KabalaSession.session().userid);
+            rt.Add("username", KabalaSession.session().username);
             rt.Add("loginafter", loginafter);
             rt.Add("openexplorer", openexplorer);
             rt.Add("bootstart", bootstart);

@@ -65,9 +65,9 @@ namespace bratevio
                     {
                         return "http://" + url;
                     }
-                    if (KHttpClient.doGetSize("https://" + url, 1000, 1000) > 0)
+                    if (KHttpClient.doGetSize("http://" + url, 1000, 1000) > 0)
                     {
-                        return "https://" + url;
+                        return "http://" + url;
                     }
                 }
                 return "";
@@ -232,7 +232,7 @@ namespace bratevio
 
         /// <summary>
         /// The upgrade check runs on the calling thread; only the dialogs, the download and the
-        /// login move to new threads. A status other than optional or forced logs in at once.
+        /// login move to new threads. Any status other than the three below starts no login.
         /// </summary>
         public void asyncLogin(string protocol, string address, string username, string password, string logintype)
         {
@@ -249,8 +249,7 @@ namespace bratevio
             //检查升级
             LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + KLanguage.getValue("k.1011") + "...\")", false);
             int status = KUpgrade.checkUpgrade(server, appname, version);
-            // No upgrade, or a status the client does not know: the login goes on.
-            if (KUpgrade.UpgradeModel_Optional != status && KUpgrade.UpgradeModel_Force != status)
+            if (KUpgrade.UpgradeModel_NO == status)
             {
                 //异步登陆
                 LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + KLanguage.getValue("k.1012") + "...\")", false);

@@ -395,7 +395,7 @@ namespace bratevio
             KLogs.error(e.ExceptionObject as Exception, "系统错误-UnhandledException", str, e.IsTerminating);
             // One dump file per exception type, e.g. NullReferenceException.dmp in the
             // executable's folder.
-            string dumpFileName = String.Format("{0}.dmp", (e.ExceptionObject ?? new object()).GetType().Name);
+            string dumpFileName = String.Format("{0}.dmp", ex.GetType().Name);
             MiniDump.Write(Path.Combine(KCommonTools.getExeParentPath(), dumpFileName));
             // The process is restarted only when the runtime is about to end it. Other cases are
             // only logged and dumped.

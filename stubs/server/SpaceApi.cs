@@ -301,7 +301,8 @@ namespace kabalaserver
             {
                 if (!createfile) throw new ApiError(1, "not found: " + path);
                 CheckName(Store.Name(path));
-                NeedDir(Store.Parent(path), s);
+                // missing parent folders are made, as domkdirs makes them
+                MakeDirs(Store.Parent(path), s);
                 n = store.Add(path, true, s.uid);
             }
             if (!n.isfile) throw new ApiError(1, "a folder has this path: " + path);

@@ -62,7 +62,8 @@ namespace kabalaserver
             {
                 if (!c.B("iscreatefile", false)) throw new ApiError(1, "not found: " + path);
                 CheckName(Store.Name(path));
-                NeedDir(Store.Parent(path), s);
+                // missing parent folders are made, as domkdirs makes them
+                MakeDirs(Store.Parent(path), s);
             }
             else
             {

@@ -177,7 +177,7 @@ namespace kwinwaiting
         [ComRegisterFunction()]
         public static void Register(Type t)
         {
-            ShellInterop.print(@"reg SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\                    " + t.Name);
+            System.Windows.Forms.MessageBox.Show(@"reg SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\                    " + t.Name);
             try
             {
                 // Explorer orders overlay handlers by key name and uses only a limited number of

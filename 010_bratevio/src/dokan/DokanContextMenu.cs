@@ -59,6 +59,7 @@ namespace bratevio.dokan
             // the cloud.
             string space_path = DokanPath.ParseSpaceFromVirtual(lastpath);
             KLogs.info("右键上传文件",space_path, KJsonTools.ObjectToJson(selectfiles));
+            KDialogTools.message("doUpload Context");
             KabalaSystemUI.DoUploads(selectfiles.ToArray(), space_path);
         }
   

@@ -300,14 +300,16 @@ namespace bratevio.dokan
         [HandleProcessCorruptedStateExceptions]
         public static void NotifyItemRefersh(string fullPath)
         {
-            // The shell call is Windows-only: where it fails it is logged, as above.
+            // Unlike the two notifiers above, this one has no try/catch. Path.GetFullPath
+            // exceptions, such as a bad path, reach the caller.
             try
             {
                 SHChangeNotify(SHChangeNotifyEvents.UpdateItem,
                     SHChangeNotifyFlags.PathA, Marshal.StringToHGlobalAnsi(Path.GetFullPath(fullPath)), IntPtr.Zero);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
             {
+                // no shell32 outside Windows: logged
                 KLogs.error(ex, fullPath);
             }
         }

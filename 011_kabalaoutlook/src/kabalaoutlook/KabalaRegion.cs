@@ -143,7 +143,7 @@ namespace kabalaoutlook
                 Spacenode spacenode = KabalaSpace.getnode(selectpath);
                 if (spacenode == null || !spacenode.isfile)
                 {
-                    continue;
+                    return;
                 }
                 string downloadUrl = KabalaSpace.askdownload(selectpath, spacenode.datahash, "", "", "" + 7 * 24 * 3600, "").url;
                 if (insertlink)

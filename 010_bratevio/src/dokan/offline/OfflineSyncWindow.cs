@@ -178,6 +178,9 @@ namespace bratevio.dokan.offline
                                             // above skips it so the sync can be run again.
                                             OfflineFsctrl.OfflineLogBack();
 
+                                            // Stopped before the modal box, whose loop would
+                                            // run its ticks over the text.
+                                            timer.Stop();
                                             button.Text = "文件同步完毕";
                                             button.Enabled = false;
                                             KDialogTools.message("离线同步成功,同步报表位于桌面:\n" + KFileTools.getName(name));
@@ -186,6 +189,7 @@ namespace bratevio.dokan.offline
                                             // On failure the button becomes a retry; rows already
                                             // processed keep their results and will be replayed
                                             // again on the next click.
+                                            timer.Stop();
                                             button.Text = "重新执行";
                                             KLogs.error(exx);
                                             KDialogTools.Error(exx.Message, "错误");
