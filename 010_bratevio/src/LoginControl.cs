@@ -122,9 +122,10 @@ namespace bratevio
                         // A drive that cannot be mounted (no Dokan driver) is logged; offline mode runs on.
                         KLogs.error(e);
                     }
-                    // The tray is built on the window's UI thread, and the window hidden there too:
-                    // a Hide from this worker thread hangs under Mono.
-                    LoginWindow.window.BeginInvoke(new MethodInvoker(delegate ()
+                    // The tray is built on the start icon's UI thread, whose loop runs on once the
+                    // login dialog's ends; the window is hidden on its own UI thread: a Hide from
+                    // this worker thread hangs under Mono.
+                    Tray.invoke(new MethodInvoker(delegate ()
                     {
                         Tray tray = new Tray(null);
                         tray.initoffline();
