@@ -112,7 +112,7 @@ namespace kabala.sdk
                     String v = per.Substring(idx2 + 1, per.Length - idx2 - 1);
                     if (!(v == null || v.Length == 0))
                     {
-                        parameter.Add(k, Uri.UnescapeDataString(v));
+                        parameter[k] = Uri.UnescapeDataString(v);
                         parlst.Add(k);
                     }
                 }
@@ -132,7 +132,7 @@ namespace kabala.sdk
                     }
                     if (!(v == null || v.Length == 0))
                     {
-                        parameter.Add(k, v);
+                        parameter[k] = v;
                         parlst.Add(k);
                     }
                 }
