@@ -71,6 +71,17 @@ namespace kabala.Tests.Sdk
         }
 
         [Fact]
+        public void ListdirGivesTheFoldersOrTheFilesAsked()
+        {
+            string dir = NewDir();
+            KabalaSpace.mkdir(dir + "/sub");
+            Put(dir + "/f.txt", Encoding.UTF8.GetBytes("f"));
+
+            Assert.Equal(new[] { "sub:dir" }, KabalaSpace.listdir(dir, true, false, true).Select(NameAndSize));
+            Assert.Equal(new[] { "f.txt:1" }, KabalaSpace.listdir(dir, false, true, true).Select(NameAndSize));
+        }
+
+        [Fact]
         public void UploadedFilesAreListedWithTheirSizes()
         {
             string dir = NewDir();

@@ -208,15 +208,13 @@ namespace kabala.sdk
 	     */
         public static List<Spacenode> listdir(String dirpath, bool hasdir, bool hasfile, bool simplifynode)
         {
-            // The first listdir overload passes its booleans as (hasdir, hasfile), but the
-            // callee's parameters are named (hasfile, hasdir), so the flags arrive swapped with
-            // respect to these names. A limit of 0 is passed, which the callee documents as
-            // returning nothing.
-            return KabalaSpace.listdir(dirpath, hasdir, hasfile, 0, "", "name", true, simplifynode);
+            // The callee's parameters are ordered (hasfile, hasdir), so the flags are passed in
+            // that order. A negative limit is passed, which the callee documents as unlimited.
+            return KabalaSpace.listdir(dirpath, hasfile, hasdir, -1, "", "name", true, simplifynode);
         }
         public static List<Spacenode> listdir(String dirpath, bool hasdir, bool hasfile, bool simplifynode, int connectionTimeout, int readTimeout)
         {
-            return KabalaSpace.listdir(dirpath, hasdir, hasfile, 0, "", "name", true, simplifynode, connectionTimeout, readTimeout);
+            return KabalaSpace.listdir(dirpath, hasfile, hasdir, -1, "", "name", true, simplifynode, connectionTimeout, readTimeout);
         }
         /**
 	     * 带空文件夹
