@@ -37,8 +37,8 @@ namespace kabala.sdk
             {
                 if (size <= partsize)
                 {
-                    // A single batch keeps the caller's simplify choice, but the batched branch
-                    // below always requests simplified nodes.
+                    // A single batch keeps the caller's simplify choice, and so does the batched
+                    // branch below.
                     return KabalaSpace.getnodes(paths, simplifynode);
                 }
                 List<Spacenode> snodes = new List<Spacenode>();
@@ -52,7 +52,7 @@ namespace kabala.sdk
                     {
                         currentsize = remainingsize;
                     }
-                    List<Spacenode> tsnodes = KabalaSpace.getnodes(paths.GetRange(i, currentsize), true);
+                    List<Spacenode> tsnodes = KabalaSpace.getnodes(paths.GetRange(i, currentsize), simplifynode);
                     if (tsnodes != null && tsnodes.Count > 0)
                     {
                         snodes.AddRange(tsnodes);
