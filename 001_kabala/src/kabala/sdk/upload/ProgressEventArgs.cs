@@ -58,6 +58,9 @@ namespace kabala.sdk.upload {
             if (percent > 0) {
                 return percent;
             }
+            if (datasize == 0) {
+                return 0;
+            }
             return (int)(dataread / (double)datasize * 100);
         }
 
