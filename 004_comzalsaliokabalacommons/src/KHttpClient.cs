@@ -580,8 +580,8 @@ namespace com.zalsalio.kabala.commons
             }
             catch (Exception e)
             {
-                // The exception is logged, not rethrown. The request is aborted, the response
-                // closed, and the method still returns below.
+                // The exception is logged, the request is aborted, the response closed, and the
+                // exception is then rethrown.
                 KLogs.error(e);
                 try
                 {
@@ -606,7 +606,7 @@ namespace com.zalsalio.kabala.commons
                 {
                     KLogs.error(e2);
                 }
-
+                throw;
             }
             // On success nothing is closed here. The response and request pass to the returned
             // stream, which the caller must dispose to free the connection.
@@ -889,7 +889,7 @@ namespace com.zalsalio.kabala.commons
 
         /// <summary>
         /// Shared by doGet and doPost. When reqParams is null or empty no body is written at all.
-        /// Otherwise the parameters are written as the request body for either method.
+        /// Otherwise the parameters go into the query string for GET and the request body for other methods.
         /// </summary>
         private static KHttpResponse doHttp(string url, string method, string contentType, Dictionary<string, object> reqParams
             , Dictionary<string, string> reqHeaders, int connectTimeout, int readTimeout)
@@ -921,8 +921,15 @@ namespace com.zalsalio.kabala.commons
                         sbreqParams.Append(name).Append("=").Append(reqParams[name]);
                     }
                     byte[] data = Encoding.UTF8.GetBytes(sbreqParams.ToString());
-                    writer = httpRequest.GetRequestStream();
-                    writer.Write(data, 0, data.Length);
+                    if (method.Equals("get", StringComparison.OrdinalIgnoreCase))
+                    {
+                        httpRequest = KHttpClient.getHttpRequest(url + (url.Contains("?") ? "&" : "?") + sbreqParams.ToString(), method, contentType, reqHeaders, connectTimeout, readTimeout);
+                    }
+                    else
+                    {
+                        writer = httpRequest.GetRequestStream();
+                        writer.Write(data, 0, data.Length);
+                    }
                 }
                 // A POST without a body says so: Mono's request sends no length of its own, and a
                 // server may refuse a POST without one (411 Length Required).
