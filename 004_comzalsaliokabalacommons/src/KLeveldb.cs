@@ -48,8 +48,9 @@ namespace com.zalsalio.kabala.commons
         [HandleProcessCorruptedStateExceptions]
         public static void InitDb(string database,string table)
         {
-            // No lock is taken here, unlike get, set and the other accessors, so concurrent
-            // callers can race on _tables.
+            // The same lock as get, set and the other accessors is taken here, so concurrent
+            // callers do not race on _tables.
+            lock (lockObj)
             try
             {
                 // InitDb and open share the _tables cache keyed only by table name, so whichever
@@ -179,11 +180,14 @@ namespace com.zalsalio.kabala.commons
         [HandleProcessCorruptedStateExceptions]
         public static void close(string table)
         {
-            // No lock is taken here, and the cached DB is closed before removal, so a later open
+            // The lock is taken here, and the cached DB is closed before removal, so a later open
             // reopens it from disk.
-            if (!_tables.ContainsKey(table)) return;
-            _tables[table].Close();
-            _tables.Remove(table);
+            lock (lockObj)
+            {
+                if (!_tables.ContainsKey(table)) return;
+                _tables[table].Close();
+                _tables.Remove(table);
+            }
         }
 
         //获取全部数据库名
