@@ -322,6 +322,10 @@ namespace kabala.ui
                 }
                 else
                 {
+                    if (KabalaSpace.getnode(destpath) == null)
+                    {
+                        KabalaSpace.mkdir(destpath, "");
+                    }
                     KLogs.info("文件复制 copyFolder", new object[] { serversrcpath, destpath });
 
                     String destChild = "";
@@ -431,7 +435,7 @@ namespace kabala.ui
             catch (Exception e)
             {
                 KLogs.error(e);
-                jobStat.errorDatas.Add(new string[] { jobStat.srcpath, e.Message, jobStat.destpath });
+                jobStat.errorDatas.Add(new string[] { serversrcpath, e.Message, destpath });
 
             }
         }

@@ -136,6 +136,18 @@ namespace kabala.Tests.Ui
         }
 
         [Fact]
+        public void ServerCopyMakesAnEmptyFolder()
+        {
+            string empty = KabalaSpace.mkdir(NewDir() + "/empty", null).path;
+            string dest = NewDir();
+
+            JobStat stat = JobWindows.ShowUI(new CopyServerJobImpl(dest, new string[] { empty }));
+
+            Assert.Single(stat.successDatas);
+            Assert.False(KabalaSpace.getnode(dest + "/empty").isfile);
+        }
+
+        [Fact]
         public void ServerCopyOntoAnExistingNameMakesACopyName()
         {
             string docs = CloudDocs();
