@@ -245,17 +245,32 @@ namespace kabala.ui
 
         private Button transferButton;
         private bool transfering = false;
+        // Runs on the dialog's thread; once the user has closed the dialog the transfer goes on
+        // without touching it.
+        private void invokeUi(MethodInvoker action)
+        {
+            if (!this.IsDisposed && this.IsHandleCreated)
+            {
+                this.Invoke(action);
+            }
+        }
         public void TransferReportDelegate(object sender, ProgressEventArgs args)
         {
             int percent = args.getPercent();
             if (args.isOver)
             {
                 // The final report always shows 100%, whatever the reported percent.
-                this.transferButton.Text = this.transferText + " (100%)";
+                invokeUi(new MethodInvoker(delegate
+                {
+                    this.transferButton.Text = this.transferText + " (100%)";
+                }));
             }
             else
             {
-                this.transferButton.Text = this.transferText + " (" + percent + "%)";
+                invokeUi(new MethodInvoker(delegate
+                {
+                    this.transferButton.Text = this.transferText + " (" + percent + "%)";
+                }));
                 args.setStatus(false);
             }
         }
@@ -272,7 +287,7 @@ namespace kabala.ui
                     // time; a click made while the flag is set returns without doing anything.
                     lock (transfer)
                     {
-                        if (transfering)
+                        if (transfering || this.DialogResult == DialogResult.OK)
                         {
                             return;
                         }
@@ -291,16 +306,24 @@ namespace kabala.ui
                                 this.snode = cnode;
                             }
                         }
-                        this.transferButton.Text = this.transferText;
+                        invokeUi(new MethodInvoker(delegate
+                        {
+                            this.transferButton.Text = this.transferText;
+                        }));
                         this.transfering = false;
                         // Setting OK and then closing ends ShowDialog, so OpenDialog returns OK
                         // once the transfer returns.
-                        this.DialogResult = DialogResult.OK;
-                        this.Close();
+                        invokeUi(new MethodInvoker(delegate
+                        {
+                            this.DialogResult = DialogResult.OK;
+                            this.Close();
+                        }));
                     }
                 } catch (Exception ex)
                 {
                     KLogs.error(ex);
+                    this.transfering = false;
+                    KDialogTools.message(ex.Message);
                 }
             }).Start();
         }
@@ -312,7 +335,7 @@ namespace kabala.ui
                 try {
                     lock (transfer)
                     {
-                        if (transfering)
+                        if (transfering || this.DialogResult == DialogResult.OK)
                         {
                             return;
                         }
@@ -326,14 +349,22 @@ namespace kabala.ui
                             // open.
                             this.mydownload(this.localpath, this.snode.path, this.TransferReportDelegate);
                         }
-                        this.transferButton.Text = this.transferText;
+                        invokeUi(new MethodInvoker(delegate
+                        {
+                            this.transferButton.Text = this.transferText;
+                        }));
                         this.transfering = false;
-                        this.DialogResult = DialogResult.OK;
-                        this.Close();
+                        invokeUi(new MethodInvoker(delegate
+                        {
+                            this.DialogResult = DialogResult.OK;
+                            this.Close();
+                        }));
                     }
                 } catch (Exception ex)
                 {
                     KLogs.error(ex);
+                    this.transfering = false;
+                    KDialogTools.message(ex.Message);
                 }
             }).Start();
         }
