@@ -100,11 +100,11 @@ namespace kabala.ui
             }
             catch (Exception)
             {
-
+                throw;
             }
 
             // Every entry counts, folders included, so a folder holding only an empty subfolder
-            // counts 1. If the listing throws, the folder counts 0.
+            // counts 1. If the listing throws, the exception is passed on to the caller.
             if (nodes != null && nodes.Count > 0)
             {
                 foreach (Spacenode node in nodes)
@@ -662,7 +662,10 @@ namespace kabala.ui
                 // Excluded extensions are skipped before hashing, so they are never read.
                 if (KStringTools.stringExit(KParam.upskipfiletypes, ext))
                 {
-                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    lock (lockobj)
+                    {
+                        jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    }
                     return;
                 }
 
@@ -672,7 +675,10 @@ namespace kabala.ui
                 // into currentsize so that the byte progress can reach the total.
                 if (node != null && filehash != null && filehash.Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    lock (lockobj)
+                    {
+                        jobStat.skipDatas.Add(new string[] { localpath, serverpath });
+                    }
                     currentsize += node.datasize;
                     uploadsize = 0;
                     if (createInfoFile)
@@ -703,7 +709,10 @@ namespace kabala.ui
             catch (Exception e)
             {
                 KLogs.error(e);
-                jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
+                lock (lockobj)
+                {
+                    jobStat.errorDatas.Add(new string[] { localpath, e.Message, serverpath });
+                }
             }
         }
 
