@@ -25,10 +25,12 @@ namespace kabala.ui
                 try
                 {
                     action.Invoke();
-                    cmd.HideOpaqueLayer();
-                    loader.Hide();
-                    loader.Close();
-                    loader.Dispose();
+                    loader.Invoke(new MethodInvoker(() => {
+                        cmd.HideOpaqueLayer();
+                        loader.Hide();
+                        loader.Close();
+                        loader.Dispose();
+                    }));
                 }
                 catch (Exception ex)
                 {
