@@ -106,12 +106,13 @@ namespace kwinhelper
         /// Sequential layout is the default for C# structs, so field order must follow the Win32
         /// STARTUPINFO order.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct STARTUPINFO
         {
             public Int32 cb;
             public string lpReserved;
             public string lpDesktop;
-            public Int32 lpTitle;
+            public string lpTitle;
             public Int32 dwX;
             public Int32 dwY;
             public Int32 dwXSize;
@@ -120,9 +121,9 @@ namespace kwinhelper
             public Int32 dwYCountChars;
             public Int32 dwFillAttribute;
             public Int32 dwFlags;
-            public Int32 wShowWindow;
-            public Int32 cbReserved2;
-            public byte lpReserved2;
+            public Int16 wShowWindow;
+            public Int16 cbReserved2;
+            public IntPtr lpReserved2;
             public IntPtr hStdInput;
             public IntPtr hStdOutput;
             public IntPtr hStdError;
