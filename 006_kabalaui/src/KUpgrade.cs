@@ -135,6 +135,10 @@ namespace kwinhelper
             }
 
 
+            if (!KFileTools.isFile(upgradeExePath))
+            {
+                return "";
+            }
             return upgradeExePath;
         }
 
