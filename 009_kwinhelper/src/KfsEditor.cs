@@ -326,7 +326,7 @@ namespace kwinhelper
                     {
                         string message = string.Format(KLanguage.getValue("k.kfseditor.submiterror"), KFileTools.getName(_cachefile), e.Message);
                         Tray.ShowErrorInfoIgnoreTime("", message);
-                        return;
+                        throw;
                     }
                     else
                     {
