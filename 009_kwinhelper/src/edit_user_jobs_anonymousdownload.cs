@@ -38,6 +38,8 @@ namespace kwinhelper
 		private long currentsize = 0;
 		private long downloadsize = 0;
 		private long totalsize = 0;
+		private readonly object syncRoot = new object();
+		private readonly object conflictLock = new object();
 		private System.Windows.Forms.Form showForm = null;
 		
 		private Dictionary<string, Spacenode> ServerNodes = new Dictionary<string, Spacenode>();
@@ -264,38 +266,39 @@ namespace kwinhelper
 				{
 					if (KFileTools.getMD5(localpath).Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
 					{
-						this.jobStat.skipDatas.Add(new string[]{serverpath, localpath});
-						this.currentsize += node.datasize;
-						this.downloadsize = 0L;
+						this.addResult(this.jobStat.skipDatas, new string[]{serverpath, localpath}, node.datasize);
 						return;
 					}
 					// Once "remember" is ticked, the last Skip/Overwrite answer is reused for
 					// every later conflict. isSkip starts as true, so skip is the default.
-					if (!this.isContinue)
+					bool skip;
+					lock (this.conflictLock)
 					{
-						ProcessMsgForm form2 = new ProcessMsgForm(commons.KLanguage.getValue("k.conflictremind"), commons.KLanguage.getValue("e.fileexit"), "/icon/retry.png", commons.KLanguage.getValue("k.buton.skip"), "/icon/copyfornewversion.png", commons.KLanguage.getValue("k.button.overwrite"));
-						TopForm form = new TopForm(form2);
-						if (this.showForm != null)
+						if (!this.isContinue)
 						{
-							form.ShowDialog(this.showForm);
+							ProcessMsgForm form2 = new ProcessMsgForm(commons.KLanguage.getValue("k.conflictremind"), commons.KLanguage.getValue("e.fileexit"), "/icon/retry.png", commons.KLanguage.getValue("k.buton.skip"), "/icon/copyfornewversion.png", commons.KLanguage.getValue("k.button.overwrite"));
+							TopForm form = new TopForm(form2);
+							if (this.showForm != null)
+							{
+								form.ShowDialog(this.showForm);
+							}
+							else
+							{
+								form.ShowDialog();
+							}
+							if (form2.isRemenberMe())
+							{
+								this.isContinue = true;
+							}
+							// Any answer other than Yes, including closing the dialog, skips the file.
+							this.isSkip = (form2.DialogResult != DialogResult.Yes);
+							form.Dispose();
 						}
-						else
-						{
-							form.ShowDialog();
-						}
-						if (form2.isRemenberMe())
-						{
-							this.isContinue = true;
-						}
-						// Any answer other than Yes, including closing the dialog, skips the file.
-						this.isSkip = (form2.DialogResult != DialogResult.Yes);
-						form.Dispose();
+						skip = this.isSkip;
 					}
-					if (this.isSkip)
+					if (skip)
 					{
-						this.jobStat.skipDatas.Add(new string[]{serverpath, localpath});
-						this.currentsize += node.datasize;
-						this.downloadsize = 0L;
+						this.addResult(this.jobStat.skipDatas, new string[]{serverpath, localpath}, node.datasize);
 						return;
 					}
 				}
@@ -308,15 +311,16 @@ namespace kwinhelper
 				// download adds its entry to errorDatas with the path, message, local path, size
 				// and hash.
 				new KabalaDownload().download(localpath, new_serverpath.url, node.datasize, progressEventReportDelegate, 3, true, null);
-				this.jobStat.successDatas.Add(new string[]{serverpath, localpath});
-				this.currentsize += node.datasize;
-				this.downloadsize = 0L;
+				this.addResult(this.jobStat.successDatas, new string[]{serverpath, localpath}, node.datasize);
 			}
 			catch (Exception e)
 			{
 				KLogs.error(e);
 				// handleError reads only index 0, the server path, when it retries.
-				this.jobStat.errorDatas.Add(new string[]{serverpath, e.Message, localpath, node.datasize.ToString(), node.datahash});
+				lock (this.syncRoot)
+				{
+					this.jobStat.errorDatas.Add(new string[]{serverpath, e.Message, localpath, node.datasize.ToString(), node.datahash});
+				}
 			}
 		}
 		
@@ -339,6 +343,16 @@ namespace kwinhelper
 				}
 			}
 			return false;
+		}
+		
+		private void addResult(List<string[]> datas, string[] data, long size)
+		{
+			lock (this.syncRoot)
+			{
+				datas.Add(data);
+				this.currentsize += size;
+				this.downloadsize = 0L;
+			}
 		}
 		
 		private string getTotalProgress()
@@ -761,11 +775,11 @@ namespace kwinhelper
 			{
 				if (url.StartsWith("https"))
 				{
-					return "https://" + url.Substring(5, qmIndex - 5);
+					return url.Substring(0, qmIndex);
 				}
 				if (url.StartsWith("http"))
 				{
-					return "http://" + url.Substring(4, qmIndex - 4);
+					return url.Substring(0, qmIndex);
 				}
 			}
 			else
