@@ -28,7 +28,7 @@ namespace bratevio
                         KLogs.error(e);
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         public static void ClearMemory()
         {
