@@ -159,7 +159,7 @@ namespace bratevio
             KCacheTools.registerCache(DocumentInJob,30);
             new Thread(()=> {
                 LaunchJob();
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         /// <summary>
         /// 获取任务等待数量
@@ -248,14 +248,13 @@ namespace bratevio
                             }
                         }
                     }
-                    // The queue is polled every 5 s. The sleep is skipped after an exception, so a
-                    // repeating error makes the loop spin without pause.
-                    Thread.Sleep(5 * 1000);
                 }
                 catch (Exception e)
                 {
                     KLogs.error(e);
                 }
+                // The queue is polled every 5 s, also after an exception.
+                Thread.Sleep(5 * 1000);
             }
         }
 
