@@ -327,6 +327,10 @@ namespace bratevio
                                 LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + KLanguage.getValue("k.1015") + "...\")", false);
                                 //安装
                                 KUpgrade.startUpgradeForInnosetup(sfile, KCommonTools.getExeParentPath());
+                                //关闭软件
+                                Program.shutdownIPC();
+                                KCommonTools.exit();
+                                Environment.Exit(0);
                             }
                             else
                             {
