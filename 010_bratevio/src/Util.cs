@@ -165,7 +165,7 @@ namespace bratevio
             List<FileSyncObject> objs = FileSync.fileSyncDrivers;
             if (objs.Count > 0) {
                 foreach (FileSyncObject obj in objs) { 
-                    if (obj.local.StartsWith(localPath + "/") || localPath.StartsWith(obj.local + "/")) {
+                    if (obj.local.Equals(localPath) || obj.local.StartsWith(localPath + "/") || localPath.StartsWith(obj.local + "/")) {
                         isSync = true;
                         break;
                     }
