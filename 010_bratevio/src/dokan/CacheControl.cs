@@ -16,13 +16,16 @@ namespace bratevio.dokan {
         }
         public void closeWindow()
         {
-            // The form is hidden, closed and disposed on a separate new thread rather than the
-            // caller's thread.
+            // A separate new thread hands the hide, close and dispose over to the form's own
+            // thread rather than running them on the caller's thread.
             new Thread(() =>
             {
-                this.form.Hide();
-                this.form.Close();
-                this.form.Dispose();
+                this.form.Invoke((Action)(() =>
+                {
+                    this.form.Hide();
+                    this.form.Close();
+                    this.form.Dispose();
+                }));
             }).Start();
         }
         public void openDir(string filepath)
@@ -73,9 +76,9 @@ namespace bratevio.dokan {
         }
         public void listCacheFiles()
         {
-            // This touches the form directly, and listCacheFiles runs on the worker thread started
-            // by listFiles.
-            this.form.TopMost = false;
+            // This touches the form through its own thread, since listCacheFiles runs on the worker
+            // thread started by listFiles.
+            this.form.Invoke((Action)(() => this.form.TopMost = false));
             string parenth = DokanPath.GetDokanWorkDirectory();
             List<KFileTools.LFileNode> flist = KFileTools.FindDirectoryChildren(parenth, false, true, 0);
 
