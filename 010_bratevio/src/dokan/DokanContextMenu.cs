@@ -437,7 +437,8 @@ namespace bratevio.dokan
                             }
                             foreach (KFileTools.LFileNode childnode in children)
                             {
-                                if (childnode.isdir && !DokanPath.IsDokanProgramPath(childnode.path))
+                                if (childnode.isdir && !DokanPath.IsDokanProgramPath(childnode.path) && KFileTools.isDir(childnode.path)
+                                    && System.IO.Directory.GetFiles(childnode.path, "*", System.IO.SearchOption.AllDirectories).Length == 0)
                                 {
                                     KLogs.info("删除至回收站-清理缓存目录", childnode.path);
                                     KFileTools.deleteDirs(childnode.path);
