@@ -349,7 +349,14 @@ namespace bratevio.dokan
                         //尝试消除无法构建的盘
                         new Thread(() =>
                         {
-                            AdminInstall();
+                            try
+                            {
+                                AdminInstall();
+                            }
+                            catch (Exception ie)
+                            {
+                                KLogs.error(ie);
+                            }
                         }).Start();
                         throw ex;
                     }
@@ -486,7 +493,7 @@ namespace bratevio.dokan
                 }
                 else
                 {
-                    string localpath = DokanPath.ParseSpaceFromDokan(dokanpath);
+                    string localpath = DokanPath.ParseLocalFromDokan(dokanpath);
                     KFileTools.createDirs(localpath);
                     RecordDokanCtrl("CreateDirectoryInLocal", processid, dokanpath, NtStatus.Success);
                     return NtStatus.Success;
