@@ -613,7 +613,6 @@ namespace bratevio.dokan
                         // user is requesting synchronous read, so eg: don't read past end of file, and read from offset
                         stream.Position = offset;
                         readBytes = stream.Read(buffer, 0, buffer.Length);
-                        info.Context = stream;
                         if (KGlobal.bufferlogs != null)
                         {
                             KGlobal.kinfo(KGlobal.bufferlogs, "[" + filename + "][" + info.ProcessId.ToString() + "][" + processname + "] 文件读取 ReadBytes=" + readBytes.ToString() +
