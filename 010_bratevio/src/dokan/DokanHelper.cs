@@ -370,13 +370,13 @@ namespace bratevio.dokan
                         String retpath = (GetDokanWorkDirectory() + "/" + spaces[i].spacename).parseDriverPath();
                         // The server path is split into segments, and the first srlen of them, the
                         // space-root depth, are dropped. The rest are appended under the space
-                        // folder. For example, with root "/r/s" (srlen 3) and path "/r/s/x/y", the
+                        // folder. For example, with root "/r/s" (srlen 2) and path "/r/s/x/y", the
                         // result is work/Space/x/y.
-                        int srlen = spaces[i].spaceroot.Split(new char[] { '/' }).Length;
+                        int srlen = spaces[i].spaceroot.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Length;
                         String[] dps = dokanPath.Split(new char[] { '/' });
                         if (dps.Length > srlen)
                         {
-                            for (int j = spaces[i].spaceroot.Split(new char[] { '/' }).Length; j < dps.Length; j++)
+                            for (int j = srlen; j < dps.Length; j++)
                             {
                                 retpath = retpath + "/" + dps[j];
                             }
