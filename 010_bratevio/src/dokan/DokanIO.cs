@@ -434,11 +434,11 @@ namespace bratevio.dokan
                 }
                 else if (KFileTools.isDir(localpath))
                 {
+                    // Children are listed before the move, from the old path, so their records
+                    // can be cleaned afterwards.
+                    chils = KFileTools.FindDirectoryChildren(localpath, false, true, 0L);
                     if (!KFileTools.moveDir(localpath, recycledpath))
                         throw new Exception("移动到回收站失败");
-                    // Children are listed after the move, from the old path, so this list may be
-                    // empty; their records would then stay.
-                    chils = KFileTools.FindDirectoryChildren(localpath, false, true, 0L);
 
                     DokanCtrl.kinfo("虚拟盘文件夹清理至回收站 " + localpath + " -> " + recycledpath);
                 }
@@ -512,16 +512,19 @@ namespace bratevio.dokan
                 return false;
             // Normalizing first keeps different spellings of one path on one cache entry.
             localpath = KFileTools.parsePath(localpath);
-            if (Confilct.ContainsKey(localpath))
+            lock (Confilct)
             {
-                commons.KCounter.add("ConflictCheckFromCache");
-                return Confilct[localpath];
+                if (Confilct.ContainsKey(localpath))
+                {
+                    commons.KCounter.add("ConflictCheckFromCache");
+                    return Confilct[localpath];
+                }
             }
 
             var conflict = ConflictCheck(localpath);
-            // Add throws if another thread inserted the same key between the check and here; the
-            // dictionary has no lock.
-            Confilct.Add(localpath, conflict);
+            // Another thread may have stored the same key meanwhile; the later result replaces it.
+            lock (Confilct)
+                Confilct[localpath] = conflict;
             commons.KCounter.add("ConflictCheckFromCheck");
             return conflict;
         }
@@ -571,10 +574,13 @@ namespace bratevio.dokan
             {
                 if (!DokanPath.InDokanWorkDirectory(localpath))
                     return;
-                // The conflict cache is cleared with the path as given, before normalization, so
-                // it only matches keys spelled the same way.
-                if (Confilct.ContainsKey(localpath))
-                    Confilct.Remove(localpath);
+                // The conflict cache is cleared with the path normalized the same way as its keys.
+                lock (Confilct)
+                {
+                    var conflictKey = KFileTools.parsePath(localpath);
+                    if (Confilct.ContainsKey(conflictKey))
+                        Confilct.Remove(conflictKey);
+                }
 
                 localpath = KFileTools.parseDriverPath(localpath);
                 if (snode != null)
