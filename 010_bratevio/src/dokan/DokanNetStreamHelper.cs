@@ -303,6 +303,7 @@ namespace bratevio.dokan
             if (policy == CACHEPOLICY.FORCE)
             {
                 IOCaches.Remove(cacheKey);
+                IOSpacenodes.Remove(cacheKey);
                 IOSpacenodeTimeout.Remove(cacheKey);
             }
             else if (policy == CACHEPOLICY.IGNORE)
