@@ -79,10 +79,10 @@ namespace bratevio.dokan
             {
                 PROCESS_INFORMATION pi = new PROCESS_INFORMATION();
                 STARTUPINFO startInfo = new STARTUPINFO();
-                CreateProcess(applicationName, cmdLine, IntPtr.Zero, IntPtr.Zero, false,
+                bool created = CreateProcess(applicationName, cmdLine, IntPtr.Zero, IntPtr.Zero, false,
                     0, IntPtr.Zero, null, ref startInfo, out pi);
                 pid = (int)pi.dwProcessId;
-                return true;
+                return created;
             }
         }
 
