@@ -333,6 +333,8 @@ namespace bratevio.dokan
                 if (!isRedo)
                 {
                     int pid = KStringTools.toInt(processid);
+                    lock (WriteLogStreams)
+                    {
                     if (WriteLogStreams.ContainsKey(pid))
                     {
                         try
@@ -363,6 +365,7 @@ namespace bratevio.dokan
                     WriteLogStreams.Remove(pid);
                     WriteLogEnabled.Remove(pid);
                     WriteLogBuffer.Remove(pid);
+                    }
 
 
 
@@ -755,6 +758,9 @@ namespace bratevio.dokan
 
             String processname = DokanProcess.GetProcessName(processid);
 
+            lock (WriteLogStreams)
+            {
+
             // The first write from a pid stores its name and start time in "pid", so a restart can
             // tell the same process from a new one reusing the pid.
             if (!WriteLogEnabled.ContainsKey(processid))
@@ -804,6 +810,7 @@ namespace bratevio.dokan
 
 
             WriteLogBuffer[processid] = log;
+            }
 
         }
 
@@ -1195,6 +1202,8 @@ namespace bratevio.dokan
         /// <param name="cachepath"></param>
         public static void DiscoverLocalCacheFile(string cachepath)
         {
+            lock (OnlyLocalCacheFiles)
+            {
             if (OnlyLocalCacheFiles.ContainsKey(cachepath))
             {
                 kinfo("[发现本地文件][队列中已存在] " + cachepath);
@@ -1218,15 +1227,19 @@ namespace bratevio.dokan
             setFileWaitUpload(cachepath, true);
 
             kinfo("[发现本地文件][加入上传队列] " + cachepath);
+            }
 
         }
 
         //写操作上传前清理此队列
         public static void CleanLocalCacheFile(string cachepath)
         {
+            lock (OnlyLocalCacheFiles)
+            {
             if (OnlyLocalCacheFiles.ContainsKey(cachepath))
             {
                 OnlyLocalCacheFiles.Remove(cachepath);
+            }
             }
         }
 
@@ -1236,6 +1249,8 @@ namespace bratevio.dokan
 
             List<String> deletes = new List<string>();
 
+            lock (OnlyLocalCacheFiles)
+            {
             foreach (KeyValuePair<String, String> kv in OnlyLocalCacheFiles)
             {
                 string cachepath = kv.Key;
@@ -1269,6 +1284,7 @@ namespace bratevio.dokan
             {
                 OnlyLocalCacheFiles.Remove(cachepath);
             }
+            }
 
             foreach (String cachepath in removes)
             {
@@ -1279,7 +1295,10 @@ namespace bratevio.dokan
                 AsyncUploadFromCacheWithCheckLock(-1, cachepath, spacepath, true, "");
                 kinfo("[缓存文件上传] [kabalacache] 文件路径 "+ cachepath, spacepath);
 
-                OnlyLocalCacheFiles.Remove(cachepath);
+                lock (OnlyLocalCacheFiles)
+                {
+                    OnlyLocalCacheFiles.Remove(cachepath);
+                }
 
             }
             
@@ -1618,7 +1637,7 @@ namespace bratevio.dokan
 
                     DokanIO.AsyncUploadFromCache(processId, localpath, spacepath, onDesk);
                     kinfo("从锁定记录中上传文件", localpath, kv.Value);
-                    removes.Add(localpath);
+                    removes.Add(kv.Key);
                 }
             }
 
