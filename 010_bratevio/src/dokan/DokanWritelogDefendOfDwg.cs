@@ -179,6 +179,8 @@ namespace bratevio.dokan
         private static void RedoByOnWritelogs() 
         {
             List<string> alldone = new List<string>();
+            try
+            {
             foreach (var v in myWritelogs)
             {
                 string dokannewpath = v.Key;
@@ -208,9 +210,13 @@ namespace bratevio.dokan
                     DokanWritelog.kinfo("[DWG守卫] [" + processInfo + "] 处理文件 " + dokannewpath);
                 }
             }
+            }
+            finally
+            {
             foreach (var v in alldone)
             {
                 myWritelogs.Remove(v);
+            }
             }
         }
     }
