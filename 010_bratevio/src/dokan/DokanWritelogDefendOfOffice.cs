@@ -123,16 +123,16 @@ namespace bratevio.dokan
             {
                 return;
             }
-            if (myWritelogs.ContainsKey(dokanpath))
-            {
-                return;
-            }
             string file = KFileTools.getName(dokanpath);
             string localpath = DokanPath.ParseLocalFromDokan(dokanpath);
             string localOfficeFile = KFileTools.parsePath(parseOfficeFilepath(localpath));
             // An empty result means no document was found for this lock file, so nothing is
             // queued.
             if (localOfficeFile == null || localOfficeFile.Length == 0)
+            {
+                return;
+            }
+            if (myWritelogs.ContainsKey(localOfficeFile))
             {
                 return;
             }
