@@ -20,7 +20,7 @@ namespace bratevio.dokan
                     return;
                 }
                 string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
-                wpspdf_SavingRemoved.Remove(keyy);
+                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved.Remove(keyy); }
                 KLogs.info("wpspdf_reset " + keyy);
             }
             catch (Exception ex)
@@ -51,7 +51,7 @@ namespace bratevio.dokan
                 }
                 string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
                
-                wpspdf_SavingRemoved[keyy] = "";
+                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved[keyy] = ""; }
             }
             catch (Exception ex)
             {
@@ -77,7 +77,7 @@ namespace bratevio.dokan
                 }
 
                 string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
-                return wpspdf_SavingRemoved.ContainsKey(keyy);
+                lock (wpspdf_SavingRemoved) { return wpspdf_SavingRemoved.ContainsKey(keyy); }
             }
             catch (Exception ex)
             {
