@@ -230,8 +230,8 @@ namespace bratevio.dokan
                         srcpathlist.Add(serverpath);
                         pathlist.Add(lnodes[i].path, serverpath);
                         // Server nodes are fetched in batches of 100 paths. The i == last check
-                        // flushes the final partial batch, but when the last entry is hidden the
-                        // remaining paths are never sent.
+                        // flushes the final partial batch; when the last entry is hidden the
+                        // remaining paths are sent after the loop.
                         if (srcpathlist.Count % 100 == 0 || i == lnodes.Count - 1)
                         {
                             List<Spacenode> snode = KabalaSpace.getnodes(srcpathlist, false);
@@ -243,6 +243,12 @@ namespace bratevio.dokan
                         }
 
                     }
+                }
+                if (srcpathlist.Count > 0)
+                {
+                    DoFileCompare(pathlist, KabalaSpace.getnodes(srcpathlist, false));
+                    srcpathlist.Clear();
+                    pathlist.Clear();
                 }
                 KLogs.info("localnodes2", lnodes.Count);
                 int _conflictCount = 0;
