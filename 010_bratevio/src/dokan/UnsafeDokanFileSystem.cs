@@ -60,9 +60,9 @@ namespace bratevio.dokan {
                 // when the read throws.
                 if (info.Context == null || !(info.Context is Stream)) {
                     try {
-                        // FileShare.None means this temporary open can fail while another open of
-                        // the file denies sharing; that surfaces as the InternalError below.
-                        stream = base.fileSystem.OpenStream(DokanFileSystem.DokanInfo2KContext(info), filename, "ReadFile", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None, System.IO.FileOptions.None, System.IO.FileAttributes.Normal);
+                        // FileShare.ReadWrite lets this temporary open coexist with other opens of
+                        // the file; an open failure still surfaces as the InternalError below.
+                        stream = base.fileSystem.OpenStream(DokanFileSystem.DokanInfo2KContext(info), filename, "ReadFile", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IO.FileOptions.None, System.IO.FileAttributes.Normal);
                         DoRead(this.fsctrl.GetSafeFileHandle(stream), buffer, bufferLength, out bytesRead, offset);
                     } finally {
                         if (stream != null) {
@@ -98,9 +98,11 @@ namespace bratevio.dokan {
                 if (info.Context == null || !(info.Context is Stream)) {
                     KGlobal.kinfo(KGlobal.bufferlogs, "[Native][Memory][Thread_" + Thread.CurrentThread.ManagedThreadId + "][" + filename + "] [" + info.ProcessId + "] [" + processName + "] 文件写入参数 Offset = " + offset + "; Buffer = " + bufferLength + "; PagingIo=" + info.PagingIo + ";NoCache=" + info.NoCache + ";SynchronousIo=" + info.SynchronousIo + ";EoF=" + info.WriteToEndOfFile + "; Context=" + DokanFileSystem.GetContextHandler(info));
                     try {
-                        stream = base.fileSystem.OpenStream(DokanFileSystem.DokanInfo2KContext(info), filename, "WriteFile", System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.None, System.IO.FileOptions.None, System.IO.FileAttributes.Normal);
+                        stream = base.fileSystem.OpenStream(DokanFileSystem.DokanInfo2KContext(info), filename, "WriteFile", System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, System.IO.FileOptions.None, System.IO.FileAttributes.Normal);
                         // The count handed to DoWrite comes from GetNumOfBytesToCopy and may
                         // differ from bufferLength, so AfterWriteFile gets that same count.
+                        if (info.WriteToEndOfFile)
+                            offset = stream.Length;
                         int numOfBytesToCopy = DokanFileSystem.GetNumOfBytesToCopy((int)bufferLength, offset, info, stream);
                         DoWrite(this.fsctrl.GetSafeFileHandle(stream), buffer, (uint)numOfBytesToCopy, out bytesWritten, offset);
                         // On a temporary stream the post-write step runs only for DokanNetStream
@@ -120,6 +122,8 @@ namespace bratevio.dokan {
                     // used by GetNumOfBytesToCopy consistent with the write that follows on this
                     // stream.
                     lock (stream) {
+                        if (info.WriteToEndOfFile)
+                            offset = stream.Length;
                         int numOfBytesToCopy = DokanFileSystem.GetNumOfBytesToCopy((int)bufferLength, offset, info, stream);
                         DoWrite(this.fsctrl.GetSafeFileHandle(stream), buffer, (uint)numOfBytesToCopy, out bytesWritten, offset);
                         // fsctrl is already dereferenced by GetSafeFileHandle just above, so this
