@@ -20,6 +20,8 @@ namespace bratevio.dokan.offline
         private JobStat jobStat;
         private List<string[]> serverpaths = new List<string[]>();
         private DialogResult dialogResult = DialogResult.OK;
+        private readonly object dialogLock = new object();
+        private readonly object resultLock = new object();
         private bool isContinue = false;
         private List<String> serverfolders = new List<string>();
         Dictionary<string, Spacenode> ServerNodes = new Dictionary<string, Spacenode>();
@@ -249,7 +251,7 @@ namespace bratevio.dokan.offline
                     // without downloading, so reruns skip current copies.
                     if (localDataHash.Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        jobStat.skipDatas.Add(new string[] { serverpath, path });
+                        lock (resultLock) { jobStat.skipDatas.Add(new string[] { serverpath, path }); }
                         currentsize += node.datasize;
                         downloadsize = 0;
                         return;
@@ -269,40 +271,45 @@ namespace bratevio.dokan.offline
                         Spacenode tmpNode = DokanIO.GetLocalSwapInfo(path);
                         if (Object.Equals((tmpNode != null ? tmpNode.datahash : ""), node.datahash))
                         {
-                            jobStat.skipDatas.Add(new string[] { serverpath, path });
+                            lock (resultLock) { jobStat.skipDatas.Add(new string[] { serverpath, path }); }
                             currentsize += node.datasize;
                             downloadsize = 0;
                             return;
                         }
                         // Once the user ticks the remember option, the last dialogResult is reused
                         // for every later conflict in this job without showing the dialog again.
-                        if (!isContinue)
+                        DialogResult choice;
+                        lock (dialogLock)
                         {
-                            string localname = KFileTools.getName(path);
-                            string clientname = KabalaSession.getAccesskeyUserName().Replace("/", "_") + "_本地副本_"+localname;
-                            ProcessMsgForm processMsgForm = new ProcessMsgForm("冲突提示", localname + "\n\n"+ "本地文件来源与服务器当前版本及历史版本均不匹配，请选择您的操作方式",
-                                "/icon/openserver.png", "覆盖本地文件", "/icon/diff.png", "保留副本并下载", "/icon/skip.png", "跳过",true);
-                            dialogResult = processMsgForm.ShowDialog();
-                            if (processMsgForm.isRemenberMe())
+                            if (!isContinue)
                             {
-                                isContinue = true;
+                                string localname = KFileTools.getName(path);
+                                string clientname = KabalaSession.getAccesskeyUserName().Replace("/", "_") + "_本地副本_"+localname;
+                                ProcessMsgForm processMsgForm = new ProcessMsgForm("冲突提示", localname + "\n\n"+ "本地文件来源与服务器当前版本及历史版本均不匹配，请选择您的操作方式",
+                                    "/icon/openserver.png", "覆盖本地文件", "/icon/diff.png", "保留副本并下载", "/icon/skip.png", "跳过",true);
+                                dialogResult = processMsgForm.ShowDialog();
+                                if (processMsgForm.isRemenberMe())
+                                {
+                                    isContinue = true;
+                                }
                             }
+                            choice = dialogResult;
                         }
                         //查看远程不做任何操作
-                        if (dialogResult == DialogResult.OK)
+                        if (choice == DialogResult.OK)
                         {
-                            jobStat.skipDatas.Add(new string[] { serverpath, path });
+                            lock (resultLock) { jobStat.skipDatas.Add(new string[] { serverpath, path }); }
                             currentsize += node.datasize;
                             downloadsize = 0;
                             return;
                         }
                         //查看本地删除远程下载
-                        else if (dialogResult == DialogResult.No)
+                        else if (choice == DialogResult.No)
                         {
                             DokanIO.DeleteFileToRecycled(-1, path);
                             
                         }
-                        else if (dialogResult == DialogResult.Yes)
+                        else if (choice == DialogResult.Yes)
                         {
                             String localname = KFileTools.getName(path);
                             String clientname = KabalaSession.getAccesskeyUserName().Replace("/", "_") +"_"+KTimeTools.getTimeString("yyyyMMddHHmmss")+ "_" + localname;
@@ -319,7 +326,7 @@ namespace bratevio.dokan.offline
                 // The download is attempted up to 3 times, and anything it displaces goes to a
                 // recycle subfolder named for the current day.
                 new KabalaDownload().download(path, download.url, node.datasize, progressNotificationDelegate,3,true, (DokanPath.GetDokanRecycledDirectory() + "/" + KTimeTools.getTimeString("yyyyMMdd")));
-                jobStat.successDatas.Add(new string[] { serverpath, path });
+                lock (resultLock) { jobStat.successDatas.Add(new string[] { serverpath, path }); }
                 currentsize += node.datasize;
                 downloadsize = 0;
             }
@@ -328,7 +335,7 @@ namespace bratevio.dokan.offline
                 KLogs.error(e);
                 // The error record keeps the server path first, because handleError rebuilds its
                 // retry list from element 0.
-                jobStat.errorDatas.Add(new string[] { serverpath, e.Message, path, node.datasize + "", node.datahash});
+                lock (resultLock) { jobStat.errorDatas.Add(new string[] { serverpath, e.Message, path, node.datasize + "", node.datahash}); }
             }
         }
         private string getTotalProgress()
