@@ -125,10 +125,17 @@ namespace bratevio.dokan.offline
             // the journal.
             kabala.sdk.bean.Spacenode snode = DokanIO.GetLocalSwapInfo(cachePath);
             DokanIO.DeleteFileToRecycled(context.processId, cachePath);
+            if (com.zalsalio.kabala.commons.KFileTools.isDir(cachePath))
+            {
+                ret = NtStatus.AccessDenied;
+            }
             Record("DeleteDirectory", context, dokanpath, ret);
+            if (ret != NtStatus.Success)
+            {
+                return ret;
+            }
 
-            // The journal entry is written even when the local delete did not succeed, and Success
-            // is returned either way.
+            // The journal entry is written only when the local delete succeeded.
             fsctrl.AfterDelete(context, dokanpath, false,snode);
 
             return NtStatus.Success;
@@ -145,7 +152,15 @@ namespace bratevio.dokan.offline
             // still exists.
             kabala.sdk.bean.Spacenode snode = DokanIO.GetLocalSwapInfo(cachePath);
             DokanIO.DeleteFileToRecycled(context.processId, cachePath);
+            if (com.zalsalio.kabala.commons.KFileTools.isFile(cachePath))
+            {
+                ret = NtStatus.AccessDenied;
+            }
             Record("DeleteFile", context, dokanpath, ret);
+            if (ret != NtStatus.Success)
+            {
+                return ret;
+            }
 
             fsctrl.AfterDelete(context, dokanpath, true, snode);
 
@@ -266,7 +281,9 @@ namespace bratevio.dokan.offline
                     // judged by checking the files afterwards: the old one must be gone and the
                     // new one must exist. A failed check falls through to Error without a journal
                     // entry.
-                    if (isWinExplorerProcess)
+                    // A rename that changes only letter case takes renameFile instead, since the
+                    // new name already exists on a case-insensitive disk and the move is skipped.
+                    if (isWinExplorerProcess && !string.Equals(cachePath, cacheNewPath, StringComparison.OrdinalIgnoreCase))
                     {
                         DokanIO.MoveLocalFile(context.processId, cachePath, cacheNewPath);
                         if (!com.zalsalio.kabala.commons.KFileTools.isFile(cachePath) && com.zalsalio.kabala.commons.KFileTools.isFile(cacheNewPath))
