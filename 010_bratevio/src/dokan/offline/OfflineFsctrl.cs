@@ -326,6 +326,8 @@ namespace bratevio.dokan.offline
             return commons.KUserProfile.GetUserWorkSaved() + "/offline";
         }
 
+        private static bool pathDbClosed = false;
+
         public static void OfflineLogBack()
         {
             // The journal stream and the path-id database are closed before the offline folder is
@@ -333,6 +335,7 @@ namespace bratevio.dokan.offline
             // time.
             ReleaseLogger();
             com.zalsalio.kabala.commons.KLeveldb.close("offline");
+            pathDbClosed = true;
             string home = GetOfflineHome();
             string back = commons.KUserProfile.GetUserWorkSaved() + "/backup/offline/" + com.zalsalio.kabala.commons.KTimeTools.getTimeString("yyyy_MM_dd_HH_mm_ss");
             if (!com.zalsalio.kabala.commons.KFileTools.isDir(com.zalsalio.kabala.commons.KFileTools.getParentPath(back)))
@@ -346,16 +349,18 @@ namespace bratevio.dokan.offline
         {
             private static string LevelTable = "offline";
             /// <summary>
-            /// This flag is not guarded by a lock. InitDb runs once per process.
+            /// This flag is not guarded by a lock. InitDb runs once per process, and again after
+            /// OfflineLogBack closes the database.
             /// </summary>
             private static bool inited = false;
             public static void InitPathDb()
             {
-                if (inited)
+                if (inited && !pathDbClosed)
                 {
                     return;
                 }
                 inited = true;
+                pathDbClosed = false;
                 com.zalsalio.kabala.commons.KLeveldb.InitDb(commons.KUserProfile.GetUserWorkSaved() + "/offline/leveldb", LevelTable);
             }
             public static string getPathId(string dokanpath)
@@ -412,14 +417,14 @@ namespace bratevio.dokan.offline
 
 
             /// <summary>
-            /// The result is (ticks since the 2020 epoch &lt;&lt; 12) | sequence. For example, two
-            /// calls within the same tick value t give (t&lt;&lt;12)|0 and then (t&lt;&lt;12)|1.
+            /// The result is (milliseconds since the 2020 epoch &lt;&lt; 12) | sequence. For example, two
+            /// calls within the same millisecond value t give (t&lt;&lt;12)|0 and then (t&lt;&lt;12)|1.
             /// </summary>
             public static long Generate()
             {
                 lock (lockObject)
                 {
-                    var timestamp = DateTime.UtcNow.Ticks - Epoch;
+                    var timestamp = (DateTime.UtcNow.Ticks - Epoch) / TimeSpan.TicksPerMillisecond;
 
                     // A clock that goes backwards makes the call throw instead of risking a
                     // duplicate id.
@@ -430,8 +435,8 @@ namespace bratevio.dokan.offline
 
                     if (timestamp == lastTimestamp)
                     {
-                        // The sequence wraps at 4096. When it returns to 0 within the same tick,
-                        // the call spins until the tick count moves on, which keeps ids unique.
+                        // The sequence wraps at 4096. When it returns to 0 within the same millisecond,
+                        // the call spins until the millisecond count moves on, which keeps ids unique.
                         sequence = (sequence + 1) & ((1 << SequenceBits) - 1);
                         if (sequence == 0)
                         {
@@ -451,10 +456,10 @@ namespace bratevio.dokan.offline
 
             private static long WaitNextMillis(long currentTimestamp)
             {
-                long timestamp = DateTime.UtcNow.Ticks - Epoch;
+                long timestamp = (DateTime.UtcNow.Ticks - Epoch) / TimeSpan.TicksPerMillisecond;
                 while (timestamp <= currentTimestamp)
                 {
-                    timestamp = DateTime.UtcNow.Ticks - Epoch;
+                    timestamp = (DateTime.UtcNow.Ticks - Epoch) / TimeSpan.TicksPerMillisecond;
                 }
                 return timestamp;
             }
