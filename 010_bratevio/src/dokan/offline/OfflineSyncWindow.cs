@@ -610,9 +610,13 @@ namespace bratevio.dokan.offline
             {
                 datagrid.Rows[0].Selected = true;
             }
-            // Only the timer stops here; the button text is replaced by the caller before loading
-            // finishes.
+            // The timer stops here and the ready text is restored once loading finishes; it is
+            // queued behind any tick that was already posted.
             time.Stop();
+            this.BeginInvoke(new MethodInvoker(delegate ()
+            {
+                button.Text = "立即同步";
+            }));
         }
 
         /// <summary>
