@@ -190,12 +190,16 @@ namespace kabalaoutlook
                     filename = input.Value;
                     if (filename == null || filename.Length == 0)
                     {
-                        continue;
+                        progressUI.Hide();
+                        progressUI.Close();
+                        return;
                     }
                     if (!KStringTools.isNameString(filename))
                     {
                         KDialogTools.message("该文件名称包含特殊字符!");
-                        continue;
+                        progressUI.Hide();
+                        progressUI.Close();
+                        return;
                     }
                     filepath = path + "/" + filename;
                 }
