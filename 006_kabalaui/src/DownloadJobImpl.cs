@@ -45,6 +45,8 @@ namespace kabala.ui
         long downloadsize = 0;
         long totalsize = 0;
         CheckFromLocal checkFromLocal;
+        private object lockobj = new object();
+        private object dialogLock = new object();
         private Form showForm;
         public void setDownloadFormLocal(CheckFromLocal checkFromLocal)
         {
@@ -302,7 +304,7 @@ namespace kabala.ui
                     // still gets its info file when one is requested.
                     if (KFileTools.getMD5(destPath).Equals(node.datahash,StringComparison.CurrentCultureIgnoreCase))
                     {
-                        jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                        lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
                         currentsize += node.datasize;
                         downloadsize = 0;
                         if (createInfoFile)
@@ -313,34 +315,40 @@ namespace kabala.ui
                     }
                     else
                     {
-                        if (!isContinue)
+                        // One conflict dialog at a time, and each thread keeps the answer it was given.
+                        bool skip;
+                        lock (dialogLock)
                         {
+                            if (!isContinue)
+                            {
 
-                            ProcessMsgForm pm = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"),
-                                KLanguage.getValue("e.fileexit"),
-                                "/icon/retry.png",
-                                KLanguage.getValue("k.buton.skip"),
-                                "/icon/copyfornewversion.png",
-                                KLanguage.getValue("k.button.overwrite"));
-                            System.Windows.Forms.DialogResult dr = pm.ShowDialog();
-                            if (pm.isRemenberMe())
-                            {
-                                isContinue = true;
-                            }
-                            // Yes means overwrite; any other dialog result skips the file.
-                            if (dr == System.Windows.Forms.DialogResult.Yes)
-                            {
-                                isSkip = false;
-                            }
-                            else
-                            {
-                                isSkip = true;
-                            }
+                                ProcessMsgForm pm = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"),
+                                    KLanguage.getValue("e.fileexit"),
+                                    "/icon/retry.png",
+                                    KLanguage.getValue("k.buton.skip"),
+                                    "/icon/copyfornewversion.png",
+                                    KLanguage.getValue("k.button.overwrite"));
+                                System.Windows.Forms.DialogResult dr = pm.ShowDialog();
+                                if (pm.isRemenberMe())
+                                {
+                                    isContinue = true;
+                                }
+                                // Yes means overwrite; any other dialog result skips the file.
+                                if (dr == System.Windows.Forms.DialogResult.Yes)
+                                {
+                                    isSkip = false;
+                                }
+                                else
+                                {
+                                    isSkip = true;
+                                }
 
+                            }
+                            skip = isSkip;
                         }
-                        if (isSkip)
+                        if (skip)
                         {
-                            jobStat.skipDatas.Add(new string[] { srcPath, destPath });
+                            lock (lockobj) jobStat.skipDatas.Add(new string[] { srcPath, destPath });
                             currentsize += node.datasize;
                             downloadsize = 0;
                             return ;
@@ -396,14 +404,14 @@ namespace kabala.ui
                 {
                     Util.createInfoFile(destPath, node);
                 }
-                jobStat.successDatas.Add(new string[] { srcPath, destPath });
+                lock (lockobj) jobStat.successDatas.Add(new string[] { srcPath, destPath });
                 currentsize += node.datasize;
                 downloadsize = 0;
             }
             catch (Exception e)
             {
                 KLogs.error(e);
-                jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
+                lock (lockobj) jobStat.errorDatas.Add(new string[] { srcPath, e.Message , destPath, node.datasize.ToString(),node.datahash});
 
             }
             
