@@ -119,7 +119,14 @@ namespace bratevio.dokan.offline
                         // rethrows, which skips Shutdown.
                         new Thread(delegate ()
                         {
-                            DokanCtrl.AdminInstall();
+                            try
+                            {
+                                DokanCtrl.AdminInstall();
+                            }
+                            catch (Exception ie)
+                            {
+                                KLogs.error(ie);
+                            }
                         }).Start();
                         throw e;
                     }
