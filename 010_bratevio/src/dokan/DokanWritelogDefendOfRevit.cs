@@ -103,6 +103,8 @@ namespace bratevio.dokan
             List<string> alldone = new List<string>();
             // The loop enumerates myWritelogs only. FileIsLoaded writes to myRevitLoaded and
             // myWritelocks, so the enumeration stays valid.
+            try
+            {
             foreach ( KeyValuePair<string, string> v in myWritelogs)
             {
                 var dokannewpath = v.Key;
@@ -134,13 +136,16 @@ namespace bratevio.dokan
                 alldone.Add(dokannewpath);
                 DokanWritelog.kinfo("[RVT守卫] [" + processInfo + "] 处理文件 " + dokannewpath);
             }
-            // Uploaded models are dropped from all three maps. This pass has no try/catch, so an
-            // exception before this point leaves every entry queued.
+            }
+            finally
+            {
+            // Uploaded models are dropped from all three maps, also when a later model throws.
             foreach (var v in alldone)
             {
                 myWritelocks.Remove(v);
                 myWritelogs.Remove(v);
                 myRevitLoaded.Remove(v);
+            }
             }
             alldone.Clear();
             alldone = null;
