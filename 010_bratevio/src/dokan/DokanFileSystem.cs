@@ -608,7 +608,7 @@ namespace bratevio.dokan
                 // and disposed when the using block ends.
                 if (info.Context == null || !(info.Context is Stream))
                 {
-                    using (Stream streamval = stream = fileSystem.OpenStream(DokanInfo2KContext(info), filename, "ReadFile", FileMode.Open, System.IO.FileAccess.Read, FileShare.None, FileOptions.None, FileAttributes.Normal))
+                    using (Stream streamval = stream = fileSystem.OpenStream(DokanInfo2KContext(info), filename, "ReadFile", FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite, FileOptions.None, FileAttributes.Normal))
                     {
                         // user is requesting synchronous read, so eg: don't read past end of file, and read from offset
                         stream.Position = offset;
@@ -859,7 +859,7 @@ namespace bratevio.dokan
                 if (info.Context == null || !(info.Context is Stream))
                 {
                     Stream stream = null;
-                    using (stream = fileSystem.OpenStream(DokanInfo2KContext(info),filename, "WriteFile", append ? System.IO.FileMode.Append : System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.None, FileOptions.None, FileAttributes.Normal))
+                    using (stream = fileSystem.OpenStream(DokanInfo2KContext(info),filename, "WriteFile", append ? System.IO.FileMode.Append : System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, FileOptions.None, FileAttributes.Normal))
                     {
                         if (!append) // Offset of -1 is an APPEND: https://code.google.com/p/dokan/issues/detail?id=385
                         {
