@@ -30,9 +30,12 @@ namespace bratevio.dokan
         {
             new Thread(() =>
             {
-                form.Hide();
-                form.Close();
-                form.Dispose();
+                form.Invoke((Action)(() =>
+                {
+                    form.Hide();
+                    form.Close();
+                    form.Dispose();
+                }));
             }).Start();
         }
     }

@@ -54,15 +54,17 @@ namespace bratevio.dokan
         }
         public void closeWindow()
         {
-            // Closes on a new thread. Whether the form allows calls from outside its UI thread is
-            // decided by CommonForm and is not shown here.
+            // A new thread hands the hide, close and dispose over to the form's own thread.
             new Thread(new ThreadStart(delegate ()
             {
                 try
                 {
-                    form.Hide();
-                    form.Close();
-                    form.Dispose();
+                    form.Invoke((Action)(() =>
+                    {
+                        form.Hide();
+                        form.Close();
+                        form.Dispose();
+                    }));
                 }
                 catch (Exception e)
                 {
