@@ -1,4 +1,4 @@
-// Stands in for the Dokan driver (stubs/dokan, BUILD.md). On these machines the driver is missing, so
+// Stands in for the Dokan driver (stubs/dokan, README.md). On these machines the driver is missing, so
 // this program plays it: in a program folder where bratevio.exe has signed in, it signs in from the
 // saved user.xml as `bratevio.exe restart` does, builds the drive's file system as
 // DokanCtrl.DokanInit does (OnlineFsctrl, RemoteFileSystem, DokanFileSystem, with the write log and

@@ -282,7 +282,7 @@ namespace kabalaserver
             c.session = s;
         }
 
-        /// <summary>The canonical resource exactly as the client builds it (GalvoraSignture.getCanonicalizedResource).</summary>
+        /// <summary>The canonical resource exactly as the client builds it (KabalaSignture.getCanonicalizedResource).</summary>
         static string Canonical(string rawUrl, List<KeyValuePair<string, string>> body)
         {
             string full = Uri.UnescapeDataString(rawUrl);
