@@ -31,7 +31,7 @@ namespace com.zalsalio.kabala.commons {
         public static Int64 ConvertDateTimeToUnix(DateTime time) {
             // Measures from 1970 midnight converted to local time, with the input's ticks taken as
             // they stand. The result is in milliseconds despite the Unix name.
-            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
+            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(EPOCH);
             return (time.Ticks - startTime.Ticks) / 10000;   //除10000调整为13位   
         }
 
@@ -207,7 +207,7 @@ namespace com.zalsalio.kabala.commons {
         /// <returns></returns>  
         public static DateTime ConvertUnixToDateTime(Int64 unixTime) {
             // Inverse of ConvertDateTimeToUnix: a local epoch plus milliseconds.
-            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 01, 01));
+            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(EPOCH);
             startTime = startTime.AddMilliseconds(unixTime);
             return startTime;
         }

@@ -99,15 +99,13 @@ namespace kwindeamon
 
         #region constant
         /// <summary>
-        /// Values of wProcessorArchitecture. GetArchitecture switches on the same literals: 9, 12
-        /// and 0.
+        /// Values of wProcessorArchitecture.
         /// </summary>
         private const Int16 PROCESSOR_ARCHITECTURE_AMD64 = 9;
         private const Int16 PROCESSOR_ARCHITECTURE_INTEL = 0;
         private const Int16 PROCESSOR_ARCHITECTURE_ARM64 = 12;
         /// <summary>
-        /// PE machine types. ReadFileArchitecture compares against their decimal forms: 0x8664 =
-        /// 34404, 0xAA64 = 43620, 0x014C = 332.
+        /// PE machine types.
         /// </summary>
         private const Int32 IMAGE_FILE_MACHINE_ARM64 = 0xAA64;
         private const Int32 IMAGE_FILE_MACHINE_I386 = 0x014C;
@@ -168,43 +166,43 @@ namespace kwindeamon
             if (stream == null)
                 throw new ArgumentNullException("stream");
 
-            long num = stream.Length;
+            long length = stream.Length;
             InstallApis.Architecture architecture = InstallApis.Architecture.Unknown;
             // A file shorter than 64 bytes cannot hold the 4-byte header offset read at position
             // 60.
-            if (num < 64L)
+            if (length < 64L)
                 return architecture;
 
             // The reader is not disposed; disposing it would also close the caller's stream.
             BinaryReader binaryReader = new BinaryReader(stream);
             stream.Position = 60L;
-            uint num2 = binaryReader.ReadUInt32();
+            uint peOffset = binaryReader.ReadUInt32();
             // An offset of zero falls back to 128.
-            if (num2 == 0U)
-                num2 = 128U;
+            if (peOffset == 0U)
+                peOffset = 128U;
 
             // At least 256 bytes must follow the offset. For example, a 1,000-byte file accepts
             // offsets up to 744.
-            if ((long)num2 > num - 256L)
+            if (peOffset > length - 256L)
                 return architecture;
 
-            stream.Position = (long)((ulong)num2);
+            stream.Position = peOffset;
             // The 4 bytes at the offset must equal 17744; otherwise the result is Unknown.
             if (binaryReader.ReadUInt32() != 17744U)
                 return architecture;
 
             // The 16-bit value right after them is the machine type.
-            ushort num3 = binaryReader.ReadUInt16();
+            ushort machine = binaryReader.ReadUInt16();
             InstallApis.Architecture result;
-            switch (num3)
+            switch (machine)
             {
-                case 34404:
+                case IMAGE_FILE_MACHINE_AMD64:
                     result = InstallApis.Architecture.x64;
                     break;
-                case 43620:
+                case IMAGE_FILE_MACHINE_ARM64:
                     result = InstallApis.Architecture.arm64;
                     break;
-                case 332:
+                case IMAGE_FILE_MACHINE_I386:
                     result = InstallApis.Architecture.x86;
                     break;
                 default:
@@ -222,11 +220,11 @@ namespace kwindeamon
         {
             switch (si.wProcessorArchitecture)
             {
-                case 9:
+                case PROCESSOR_ARCHITECTURE_AMD64:
                     return InstallApis.Architecture.x64;
-                case 12:
+                case PROCESSOR_ARCHITECTURE_ARM64:
                     return InstallApis.Architecture.arm64;
-                case 0:
+                case PROCESSOR_ARCHITECTURE_INTEL:
                     return InstallApis.Architecture.x86;
                 default:
                     throw new PlatformNotSupportedException();

@@ -123,7 +123,7 @@ namespace elnenex
                 }
 
                 //If defined, contains the flag of the icon(contained by pIndex)
-                pdwFlags =  (uint)0x00000001  ;
+                pdwFlags = (uint)ISIOI.ISIOI_ICONFILE;
 
                 return 0;//Without any error (like 0L on C++)
             }

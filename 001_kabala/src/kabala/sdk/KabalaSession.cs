@@ -175,7 +175,7 @@ namespace kabala.sdk
          */
         public static Int64 getAccesskeyOffsetUnixTime()
         {
-            return KTimeTools.GetUnixTime() + (((0) / 10000000) + sessionOffsetsenonds) * 1000;
+            return KTimeTools.GetUnixTime() + sessionOffsetsenonds * 1000;
         }
         public static List<SessionSpace> listspaces()
         {
