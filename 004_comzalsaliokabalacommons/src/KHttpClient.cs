@@ -240,7 +240,7 @@ namespace com.zalsalio.kabala.commons
                     // writer is therefore already at the start of a new part, where the file part
                     // begins. Values are written unescaped as UTF-8.
                     string stringKeyHeader = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n--" + boundary + "\r\n";
-                    var query = httpmutliform.Keys.Cast<String>().Select(key => string.Format(stringKeyHeader, key, httpmutliform[key]))
+                    var query = httpmutliform.Keys.Select(key => string.Format(stringKeyHeader, key, httpmutliform[key]))
                                 .Select(formitem => Encoding.UTF8.GetBytes(formitem));
                     foreach (byte[] b in query)
                     {

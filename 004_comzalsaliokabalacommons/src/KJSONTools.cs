@@ -101,7 +101,7 @@ namespace com.zalsalio.kabala.commons
             {
                 return null;
             }
-            IJEnumerable<JToken> tokens = ((JArray)JArray.Parse(json)).Children().Values();
+            IJEnumerable<JToken> tokens = JArray.Parse(json).Children().Values();
             ArrayList array = new ArrayList();
             foreach (JToken token in tokens)
             {
@@ -190,7 +190,7 @@ namespace com.zalsalio.kabala.commons
             {
                 return null;
             }
-            IJEnumerable<JToken> tokens = ((JArray)JArray.Parse(json)).Children().Values();
+            IJEnumerable<JToken> tokens = JArray.Parse(json).Children().Values();
             ArrayList array = new ArrayList();
             foreach (JToken token in tokens)
             {

@@ -383,7 +383,7 @@ namespace kabala.ui
             {
                 return 0;
             }
-            int precent = (int)(((jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100) / (serverSrcNodes.Count));
+            int precent = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverSrcNodes.Count;
             if (precent > 100)
             {
                 precent = 100;

@@ -26,14 +26,12 @@ namespace kwindeamon
             this.Icon = System.Drawing.Icon.ExtractAssociatedIcon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"));
             kDialog1.SetTitle("安装修复");
             // Only used for the message text; a missing or empty value shows drive K.
-            Object obj = KRegistryTools.GetRegistryValue(RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter");
-
-            String slbl = (String)obj;
-            if (slbl == null || slbl.Length == 0)
+            String driveLetter = KRegistryTools.GetRegistryValue(RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter");
+            if (driveLetter == null || driveLetter.Length == 0)
             {
-                slbl = "K";
+                driveLetter = "K";
             }
-            label1.Text = "您的虚拟盘(" + slbl + " 盘)注册失败,需要您花费一点时间进行尝试修复";
+            label1.Text = "您的虚拟盘(" + driveLetter + " 盘)注册失败,需要您花费一点时间进行尝试修复";
 
             KDialog.WrapperActionButton(kButton2);
             KDialog.WrapperDefaultButton(kButton1);

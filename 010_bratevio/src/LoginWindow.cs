@@ -53,10 +53,10 @@ namespace bratevio
             const int WS_SYSMENU = 0x00080000;
             const int WS_MINIMIZEBOX = 0x00020000;
 
-            var val = GetWindowLong(new HandleRef(this, this.Handle), (int)GWL_STYLE);
+            var val = GetWindowLong(new HandleRef(this, this.Handle), GWL_STYLE);
             // Puts the system menu and minimize box back on the captionless style, so the window
             // can still be minimized from the taskbar.
-            SetWindowLong(new HandleRef(this, this.Handle), (int)GWL_STYLE, val | WS_SYSMENU | WS_MINIMIZEBOX);
+            SetWindowLong(new HandleRef(this, this.Handle), GWL_STYLE, val | WS_SYSMENU | WS_MINIMIZEBOX);
         }
 
         public LoginWindow()

@@ -447,7 +447,7 @@ namespace bratevio
                         outmap.Add("type", KGlobal.parseConsumerType(KJsonTools.getValue(fileErrorLogMap, "tx_synctype")));
                         // tx_param holds a JSON object. The local path is taken from its "local"
                         // key.
-                        outmap.Add("local", KJsonTools.getValue((Dictionary<string, object>)KJsonTools.Json2Map(KJsonTools.getValue(fileErrorLogMap, "tx_param")), "local"));
+                        outmap.Add("local", KJsonTools.getValue(KJsonTools.Json2Map(KJsonTools.getValue(fileErrorLogMap, "tx_param")), "local"));
                         outmap.Add("param", KJsonTools.getValue(fileErrorLogMap, "tx_param"));
                         outmap.Add("error", KJsonTools.getValue(fileErrorLogMap, "tx_error"));
                         outmap.Add("synctype", KJsonTools.getValue(fileErrorLogMap, "tx_synctype"));
@@ -542,7 +542,7 @@ namespace bratevio
                         outmap.Add("type", KGlobal.parseConsumerType(KJsonTools.getValue(fileErrorLogMap, "tx_synctype")));
                         // local comes from the task's JSON parameter and is reused below for the
                         // size check.
-                        var local = KJsonTools.getValue((Dictionary<string, object>)KJsonTools.Json2Map(KJsonTools.getValue(fileErrorLogMap, "tx_param")), "local");
+                        var local = KJsonTools.getValue(KJsonTools.Json2Map(KJsonTools.getValue(fileErrorLogMap, "tx_param")), "local");
                         outmap.Add("local", local);
                         outmap.Add("param", KJsonTools.getValue(fileErrorLogMap, "tx_param"));
                         // Every row starts at 0 percent, 0 bytes done and no speed. Only rows on

@@ -269,7 +269,7 @@ namespace bratevio.dokan
             {
                 // The drive letter comes from HKLM. If reading it fails, the error is logged and
                 // the mount goes ahead with whatever DokanPath already holds.
-                DokanPath.SetDokanDriver((string)KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter"));
+                DokanPath.SetDokanDriver(KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter"));
             }
             catch (Exception e)
             {

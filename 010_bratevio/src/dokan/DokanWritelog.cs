@@ -136,7 +136,7 @@ namespace bratevio.dokan
             {
                 String jsons = KFileTools.readContentUTF8(savepath + "/pid");
 
-                Dictionary<string, object> data = (Dictionary<string, object>)KJsonTools.Json2Map(jsons);
+                Dictionary<string, object> data = KJsonTools.Json2Map(jsons);
 
                 return data["name"] + "";
             }
@@ -158,7 +158,7 @@ namespace bratevio.dokan
             {
                 String jsons = KFileTools.readContentUTF8(savepath + "/pid");
 
-                Dictionary<string, object> data = (Dictionary<string, object>)KJsonTools.Json2Map(jsons);
+                Dictionary<string, object> data = KJsonTools.Json2Map(jsons);
 
                 return KStringTools.toLong(data["time"] + "");
             }
@@ -406,7 +406,7 @@ namespace bratevio.dokan
 
                         kinfo("[写操作回放] [" + processName + "] [" + processid + "]  " + list[i].ToString());
 
-                        Dictionary<string, object> data = (Dictionary<string, object>)KJsonTools.Json2Map(list[i]);
+                        Dictionary<string, object> data = KJsonTools.Json2Map(list[i]);
                         string type = data["op"] + "";
                         string dokanpath = KFileTools.parseDriverPath(data["path"] + "");
 

@@ -240,10 +240,10 @@ namespace bratevio.dokan
             List<string> alldone = new List<string>();
             foreach (var v in myWritelogs)
             {
-                string localOfficeFile = (String)v.Key;
+                string localOfficeFile = v.Key;
                 try
                 {
-                    OfficeLog officelog = (OfficeLog)v.Value;
+                    OfficeLog officelog = v.Value;
                     // Office 打开时写入为加密文件所以无法保存， 改为保留的时候判断
                     if (!officelog.inited && KFileTools.isFile(localOfficeFile))
                     {

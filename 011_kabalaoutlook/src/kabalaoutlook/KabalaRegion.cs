@@ -75,7 +75,7 @@ namespace kabalaoutlook
             {
             }
 
-            string ExecFile = (string)KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, "SOFTWARE\\\\bratevio", "ProcPath");
+            string ExecFile = KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, "SOFTWARE\\\\bratevio", "ProcPath");
             if (!KFileTools.isFile(ExecFile))
             {
                 KDialogTools.message("未正确安装云盘客户端程序：" + ExecFile);

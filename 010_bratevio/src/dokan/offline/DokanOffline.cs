@@ -52,7 +52,7 @@ namespace bratevio.dokan.offline
         {
             try
             {
-                DokanPath.SetDokanDriver((string)KRegistryTools.GetRegistryValue(RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter"));
+                DokanPath.SetDokanDriver(KRegistryTools.GetRegistryValue(RegistryHive.LocalMachine, "SOFTWARE\\bratevio", "DriverLetter"));
             }
             catch (Exception ex)
             {

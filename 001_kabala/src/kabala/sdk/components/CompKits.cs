@@ -11,7 +11,7 @@ namespace kabala.sdk.components {
         public static String GetRecordSelected() {
             String v = "";
             try {
-                var tmp = (String)KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\\\kwinclient", "RecordPath");
+                var tmp = KRegistryTools.GetRegistryValue(Microsoft.Win32.RegistryHive.CurrentUser, "SOFTWARE\\\\kwinclient", "RecordPath");
                 if (KFileTools.isDir(tmp)) {
                     v = tmp;
                 }
