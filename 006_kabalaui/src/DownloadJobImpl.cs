@@ -296,7 +296,6 @@ namespace kabala.ui
                 jobStat.srcpath = srcPath;
                 jobStat.destpath = destPath; 
                 logicPath = KFileTools.getName(srcPath);
-                string localdir = KFileTools.getParentPath(destPath);
                 setCurrentProgress(0, node.datasize,"0M/s");
                 if (KFileTools.isFile(destPath))
                 {

@@ -246,7 +246,6 @@ namespace kwindeamon
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_OperatingSystem");
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    System.Collections.IEnumerator it = queryObj.Properties.GetEnumerator();
 
                     ret = queryObj.Properties["Caption"].Value.ToString() + "(" + queryObj.Properties["BuildNumber"].Value.ToString() + ")";
                     break;

@@ -35,7 +35,6 @@ namespace kwindeamon
 
             KDialog.WrapperActionButton(kButton2);
             KDialog.WrapperDefaultButton(kButton1);
-            String sdokan = KCommonTools.getExeParentPath();
 
             Visible = false;
             ShowInTaskbar = true;
@@ -80,7 +79,6 @@ namespace kwindeamon
         /// <param name="e"></param>
         private void kButton2_Click(object sender, EventArgs e)
         {
-            string src_sys = KFileTools.parsePath(KCommonTools.getExeParentPath() + "/libraries/Dokan2/drivers/install.bat");
             string dokanRes = KFileTools.parsePath(KCommonTools.getExeParentPath() + "/libraries/Dokan2/drivers/dokan");
             InstallApis.Architecture machArc = InstallApis.ProcessArchitecture;
             restConsole();

@@ -204,7 +204,6 @@ namespace kwinhelper
             {
                 xProcess.StartInfo = myProcessStartInfo;
                 try { xProcess.Start(); } catch (Exception e) { KLogs.error(e); } // Mono cannot open a document in its program: the user opens it
-                string ext = KFileTools.getFileExt(this._cachefile);
 
                 long time = KTimeTools.GetUnixTime();
                 while (KTimeTools.GetUnixTime() - time <= 60000)
@@ -253,7 +252,6 @@ namespace kwinhelper
                     {
                         KLogs.error(e);
                         KLogs.info("KFS文件编辑客户端-文件递交异常", this._cachefile, e.Message);
-                        string title = string.Format(commons.KLanguage.getValue("k.title.edit.locked"), KFileTools.getName(_cachefile));
                         Tray.ShowErrorInfo(KFileTools.getName(_cachefile), e.Message);
 
 

@@ -358,7 +358,6 @@ namespace kwinhelper
                         Environment.Exit(0);
                         return;
                     }
-                    String downpath0 = KFileTools.getParentPath(downpaths[0]);
                     KabalaUI.LanuchDownload(workDir, downpaths);
 
                     addAttachmentsToMail(workDir);

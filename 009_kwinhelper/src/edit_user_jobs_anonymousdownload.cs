@@ -257,8 +257,6 @@ namespace kwinhelper
 				localpath = KFileTools.parsePath(this.localFolder + relpath);
 				this.jobStat.srcpath = serverpath;
 				this.jobStat.destpath = localpath;
-				string filename = KFileTools.getName(serverpath);
-				string parentpath = KFileTools.getParentPath(localpath);
 				this.setCurrentProgress(0L, node.datasize, "0M/s");
 				// An existing local file with the same MD5 as the server hash is counted as
 				// skipped and never asks the user.
@@ -787,10 +785,9 @@ namespace kwinhelper
 				string[] parameters = url.Substring(qmIndex + 1).Split("&".ToCharArray());
 				if (parameters != null)
 				{
-					string[] array = parameters;
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < parameters.Length; i++)
 					{
-						string ts = array[i];
+						string ts = parameters[i];
 						// Returns the first parameter whose name matches exactly, with "=" after
 						// it. The value is returned as-is and is not URL-decoded. For example,
 						// "a=1&ab=2" with "ab" gives "2".

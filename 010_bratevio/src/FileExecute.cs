@@ -157,7 +157,7 @@ namespace bratevio
         /// <returns></returns>
         public static FileJobResult execute(FileSyncDocument document,FileJobExecuteEvent evet, ProgressEventReportDelegate onReport,out Object sender)
         {
-            KLogs.info("FileExecute 执行开始", new object[] { document.ToString() });
+            KLogs.info("FileExecute 执行开始", document.ToString());
             FileExecuteResult executeResult = null;
             try
             {
@@ -197,7 +197,7 @@ namespace bratevio
                     throw new Exception("无法处理的操作:"+document.type);
                 }
                 //正常的话通知事件状态为Ok
-                KLogs.info("FileExecute 事件处理信息 "+ executeResult.result, new object[] {KJsonTools.ObjectToJson( executeResult.sender)});
+                KLogs.info("FileExecute 事件处理信息 "+ executeResult.result, KJsonTools.ObjectToJson( executeResult.sender));
                 ProgressEventArgs eventArgs = new ProgressEventArgs();
                 // The status is false only for Fail, so Skip and Retry are reported to the
                 // progress listener as success.
@@ -250,7 +250,7 @@ namespace bratevio
                 }
                 executeResult.result = FileJobResult.Fail;
                 executeResult.sender = e;
-                KLogs.info("FileExecute 执行异常", new object[] { document.id });
+                KLogs.info("FileExecute 执行异常", document.id);
                 KLogs.error(e);
             }
             // Only reached when the switch produced nothing and the catch did not run. With the
@@ -262,7 +262,7 @@ namespace bratevio
                 executeResult.sender = new Exception("不支持的操作:" + document.type);
             }
             sender = executeResult.sender;
-            KLogs.info("FileExecute 执行结束", new object[] { document.id });
+            KLogs.info("FileExecute 执行结束", document.id);
             return executeResult.result;
         }
         /// <summary>
@@ -290,7 +290,7 @@ namespace bratevio
                 //本地文件有效检测
                 if (!KFileTools.isFile(document.local))
                 {
-                    KLogs.info("ExecuteForUpload 执行上传-文件不存在", new object[] { document.ToString() });
+                    KLogs.info("ExecuteForUpload 执行上传-文件不存在", document.ToString());
                     result.result = FileJobResult.Skip;
                     return result;
                 }
@@ -305,7 +305,7 @@ namespace bratevio
                 if (evet != null)
                 {
                     if (!evet.OnExecuteUploadBefore(document,strict, out filemd5, out spacenode)) {
-                        KLogs.info("ExecuteForUpload 执行上传-外部不允许上传", new object[] { document.ToString() });
+                        KLogs.info("ExecuteForUpload 执行上传-外部不允许上传", document.ToString());
                         result.result = FileJobResult.Skip;
                         return result;
                     }

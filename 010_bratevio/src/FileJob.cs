@@ -363,13 +363,11 @@ namespace bratevio
         /// </summary>
         private static void initDocumentProgress(String id,String local,String space,long totalsize)
         {
-            String key = id;
             // 缓存已有相关信息则不再初始化
-            if (KCacheTools.containsMyCache(DocumentInJobProgress, key))
+            if (KCacheTools.containsMyCache(DocumentInJobProgress, id))
             {
                 return;
             }
-            Random rnd = new Random();
             Progress progress = new Progress();
             progress.local = KStringTools.ParsePath(local);
             progress.space = KStringTools.ParsePath(space);
@@ -383,7 +381,7 @@ namespace bratevio
             progress.speed = "";
             progress.status = Progress.STATUS_WAIT;
             progress.time = KTimeTools.GetUnixTime();
-            KCacheTools.setMyCache(DocumentInJobProgress, key, progress);
+            KCacheTools.setMyCache(DocumentInJobProgress, id, progress);
         }
     }
 }

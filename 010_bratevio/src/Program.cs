@@ -139,7 +139,7 @@ namespace bratevio
                     // or empty, so an existing registration is left as it is.
                     if (cobj == null || cobj.Length == 0)
                     {
-                        String HelperPath = String.Copy(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/kwinhelper/bin/kwinhelper.exe").Replace("/", "\\"));
+                        String HelperPath = KFileTools.parsePath(KCommonTools.getExeParentPath() + "/kwinhelper/bin/kwinhelper.exe").Replace("/", "\\");
                         KRegistryTools.SetRegistryValue(Microsoft.Win32.RegistryHive.ClassesRoot, "khelper", "", "URL:khelper Protocol");
                         KRegistryTools.SetRegistryValue(Microsoft.Win32.RegistryHive.ClassesRoot, "khelper", "URL Protocol", "\"" + HelperPath + "\"");
                         // The helper gets the full URL as one quoted argument through "%1".
@@ -196,8 +196,7 @@ namespace bratevio
                     // "SYSTEM". The name is used only for this log line.
                     foreach (ManagementObject obj in searcher.Get())
                     {
-                        ManagementBaseObject inPar = null;
-                        inPar = obj.GetMethodParameters("GetOwner");
+                        ManagementBaseObject inPar = obj.GetMethodParameters("GetOwner");
 
                         ManagementBaseObject mboGetOwner = obj.InvokeMethod("GetOwner", inPar, null);
                         currentname = mboGetOwner["User"].ToString();

@@ -517,8 +517,6 @@ namespace bratevio.dokan
             }
             KLogs.info("TryConvertLocalShortPath begin " + localpath);
 
-            String parentpath = localpath.getParentPath().ToMD5();
-            
             String spath = GetShortPath(localpath);
 
             if (movefile)

@@ -50,7 +50,7 @@ namespace bratevio.filesync
                             }
                             if (!flag)
                             {
-                                KLogs.info("清理无效的同步索引表", new string[] { str });
+                                KLogs.info("清理无效的同步索引表", str);
                                 KLeveldb.deleteDB(str);
                             }
                         }
@@ -59,7 +59,7 @@ namespace bratevio.filesync
             }
             catch (Exception exception)
             {
-                KLogs.error(exception, Array.Empty<object>());
+                KLogs.error(exception);
             }
         }
 
@@ -85,7 +85,7 @@ namespace bratevio.filesync
             }
             catch (Exception exception)
             {
-                KLogs.error(exception, new string[] { localpath });
+                KLogs.error(exception, localpath);
                 // On failure nothing is stored and "" is returned, so the next call tries again.
                 return "";
             }
@@ -108,7 +108,7 @@ namespace bratevio.filesync
             }
             catch (Exception exception)
             {
-                KLogs.error(exception, new string[] { localpath });
+                KLogs.error(exception, localpath);
             }
             return null;
         }
@@ -123,7 +123,7 @@ namespace bratevio.filesync
             }
             catch (Exception exception)
             {
-                KLogs.error(exception, new string[] { localpath });
+                KLogs.error(exception, localpath);
             }
         }
         public static void removeDirInfos(string localpath)
@@ -196,14 +196,14 @@ namespace bratevio.filesync
             }
             catch (Exception e)
             {
-                KLogs.error(e, new string[] { localpath });
+                KLogs.error(e, localpath);
                 // If the cache fails, the hash is computed straight from the file and is not
                 // cached.
                 try
                 {
                     return KFileTools.getMD5(localpath);
                 }
-                catch (Exception e1) { KLogs.error(e1, new string[] { localpath }); return ""; }
+                catch (Exception e1) { KLogs.error(e1, localpath); return ""; }
             }
         }
         #endregion

@@ -184,7 +184,6 @@ namespace kabala.sdk
 			{
 				return "";
 			}
-            long stime = KTimeTools.getJavaLongTime();
 			Dictionary<String, String> pHeader = null;
 
 			if (signture)
@@ -192,7 +191,7 @@ namespace kabala.sdk
                 pHeader = KabalaSignture.buildSigntureHeader("POST", url, payload);
 			}
 			
-            long stimes = KTimeTools.GetUnixTime();
+            long stime = KTimeTools.GetUnixTime();
             try{
 			    com.zalsalio.kabala.commons.KHttpResponse pHttpResponse = com.zalsalio.kabala.commons.KHttpClient.doPost(url, payload, pHeader, connectionTimeout, readTimeout);
 			    int statusCode = pHttpResponse.getStatusCode();
@@ -216,9 +215,9 @@ namespace kabala.sdk
                 {
                     String resp200 = pHttpResponse.getResponseString();
                     long etime = KTimeTools.GetUnixTime();
-                    if ((etime - stimes) > KHttpSignture.HttpLongTime)
+                    if ((etime - stime) > KHttpSignture.HttpLongTime)
                     {
-                        GetLogger().kinfo("POST LONG TIME " + Uri.UnescapeDataString(url), Uri.UnescapeDataString(KJsonTools.Map2Json(payload)), (etime - stimes));
+                        GetLogger().kinfo("POST LONG TIME " + Uri.UnescapeDataString(url), Uri.UnescapeDataString(KJsonTools.Map2Json(payload)), (etime - stime));
                     }
                     return resp200;
                 }

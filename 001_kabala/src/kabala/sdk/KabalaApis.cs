@@ -120,7 +120,7 @@ namespace kabala.sdk
             payload.Add("dirpath",  Uri.EscapeDataString(dirpath));
             payload.Add("paths", Uri.EscapeDataString(torespaths));
             payload.Add("versionable", versionable.ToString());
-            string result = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
+            KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
             return true;
         }
         /**

@@ -433,7 +433,7 @@ namespace kabala.sdk
             String rdata = KHttpSignture.DoPost(apiurl, paraMap, true);
             // The parse result is discarded; the call is kept so that an error response raises an
             // exception.
-            String result = ResponseJSON.toDataString(rdata);//json转换
+            ResponseJSON.toDataString(rdata);//json转换
             return true;
         }
 
@@ -457,7 +457,7 @@ namespace kabala.sdk
             // against each other.
             String apiurl = KabalaSession.parseSpaceApiOfSpath(srcpathsList[0]);
             String rdata = KHttpSignture.DoPost(apiurl, paraMap, true);
-            String result = ResponseJSON.toDataString(rdata);//json转换
+            ResponseJSON.toDataString(rdata);//json转换
             return true;
         }
 
@@ -506,7 +506,7 @@ namespace kabala.sdk
             String apiurl = KabalaSession.getEndpoint() + "/kabala";
 
             String rdata = KHttpSignture.DoPost(apiurl, paraMap, true);
-            String result = ResponseJSON.toDataString(rdata);//json转换
+            ResponseJSON.toDataString(rdata);//json转换
             return true;
         }
 

@@ -49,7 +49,7 @@ namespace bratevio.dokan.offline
                 try{
                     fsctrl.AfterCreateDriectory(context, dokanpath);
                 } catch (Exception e) {
-                    com.zalsalio.kabala.commons.KLogs.error(e, new object[] { dokanpath });
+                    com.zalsalio.kabala.commons.KLogs.error(e, dokanpath);
                 }
             }
 

@@ -302,7 +302,6 @@ namespace kabala.sdk.components
 		void Item_rename_Click(object sender, EventArgs e)
 		{
 		   TreeNode selectNode = this.getSelectNode();
-			String parentPath = selectNode.Name;
 			String oldname = selectNode.Text;
 			
 			MyInputDialog dialog = new MyInputDialog("重命名","请输入新名称：",oldname);
@@ -526,7 +525,6 @@ namespace kabala.sdk.components
 		private void addDirNode(TreeNode pNode,Spacenode node,Int32 imageIndex)
 		{
 			string path = node.path;
-			String temp = Path.GetFileName(path);
 			TreeNode smallNode = new TreeNode(getshowname(node));
 			
 			smallNode.Name = path;
@@ -551,7 +549,6 @@ namespace kabala.sdk.components
 		{
 			string path = node.path;
 			
-			string temp = Path.GetFileName(path);
 			string ext = Path.GetExtension(path);
 			
 			

@@ -203,7 +203,6 @@ namespace kabala.sdk.components
 				    	KLogs.info("[ProcessWindow] 传输被外部终止",m_localpath,m_downloadurl,l_size);
 				    	DialogResult = DialogResult.Abort;
 				    }else {
-				    	long filesize =KFileTools.getFileSize(m_localpath);
 							progressUI.Value=100;
 							DialogResult = DialogResult.OK;
 				    }

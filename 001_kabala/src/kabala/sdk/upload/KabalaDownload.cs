@@ -195,7 +195,6 @@ namespace kabala.sdk.upload
 					pStream = new ProgressStream(pRemoteStream, 0, datasize - start);
 					pStream.BytesRead += pdelegate;
 					
-					Stream fileWriter;
 					
 					// 续传文件追加模式
 					if (start > 0)
@@ -209,7 +208,6 @@ namespace kabala.sdk.upload
                         pFileStream = new FileStream(tmpfilepath, FileMode.OpenOrCreate);
 					}
 					
-					fileWriter = pFileStream;
 
 					// 读取远端数据到本地缓存文件
                     int downloadbuf = 1024 * 1024;// 1MB
@@ -226,7 +224,7 @@ namespace kabala.sdk.upload
 							return DOWNLOAD_ABORT;
 						}
 						
-						fileWriter.Write(buffer, 0, length);
+						pFileStream.Write(buffer, 0, length);
 					}
 				}
                 catch (Exception ex)
