@@ -402,12 +402,12 @@ namespace bratevio {
             var errmsg = "";
             localPath = KStringTools.ParsePath(localPath);
             try {
-                var testEntityData = FileSyncDatabase.QueryFileSyncFromPath(localPath);
-                if (testEntityData != null && testEntityData.Count > 0) {
+                var existing = FileSyncDatabase.QueryFileSyncFromPath(localPath);
+                if (existing != null && existing.Count > 0) {
                     if (id == null || id.Length == 0) {
                         throw new Exception("本地目录已存在同步任务");
                     }
-                    if (!id.Equals(testEntityData["pk_id"].ToString(), StringComparison.CurrentCultureIgnoreCase)) {
+                    if (!id.Equals(existing["pk_id"].ToString(), StringComparison.CurrentCultureIgnoreCase)) {
                         throw new Exception("本地目录已存在同步任务");
                     }
                 }

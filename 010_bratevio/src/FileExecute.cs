@@ -28,7 +28,7 @@ namespace bratevio
         /// Shows the tray balloon for a finished job. It does nothing when the document asks for no
         /// tray, or when the upload result in the data is a skip.
         /// </summary>
-        private static void ShowTryMessage(FileSyncDocument document, FileJobResult result,Object data)
+        private static void ShowTrayMessage(FileSyncDocument document, FileJobResult result,Object data)
         {
             if (!document.showTray)
             {
@@ -211,7 +211,7 @@ namespace bratevio
                 // skipped.
                 evet.OnJobFinish(document, executeResult.result, executeResult.sender);
 
-                ShowTryMessage(document, executeResult.result, executeResult.sender);
+                ShowTrayMessage(document, executeResult.result, executeResult.sender);
                 // Cached drive entries are cleared after every outcome, including Skip and Fail,
                 // so the drive re-reads the cloud state. Renames and moves clear both the old and
                 // the new path.

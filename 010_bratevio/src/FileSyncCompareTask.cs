@@ -314,21 +314,19 @@ namespace bratevio
                 {
                     int index = 0;
                     List<FileSyncDocument> donotdolist = new List<FileSyncDocument>();
-                    foreach (String spacepath in BothFiles)
+                    foreach (String localpath in BothFiles)
                     {
                         index++;
-                        String localpath = com.zalsalio.kabala.commons.KFileTools.parsePath(space + '/' + spacepath.Substring(local.Length));
-                        // BothFiles holds local paths, so here spacepath is the local path and
-                        // localpath the cloud one; the calls below take them in that order.
-                        kabala.sdk.bean.Spacenode spaceNode = stat.GetSpaceNodeInLeveldb(localpath);
-                        ConsumerType compareType = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload,spacepath, localpath, spaceNode);
+                        String spacepath = com.zalsalio.kabala.commons.KFileTools.parsePath(space + '/' + localpath.Substring(local.Length));
+                        kabala.sdk.bean.Spacenode spaceNode = stat.GetSpaceNodeInLeveldb(spacepath);
+                        ConsumerType compareType = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload,localpath, spacepath, spaceNode);
                         if (compareType == ConsumerType.DownloadFile)
                         {
-                        FileSyncDocument document = new FileSyncDocument(spacepath, localpath, ConsumerType.OnlyDownloadFile);
+                        FileSyncDocument document = new FileSyncDocument(localpath, spacepath, ConsumerType.OnlyDownloadFile);
                         localtasklist.Add(document);
-                        kinfo("[下载同步]-添加双边文件下载索引[" + index + "]", spacepath, localpath);
+                        kinfo("[下载同步]-添加双边文件下载索引[" + index + "]", localpath, spacepath);
                         }else {
-                            FileSyncDocument document = new FileSyncDocument(spacepath, localpath, ConsumerType.Continue);
+                            FileSyncDocument document = new FileSyncDocument(localpath, spacepath, ConsumerType.Continue);
                             donotdolist.Add(document);
                         }
                     }

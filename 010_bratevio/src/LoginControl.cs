@@ -209,10 +209,10 @@ namespace bratevio
                 try
                 {
                     //获取机器码
-                    string[] mincAddresses = KCommonTools.GetMacAddress();
+                    string[] macAddresses = KCommonTools.GetMacAddress();
 
                     // serverPassword is RSA-encrypted when the server published a key.
-                    Session user = KabalaLogin.loginbypasswd(serverAddress, username, serverPassword, mincAddresses);
+                    Session user = KabalaLogin.loginbypasswd(serverAddress, username, serverPassword, macAddresses);
                     KLogs.info("用户自动重连成功" ,username);
 
                     // The new session is stored so that the next renew can reuse it.
@@ -420,7 +420,7 @@ namespace bratevio
                 }
 
                 //获取机器码
-                string[] mincAddresses = KCommonTools.GetMacAddress();
+                string[] macAddresses = KCommonTools.GetMacAddress();
 
 
                 //直连登陆
@@ -428,7 +428,7 @@ namespace bratevio
                 try
                 {
                     KLogs.info("Login by " + serverAddress);
-                    session = KabalaLogin.loginbypasswd(serverAddress, username, serverPassword, mincAddresses);
+                    session = KabalaLogin.loginbypasswd(serverAddress, username, serverPassword, macAddresses);
                 }
                 catch (Exception e) {
                     KLogs.error(e);
@@ -440,7 +440,7 @@ namespace bratevio
                         if (!serverAddress.Equals(endpoint))
                         {
                             KLogs.info("Login Two  "+ endpoint);
-                            session = KabalaLogin.loginbypasswd(endpoint, username, serverPassword, mincAddresses);
+                            session = KabalaLogin.loginbypasswd(endpoint, username, serverPassword, macAddresses);
                             serverAddress = endpoint;
                         }
                         else {

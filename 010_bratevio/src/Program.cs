@@ -224,10 +224,10 @@ namespace bratevio
             try
             {
                 //判断守护是否在运行,如果在运行,想云盘客户端发送消息;
-                String daomonIpcName = KWinSession.ParseSessionIpcUrl("ipc://bratevio/defaultService");
-                KLogs.info("云盘管道检测开始", daomonIpcName);
-                IPCDefaultService daemonIpc = (IPCDefaultService)Activator.GetObject(typeof(IPCDefaultService), daomonIpcName);
-                daemonIpc.doOpenYunpan();
+                String ipcService = KWinSession.ParseSessionIpcUrl("ipc://bratevio/defaultService");
+                KLogs.info("云盘管道检测开始", ipcService);
+                IPCDefaultService ipc = (IPCDefaultService)Activator.GetObject(typeof(IPCDefaultService), ipcService);
+                ipc.doOpenYunpan();
                 KLogs.info("云盘管道已打开激活云盘窗口, 本次启动结束");
             }
             catch (Exception e)
@@ -412,15 +412,15 @@ namespace bratevio
                 // The channel is released before the new process starts, so that process can
                 // register the same IPC name.
                 shutdownIPC();
-                Process Process1 = new Process();
-                Process1.StartInfo.CreateNoWindow = true;
-                Process1.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                Process1.StartInfo.WorkingDirectory = KCommonTools.getExeParentPath();
-                Process1.StartInfo.FileName = "bratevio.exe";
+                Process process = new Process();
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.WorkingDirectory = KCommonTools.getExeParentPath();
+                process.StartInfo.FileName = "bratevio.exe";
                 // The "restart" argument makes CheckStartupCommand set startupOnRestart, so the
                 // new process tries to log in again without the dialog.
-                Process1.StartInfo.Arguments = " restart ";
-                Process1.Start();
+                process.StartInfo.Arguments = " restart ";
+                process.Start();
                 KCommonTools.exit();
             }
             catch (Exception e)

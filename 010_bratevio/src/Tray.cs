@@ -81,7 +81,6 @@ namespace bratevio {
             };
             trayMenu.Items.Add(driveritem);
             ToolStripSeparator 分割线two = new ToolStripSeparator();
-            ToolStripSeparator exps = new ToolStripSeparator();
             trayMenu.Items.Add(分割线two);
             ToolStripItem tool_log = new ToolStripMenuItem();
             tool_log.Text = commons.KLanguage.getValue("k.exportlog");
@@ -388,7 +387,7 @@ namespace bratevio {
         /// Access key of the session the web window was opened for; a different key means another
         /// login, so the window is rebuilt.
         /// </summary>
-        private static string laskAccesskeyid = "";
+        private static string lastAccesskeyid = "";
         private static object weblock = new object();
         public static void openWebClient(){
             // Marshalled to the main window's UI thread via BeginInvoke, so this may be called
@@ -399,7 +398,7 @@ namespace bratevio {
             string title =  commons.KLanguage.getValue("k.drivername");
             // A window from an earlier session is closed and disposed so the portal is not shown
             // with stale login state.
-            if(!KStringTools.eq(laskAccesskeyid,kabala.sdk.KabalaSession.getAccesskeyid())&&webclient!=null){
+            if(!KStringTools.eq(lastAccesskeyid,kabala.sdk.KabalaSession.getAccesskeyid())&&webclient!=null){
                 webclient.Close();
                 webclient.Dispose();
                 webclient = null;
@@ -414,7 +413,7 @@ namespace bratevio {
                 // The URL and access key are read together so the recorded key matches the page
                 // being loaded.
                 string url = KabalaSession.getEndpoint() + "/main/index.html";
-                laskAccesskeyid = KabalaSession.getAccesskeyid();
+                lastAccesskeyid = KabalaSession.getAccesskeyid();
                 webclient = new Webview(title, url,closing,null,null);
                 webclient.ShowInTaskbar = true;
                 webclient.Show();

@@ -534,21 +534,21 @@ namespace bratevio
                 var list = FileSyncTask.getSyncTask(start, pagesize);
                 if ((list != null) && (list.Count > 0))
                 {
-                    foreach (var fileErrorLogMap in list)
+                    foreach (var taskMap in list)
                     {
                         var outmap = new Dictionary<string, object>();
-                        outmap.Add("id", KJsonTools.getValue(fileErrorLogMap, "pk_id"));
-                        outmap.Add("time", KTimeTools.formatDateTime(KTimeTools.javaLongTime2DateTime(KStringTools.toLong(KJsonTools.getValue(fileErrorLogMap, "l_time")))));
-                        outmap.Add("type", KGlobal.parseConsumerType(KJsonTools.getValue(fileErrorLogMap, "tx_synctype")));
+                        outmap.Add("id", KJsonTools.getValue(taskMap, "pk_id"));
+                        outmap.Add("time", KTimeTools.formatDateTime(KTimeTools.javaLongTime2DateTime(KStringTools.toLong(KJsonTools.getValue(taskMap, "l_time")))));
+                        outmap.Add("type", KGlobal.parseConsumerType(KJsonTools.getValue(taskMap, "tx_synctype")));
                         // local comes from the task's JSON parameter and is reused below for the
                         // size check.
-                        var local = KJsonTools.getValue(KJsonTools.Json2Map(KJsonTools.getValue(fileErrorLogMap, "tx_param")), "local");
+                        var local = KJsonTools.getValue(KJsonTools.Json2Map(KJsonTools.getValue(taskMap, "tx_param")), "local");
                         outmap.Add("local", local);
-                        outmap.Add("param", KJsonTools.getValue(fileErrorLogMap, "tx_param"));
+                        outmap.Add("param", KJsonTools.getValue(taskMap, "tx_param"));
                         // Every row starts at 0 percent, 0 bytes done and no speed. Only rows on
                         // the first page get live values, below.
                         outmap.Add("percent", 0);
-                        var isfile = KGlobal.isFile(KJsonTools.getValue(fileErrorLogMap, "tx_synctype"));
+                        var isfile = KGlobal.isFile(KJsonTools.getValue(taskMap, "tx_synctype"));
                         // A size is shown only when the type is a file and the file exists
                         // locally. For a 2048-byte file the text is
                         // "formatSize(0)/formatSize(2048)".

@@ -246,9 +246,9 @@ namespace bratevio.dokan
                 // returns any text.
                 string uname = KabalaApis.getUidName(onlineNode.lockuser);
                 string ctime = KabalaSession.formatShowTime(onlineNode.locktime);
-                string sendum = uname;
-                if (ctime.Length > 0) { sendum += "("+ctime+")"; }
-                KDialogTools.Warn(String.Format(KLanguage.getValue("e.1021"),sendum), KLanguage.getValue("k.msgremind"));
+                string lockholder = uname;
+                if (ctime.Length > 0) { lockholder += "("+ctime+")"; }
+                KDialogTools.Warn(String.Format(KLanguage.getValue("e.1021"),lockholder), KLanguage.getValue("k.msgremind"));
             }
             else if (lockStatus.Equals(DokanFile.LockStatus.None))
             {//ready to locked
@@ -397,9 +397,9 @@ namespace bratevio.dokan
             {
                 string uname = KabalaApis.getUidName(onlineNode.lockuser);
                 string ctime = KabalaSession.formatShowTime(onlineNode.locktime);
-                string sendum = uname;
-                if (ctime.Length > 0) { sendum += "(" + ctime + ")"; }
-                KDialogTools.Warn(String.Format(KLanguage.getValue("e.1021"), sendum), KLanguage.getValue("k.msgremind"));
+                string lockholder = uname;
+                if (ctime.Length > 0) { lockholder += "(" + ctime + ")"; }
+                KDialogTools.Warn(String.Format(KLanguage.getValue("e.1021"), lockholder), KLanguage.getValue("k.msgremind"));
             }
             else if (lockStatus.Equals(DokanFile.LockStatus.None))
             {

@@ -143,7 +143,7 @@ namespace bratevio.dokan
         /// </summary>
         public static bool isRuningCoreService()
         {
-            bool tempsvs = false;
+            bool running = false;
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController svs in services)
             {
@@ -153,12 +153,12 @@ namespace bratevio.dokan
                 {
                     if (svs.Status.ToString().ToLower().Equals("running"))
                     {
-                        tempsvs = true;
+                        running = true;
                         break;
                     }
                 }
             }
-            return tempsvs;
+            return running;
         }
 
         /// <summary>
@@ -372,8 +372,8 @@ namespace bratevio.dokan
             }).Start();
             // waitfor init
             int maxWaitingTime = 5000;
-            long bz = KTimeTools.GetUnixTime();
-            while ((KTimeTools.GetUnixTime() - bz) <= maxWaitingTime)
+            long start = KTimeTools.GetUnixTime();
+            while ((KTimeTools.GetUnixTime() - start) <= maxWaitingTime)
             {
                 // On Windows 7 a mount error returns quietly without the hooks and cache cleanup
                 // below. On later systems it is rethrown to the caller.
@@ -447,10 +447,10 @@ namespace bratevio.dokan
             {
                 startInfo.Verb = "runas";
             }
-            Process exep = Process.Start(startInfo);
-            exep.WaitForExit();
-            KLogs.info("Admin Install Driver Code  " + exep.ExitCode);
-            exep.Dispose();
+            Process process = Process.Start(startInfo);
+            process.WaitForExit();
+            KLogs.info("Admin Install Driver Code  " + process.ExitCode);
+            process.Dispose();
         }
 
         /// <summary>

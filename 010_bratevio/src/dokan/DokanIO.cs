@@ -849,10 +849,10 @@ namespace bratevio.dokan
         {
             // 3 days in milliseconds, 259200000; only files last touched before then are
             // considered.
-            long day = 3 * 24 * 3600 * 1000;
-            long dtime15 = KTimeTools.GetUnixTime() - day;
+            long threeDays = 3 * 24 * 3600 * 1000;
+            long cutoff = KTimeTools.GetUnixTime() - threeDays;
 
-            List<KFileTools.LFileNode> outtimes = KFileTools.FindDirectoryChildren(cachedir, false, true, dtime15);
+            List<KFileTools.LFileNode> outtimes = KFileTools.FindDirectoryChildren(cachedir, false, true, cutoff);
             if (outtimes == null || outtimes.Count <= 0)
                 return;
 
@@ -900,8 +900,8 @@ namespace bratevio.dokan
                             {
                                 FileInfo jinfo = new FileInfo(localpath);
                                 long mdatetime = KTimeTools.GetUnixTime(jinfo.LastWriteTime);
-                                long dtime13 = KTimeTools.GetUnixTime() - day * 5;
-                                if (mdatetime > dtime13)
+                                long imageCutoff = KTimeTools.GetUnixTime() - threeDays * 5;
+                                if (mdatetime > imageCutoff)
                                 {
                                     continue;
                                 }

@@ -955,12 +955,12 @@ namespace bratevio.dokan
                     if(IsRedoWriteLog(pid)) continue;
 
 
-                    int pidd = KStringTools.toInt(pid);
+                    int processId = KStringTools.toInt(pid);
 
                     Process _process = null;
                     try
                     {
-                        _process = Process.GetProcessById(pidd);
+                        _process = Process.GetProcessById(processId);
                     }
                     catch (Exception)
                     {
@@ -975,23 +975,23 @@ namespace bratevio.dokan
                     {
 
 
-                        String pname = DokanProcess.GetProcessName(pidd);
+                        String pname = DokanProcess.GetProcessName(processId);
 
-                        if(DokanProcess.IsWindowsExplorer(pidd) || DokanProcess.IsBrateVio(pname) || DokanProcess.IsWebbrowser(pidd))
+                        if(DokanProcess.IsWindowsExplorer(processId) || DokanProcess.IsBrateVio(pname) || DokanProcess.IsWebbrowser(processId))
                         {
                             //检查多文档锁合体
-                            if (checkWritelogTimeout(pidd + "", 30))
+                            if (checkWritelogTimeout(processId + "", 30))
                             {
                                 //处理
-                                KLogs.info("[写操作恢复] 常驻进程日志恢复处理开始 " + pidd + "[" + pname + "]");
+                                KLogs.info("[写操作恢复] 常驻进程日志恢复处理开始 " + processId + "[" + pname + "]");
                                 BeginWritelogRedo(pid);
-                                KLogs.info("[写操作恢复] 常驻进程日志恢复处理结束 " + pidd + "[" + pname + "]");
+                                KLogs.info("[写操作恢复] 常驻进程日志恢复处理结束 " + processId + "[" + pname + "]");
                             }
                             continue;
                         }
 
 
-                        String logname = GetWriteLogProcessName(pidd + "");
+                        String logname = GetWriteLogProcessName(processId + "");
 
 
 
@@ -1009,10 +1009,10 @@ namespace bratevio.dokan
 
                                 //搜索子进程创建
                                 int cpid = 0;
-                                if (!DokanProcess.FindCreatedChildProcess("acad", pidd, out cpid))
+                                if (!DokanProcess.FindCreatedChildProcess("acad", processId, out cpid))
                                 {
 
-                                    kinfo("[写操作恢复] 子进程未释放 " + pidd + "[" + pname + "] 包含子进程 " + cpid + "[" + KCommonTools.getPidName(cpid) + "]");
+                                    kinfo("[写操作恢复] 子进程未释放 " + processId + "[" + pname + "] 包含子进程 " + cpid + "[" + KCommonTools.getPidName(cpid) + "]");
                                     continue;
                                 }
 
@@ -1079,7 +1079,7 @@ namespace bratevio.dokan
 
 
                                     //文档存在依赖关系相互影响的情况
-                                    if (DokanWritelogDefendOfRevit.isRuning(pidd))
+                                    if (DokanWritelogDefendOfRevit.isRuning(processId))
                                     {
                                         KLogs.info("[写操作恢复] Revit由守卫处理");
                                         continue;
@@ -1113,8 +1113,8 @@ namespace bratevio.dokan
 
                                     string cachepath = DokanPath.PickCachePath(localpath);
 
-                                    KLogs.info("[写操作恢复] 单进程多文档释放 ", pidd, pname, cachepath, msgs[j]);
-                                    AsyncUploadFromCacheWithCheckLock(pidd, cachepath, msgs[j], true, DokanProcess.GetProcessName(pidd));
+                                    KLogs.info("[写操作恢复] 单进程多文档释放 ", processId, pname, cachepath, msgs[j]);
+                                    AsyncUploadFromCacheWithCheckLock(processId, cachepath, msgs[j], true, DokanProcess.GetProcessName(processId));
 
 
                                     isupdate = true;
@@ -1128,8 +1128,8 @@ namespace bratevio.dokan
                             // file.
                             if (isupdate)
                             {
-                                KLogs.info("[写操作恢复] 单进程多文档重置文件锁信息 ", pidd, pname, KJsonTools.ObjectToJson(locks));
-                                RestWriteLogLockFiles(pidd + "", locks.ToArray());
+                                KLogs.info("[写操作恢复] 单进程多文档重置文件锁信息 ", processId, pname, KJsonTools.ObjectToJson(locks));
+                                RestWriteLogLockFiles(processId + "", locks.ToArray());
                             }
                             locks.Clear();
                             locks = null;

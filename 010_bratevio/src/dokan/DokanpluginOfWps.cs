@@ -19,9 +19,9 @@ namespace bratevio.dokan
                 {
                     return;
                 }
-                string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
-                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved.Remove(keyy); }
-                KLogs.info("wpspdf_reset " + keyy);
+                string key = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
+                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved.Remove(key); }
+                KLogs.info("wpspdf_reset " + key);
             }
             catch (Exception ex)
             {
@@ -49,9 +49,9 @@ namespace bratevio.dokan
                 {
                     return;
                 }
-                string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
+                string key = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
                
-                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved[keyy] = ""; }
+                lock (wpspdf_SavingRemoved) { wpspdf_SavingRemoved[key] = ""; }
             }
             catch (Exception ex)
             {
@@ -76,8 +76,8 @@ namespace bratevio.dokan
                     return false;
                 }
 
-                string keyy = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
-                lock (wpspdf_SavingRemoved) { return wpspdf_SavingRemoved.ContainsKey(keyy); }
+                string key = context.processId + "_" + KFileTools.parseDriverPath(dokanpath);
+                lock (wpspdf_SavingRemoved) { return wpspdf_SavingRemoved.ContainsKey(key); }
             }
             catch (Exception ex)
             {

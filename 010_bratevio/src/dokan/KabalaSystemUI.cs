@@ -584,15 +584,15 @@ namespace bratevio.dokan
                         DokanFile.CleanFileCache(spacepaths[i]);
                     }
                     DokanFile.CleanFileCache(destPath);
-                    var s0 = DokanPath.ParseVirtualFromSpace(destPath);
-                    var s1 = DokanPath.ParseVirtualFromSpace(spacepaths[0]);
+                    var destVirtual = DokanPath.ParseVirtualFromSpace(destPath);
+                    var sourceVirtual = DokanPath.ParseVirtualFromSpace(spacepaths[0]);
                    
-                    // Both the source and destination folders and their parents are refreshed. s1
-                    // comes from spacepaths[0] only.
-                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(s0);
-                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(KFileTools.getParentPath(s0));
-                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(s1);
-                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(KFileTools.getParentPath(s1));
+                    // Both the source and destination folders and their parents are refreshed.
+                    // sourceVirtual comes from spacepaths[0] only.
+                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(destVirtual);
+                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(KFileTools.getParentPath(destVirtual));
+                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(sourceVirtual);
+                    bratevio.driversystem.hook.HookWatcher.RefershExpolorerWindow(KFileTools.getParentPath(sourceVirtual));
                 }))
                 { IsBackground = true }.Start();
 

@@ -197,9 +197,9 @@ namespace bratevio.filesync
             {
                 // 2592000000 ms is 30 days (30 × 86 400 000), so errors older than 30 days are
                 // deleted.
-                long l = KTimeTools.GetUnixTime() - 2592000000L;
+                long cutoff = KTimeTools.GetUnixTime() - 2592000000L;
                 string sql = "delete from k_sync_errors where l_time <= @1";
-                KDatabase.execute("k_sync_errors", sql, l);
+                KDatabase.execute("k_sync_errors", sql, cutoff);
             }
             catch (Exception e)
             {

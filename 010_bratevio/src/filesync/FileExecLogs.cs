@@ -123,9 +123,9 @@ namespace bratevio.filesync
             {
                 // 2592000000 is 30 × 86,400,000, the number of milliseconds in 30 days. Rows whose
                 // l_time is at or before this cutoff are deleted.
-                long y30 = KTimeTools.GetUnixTime() - 2592000000;
+                long cutoff = KTimeTools.GetUnixTime() - 2592000000;
                 string sql = "delete from k_exec_logs where l_time <= @1";
-                KDatabase.execute("k_exec_logs", sql, new object[] { y30 });
+                KDatabase.execute("k_exec_logs", sql, new object[] { cutoff });
             }
             catch (Exception e) { KLogs.error(e); }
         }

@@ -66,11 +66,11 @@ namespace bratevio.dokan.offline
                 "请在磁盘管理器更换磁盘驱动器号后使用本程序.", "错误提示");
                 return;
             }
-            Exception tscanlocaletf = null;
+            Exception mountError = null;
             // Mounting blocks this thread until the file system closes, so it runs on its own
             // thread. The per-account database locations must be set before the file system is
             // built.
-            Thread tscanlocalet = new Thread(delegate ()
+            Thread mountThread = new Thread(delegate ()
             {
                 KUserProfile.SetUserAccount(userid);
                 Environment.SetEnvironmentVariable("leveldb.data.home", KUserProfile.GetAccountLevelDbHome());
@@ -135,21 +135,21 @@ namespace bratevio.dokan.offline
                 catch (Exception ex)
                 {
                     KLogs.error(ex);
-                    tscanlocaletf = ex;
+                    mountError = ex;
                 }
             });
-            tscanlocalet.Start();
+            mountThread.Start();
             // Waits up to 10000 time units, polling every 100 ms, for the drive letter to appear.
             int wait_time = 10000;
             long start_time = KTimeTools.GetUnixTime();
             while ((KTimeTools.GetUnixTime() - start_time) <= wait_time)
             {
                 // A failed mount (set by the thread above) ends the wait at once.
-                if (tscanlocaletf != null)
+                if (mountError != null)
                 {
                     if (!DokanWin7sp1.detectWindows7())
                     {
-                        throw tscanlocaletf;
+                        throw mountError;
                     }
                     return;
                 }
