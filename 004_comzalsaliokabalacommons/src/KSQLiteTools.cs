@@ -21,12 +21,12 @@ namespace com.zalsalio.kabala.commons {
         /// SQLite creates a new file there on first open.
         /// </summary>
         private static SQLiteConnection getConnection(string dbname) {
-            string pX = dbname;
+            string path = dbname;
             if(!KFileTools.isFile(dbname)) {
-                pX = Environment.CurrentDirectory + "/" + dbname;
+                path = Environment.CurrentDirectory + "/" + dbname;
             }
 
-            SQLiteConnection con = new SQLiteConnection("Data Source=" + pX);
+            SQLiteConnection con = new SQLiteConnection("Data Source=" + path);
             con.Open();
 
             return con;
@@ -68,18 +68,18 @@ namespace com.zalsalio.kabala.commons {
         public static int countQuery(String dbname, String sql) {
             lock(objectlock) {
                 SQLiteConnection con = null;
-                SQLiteDataReader pR = null;
+                SQLiteDataReader reader = null;
                 try {
                     con = getConnection(dbname);
-                    SQLiteCommand selectCommand = new SQLiteCommand(sql, con);
-                    return selectCommand.ExecuteNonQuery();
+                    SQLiteCommand command = new SQLiteCommand(sql, con);
+                    return command.ExecuteNonQuery();
                 }
                 catch(Exception e) {
                     KLogs.error(e, sql);
                 }
                 finally {
-                    if(pR != null) {
-                        pR.Close();
+                    if(reader != null) {
+                        reader.Close();
                     }
                     if(con != null) {
                         con.Close();
@@ -121,8 +121,8 @@ namespace com.zalsalio.kabala.commons {
 
                     sb.Append(" )");
 
-                    SQLiteCommand selectCommand = new SQLiteCommand(sb.ToString(), con);
-                    selectCommand.ExecuteNonQuery();
+                    SQLiteCommand command = new SQLiteCommand(sb.ToString(), con);
+                    command.ExecuteNonQuery();
                 }
                 catch(Exception e) {
                     KLogs.error(e, sb);
@@ -142,24 +142,24 @@ namespace com.zalsalio.kabala.commons {
         public static string[][] execuQuery(String dbname, String sql) {
             lock(objectlock) {
                 SQLiteConnection con = null;
-                SQLiteDataReader pR = null;
+                SQLiteDataReader reader = null;
 
                 try {
                     con = getConnection(dbname);
                     SQLiteCommand selectCommand = new SQLiteCommand(sql, con);
-                    pR = selectCommand.ExecuteReader();
-                    if(!pR.HasRows) {
+                    reader = selectCommand.ExecuteReader();
+                    if(!reader.HasRows) {
                         return null;
                     }
-                    int fieldCount = pR.FieldCount;
+                    int fieldCount = reader.FieldCount;
                     ArrayList array = new ArrayList();
-                    while(pR.Read()) {
+                    while(reader.Read()) {
                         String[] data = new String[fieldCount];
                         for(int i = 0; i < fieldCount; i++) {
                             try {
                                 // A cell that fails to convert stays null in its row, and the
                                 // other columns are still read.
-                                data[i] = pR.GetValue(i).ToString();
+                                data[i] = reader.GetValue(i).ToString();
                             }
                             catch(Exception ex) {
                                 KLogs.error(ex, sql);
@@ -180,8 +180,8 @@ namespace com.zalsalio.kabala.commons {
                     KLogs.error(e, sql);
                 }
                 finally {
-                    if(pR != null) {
-                        pR.Close();
+                    if(reader != null) {
+                        reader.Close();
                     }
                     if(con != null) {
                         con.Close();
@@ -198,25 +198,25 @@ namespace com.zalsalio.kabala.commons {
         public static List<Dictionary<String, Object>> execuQueryJSON(String dbname, String sql) {
             lock(objectlock) {
                 SQLiteConnection con = null;
-                SQLiteDataReader pR = null;
+                SQLiteDataReader reader = null;
 
                 List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
 
                 try {
                     con = getConnection(dbname);
                     SQLiteCommand selectCommand = new SQLiteCommand(sql, con);
-                    pR = selectCommand.ExecuteReader();
-                    if(!pR.HasRows) {
+                    reader = selectCommand.ExecuteReader();
+                    if(!reader.HasRows) {
                         return null;
                     }
 
-                    int fieldCount = pR.FieldCount;
-                    while(pR.Read()) {
+                    int fieldCount = reader.FieldCount;
+                    while(reader.Read()) {
                         Dictionary<string, object> ss = new Dictionary<string, object>();
                         for(int i = 0; i < fieldCount; i++) {
                             // Add throws on duplicate column names, such as an unaliased join, and
                             // the error handler catches it.
-                            ss.Add(pR.GetName(i), pR.GetValue(i));
+                            ss.Add(reader.GetName(i), reader.GetValue(i));
                         }
                         list.Add(ss);
                     }
@@ -225,8 +225,8 @@ namespace com.zalsalio.kabala.commons {
                     KLogs.error(e, sql);
                 }
                 finally {
-                    if(pR != null) {
-                        pR.Close();
+                    if(reader != null) {
+                        reader.Close();
                     }
                     if(con != null) {
                         con.Close();

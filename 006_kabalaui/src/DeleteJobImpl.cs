@@ -154,8 +154,8 @@ namespace kabala.ui
         /// </summary>
         private string getTotalProgress()
         {
-            int success = jobStat.successDatas.Count + jobStat.errorDatas.Count;
-            return success + "/" + serverNodes.Count.ToString();
+            int finished = jobStat.successDatas.Count + jobStat.errorDatas.Count;
+            return finished + "/" + serverNodes.Count.ToString();
         }
         private string getTotalNumber()
         {

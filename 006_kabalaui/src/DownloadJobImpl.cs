@@ -236,17 +236,17 @@ namespace kabala.ui
          
             // Creates local folders after the files are queued, so empty server folders also
             // appear locally. Folders outside serverFolder are left out.
-            string logicPath = "";
+            string localDir = "";
             for(int i=0;i<serverfolders.Count;i++)
             {
                 try
                 {
                     if (serverfolders[i].StartsWith(serverFolder))
                     {
-                        logicPath = localFolder + serverfolders[i].Substring(serverFolder.Length);
-                        if (!KFileTools.isDir(logicPath))
+                        localDir = localFolder + serverfolders[i].Substring(serverFolder.Length);
+                        if (!KFileTools.isDir(localDir))
                         {
-                            KFileTools.createDirs(logicPath);
+                            KFileTools.createDirs(localDir);
                         }
                     }
                 }
@@ -280,7 +280,7 @@ namespace kabala.ui
         /// </summary>
         public void start(Spacenode node)
         {
-            string logicPath = "";
+            string fileName = "";
             string destPath = "";
             if (node == null)
             {
@@ -295,7 +295,7 @@ namespace kabala.ui
                 destPath = KFileTools.parsePath(localFolder + srcPath.Substring(this.serverFolder.Length));
                 jobStat.srcpath = srcPath;
                 jobStat.destpath = destPath; 
-                logicPath = KFileTools.getName(srcPath);
+                fileName = KFileTools.getName(srcPath);
                 setCurrentProgress(0, node.datasize,"0M/s");
                 if (KFileTools.isFile(destPath))
                 {
@@ -383,7 +383,7 @@ namespace kabala.ui
                         {
                             // The existing destination is moved into the local recycle folder
                             // before the copy. It goes into a date folder with a Unix-time prefix.
-                            string rbakFile = KFileTools.parsePath(Util.getLocalRecycled() + "/" + KTimeTools.getTimeString("yyyyMMdd") + "/" + KTimeTools.GetUnixTime() + "_" + logicPath);
+                            string rbakFile = KFileTools.parsePath(Util.getLocalRecycled() + "/" + KTimeTools.getTimeString("yyyyMMdd") + "/" + KTimeTools.GetUnixTime() + "_" + fileName);
                             KFileTools.moveFile(destPath, rbakFile);
                         }
 

@@ -99,15 +99,15 @@ namespace kwinhelper
 
             for (var i = 0; i < 3; i++)
             {
-                Stream burst = null;
+                Stream download = null;
                 try
                 {
                     if (KFileTools.isFile(upgradeExePath))
                     {
                         KFileTools.deleteFile(upgradeExePath);
                     }
-                    burst = KHttpClient.doDownload(upgradeUrl);
-                    KFileTools.createFile(upgradeExePath, burst);
+                    download = KHttpClient.doDownload(upgradeUrl);
+                    KFileTools.createFile(upgradeExePath, download);
 
                     if (KFileTools.isFile(upgradeExePath))
                     {
@@ -122,9 +122,9 @@ namespace kwinhelper
                 {
                     try
                     {
-                        if (burst != null)
+                        if (download != null)
                         {
-                            burst.Close();
+                            download.Close();
                         }
                     }
                     catch (Exception e)

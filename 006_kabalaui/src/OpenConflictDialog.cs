@@ -162,7 +162,7 @@ namespace kabala.ui
             form.Dispose();
         }
 
-        private object transfer = new object();
+        private object transferLock = new object();
         private string transferText = "";
 
         private void startFileCompare()
@@ -285,7 +285,7 @@ namespace kabala.ui
                 {
                     // Upload and download share this lock and flag, so only one transfer runs at a
                     // time; a click made while the flag is set returns without doing anything.
-                    lock (transfer)
+                    lock (transferLock)
                     {
                         if (transfering || this.DialogResult == DialogResult.OK)
                         {
@@ -333,7 +333,7 @@ namespace kabala.ui
             new Thread(delegate ()
             {
                 try {
-                    lock (transfer)
+                    lock (transferLock)
                     {
                         if (transfering || this.DialogResult == DialogResult.OK)
                         {

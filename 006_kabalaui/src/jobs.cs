@@ -344,11 +344,11 @@ namespace kabala.ui
             jobStat.status = JobStatus.RUN;
             // Snapshot the errors, then clear them. A retry that fails again is added back for a
             // later retry and is not picked up by this loop.
-            string[][] doubts = jobStat.errorDatas.ToArray();
+            string[][] errs = jobStat.errorDatas.ToArray();
             jobStat.errorDatas.Clear();
-            if (doubts != null && doubts.Length > 0)
+            if (errs != null && errs.Length > 0)
             {
-                for (int i = 0; i < doubts.Length; i++)
+                for (int i = 0; i < errs.Length; i++)
                 {
                     while (jobStat.status == JobStatus.PAUSE)
                     {
@@ -361,7 +361,7 @@ namespace kabala.ui
                     }
                     // Entries are { source, message, destination }. A source no longer in
                     // serverSrcNodes is recorded as a skip.
-                    start(doubts[i][0], doubts[i][2]);
+                    start(errs[i][0], errs[i][2]);
                 }
             }
             jobStat.status = JobStatus.OVER;
@@ -542,12 +542,12 @@ namespace kabala.ui
                     // created.
                     try
                     {
-                        string loaclpath = local2space(folders[i]);
+                        string serverpath = local2space(folders[i]);
                         jobStat.srcpath = folders[i];
-                        jobStat.destpath = loaclpath;
+                        jobStat.destpath = serverpath;
                         jobStat.currentprogress = KLanguage.getValue("k.type.createdir") + " " + (i + 1).ToString() + "/" + totalcount.ToString();
-                        KLogs.info("创建文件夹", loaclpath);
-                        KabalaSpace.mkdir(loaclpath, null);
+                        KLogs.info("创建文件夹", serverpath);
+                        KabalaSpace.mkdir(serverpath, null);
                     }
                     catch (Exception)
                     {
@@ -777,23 +777,23 @@ namespace kabala.ui
         public void handleError()
         {
             jobStat.status = JobStatus.RUN;
-            string[][] doubts = jobStat.errorDatas.ToArray();
+            string[][] errs = jobStat.errorDatas.ToArray();
             jobStat.errorDatas.Clear();
 
             List<string> paths = new List<string>();
-            if (doubts != null && doubts.Length > 0)
+            if (errs != null && errs.Length > 0)
             {
-                for (int i = 0; i < doubts.Length; i++)
+                for (int i = 0; i < errs.Length; i++)
                 {
-                    paths.Add(doubts[i][2]);
+                    paths.Add(errs[i][2]);
                 }
             }
             // Remote nodes are fetched again for the failed destinations, because the first
             // attempt may have changed them.
             spacenodes = KabalaUtils.snodesToMap(KabalaUtils.getspacenodes(paths, 1000, true));
-            if (doubts != null && doubts.Length > 0)
+            if (errs != null && errs.Length > 0)
             {
-                for (int i = 0; i < doubts.Length; i++)
+                for (int i = 0; i < errs.Length; i++)
                 {
                     while (jobStat.status == JobStatus.PAUSE)
                     {
@@ -804,14 +804,14 @@ namespace kabala.ui
                         // Cancel stops retrying, but the job still ends as OVER, not EXIT.
                         break;
                     }
-                    string path = doubts[i][2].ToLower();
+                    string path = errs[i][2].ToLower();
                     Spacenode node = null;
                     if (spacenodes.ContainsKey(path))
                     {
                         node = spacenodes[path];
                     }
                     // Retries run one by one on the calling thread, not through the pool.
-                    start(doubts[i][0], node);
+                    start(errs[i][0], node);
                 }
             }
 

@@ -62,16 +62,16 @@ namespace kwindeamon
              * 守护进程
              * */
             //注册通道IPC
-            String fyport = commons.KWinSession.ParseSessionIpcPort("kwindeamon");
-            KLogs.info("注册IPC通信 " + fyport + " 开始");
+            String portName = commons.KWinSession.ParseSessionIpcPort("kwindeamon");
+            KLogs.info("注册IPC通信 " + portName + " 开始");
             Hashtable props = new Hashtable();
-            props["portName"] = fyport;
+            props["portName"] = portName;
             using (WindowsIdentity current = WindowsIdentity.GetCurrent())
             {
                 props["authorizedGroup"] = current.Name;
             }
             ChannelServices.RegisterChannel(new IpcChannel(props, null, null), false);
-            KLogs.info("注册IPC通信 " + fyport + " 结束");
+            KLogs.info("注册IPC通信 " + portName + " 结束");
         }
         /// <summary>
         /// Any failure to reach the daemon gives false, including when none is running; the error

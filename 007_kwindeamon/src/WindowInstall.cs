@@ -63,10 +63,10 @@ namespace kwindeamon
 
             });
 
-            FormClosed += DialogCachedir_FormClosed;
+            FormClosed += WindowInstall_FormClosed;
         }
 
-        private void DialogCachedir_FormClosed(object sender, FormClosedEventArgs e)
+        private void WindowInstall_FormClosed(object sender, FormClosedEventArgs e)
         {
 
         }
@@ -80,7 +80,7 @@ namespace kwindeamon
         private void kButton2_Click(object sender, EventArgs e)
         {
             string dokanRes = KFileTools.parsePath(KCommonTools.getExeParentPath() + "/libraries/Dokan2/drivers/dokan");
-            InstallApis.Architecture machArc = InstallApis.ProcessArchitecture;
+            InstallApis.Architecture processArc = InstallApis.ProcessArchitecture;
             restConsole();
             WriteLine("");
             WriteLine("------------------------------- 开始注册 -------------------------------");
@@ -89,7 +89,7 @@ namespace kwindeamon
             string srcdokan = "";
             // ARM64 is checked first. After that, any 64-bit OS gets the x64 files even when this
             // process is 32-bit; otherwise Win32.
-            if (machArc.Equals(InstallApis.Architecture.arm64))
+            if (processArc.Equals(InstallApis.Architecture.arm64))
             {
                 srcdokan = dokanRes + "/ARM64/Release";
             }
@@ -214,9 +214,9 @@ namespace kwindeamon
         private void kButton1_Click(object sender, EventArgs e)
         {
             string dokanRes = KFileTools.parsePath(KCommonTools.getExeParentPath() + "/libraries/Dokan2/drivers/dokan");
-            InstallApis.Architecture machArc = InstallApis.ProcessArchitecture;
+            InstallApis.Architecture processArc = InstallApis.ProcessArchitecture;
             string srcdokan = "";
-            if (machArc.Equals(InstallApis.Architecture.arm64))
+            if (processArc.Equals(InstallApis.Architecture.arm64))
             {
                 srcdokan = dokanRes + "/ARM64/Release";
             }

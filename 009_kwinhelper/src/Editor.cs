@@ -97,7 +97,7 @@ namespace kwinhelper
             String Port = KWinSession.ParseSessionIpcPort("kwinhelper");
             String sender = KStringTools.ToMD5(EditNode.path);
             String accesskeyUserId = KabalaSession.getAccesskeyUserId();
-            String vatexiturl = "ipc://" + Port + "/" + sender;
+            String editorIpcUrl = "ipc://" + Port + "/" + sender;
             String daemonexiturl = "ipc://" + Port + "/" + accesskeyUserId;
             try
             {
@@ -112,9 +112,9 @@ namespace kwinhelper
             try
             {
 
-                IPCKabalaHelper iIPCKabalaHelper = (IPCKabalaHelper)Activator.GetObject(typeof(IPCKabalaHelper), vatexiturl);
+                IPCKabalaHelper iIPCKabalaHelper = (IPCKabalaHelper)Activator.GetObject(typeof(IPCKabalaHelper), editorIpcUrl);
                 iIPCKabalaHelper.doExit();
-                KLogs.info("通知正在修改的进程退出,由当前进程接管. " + vatexiturl);
+                KLogs.info("通知正在修改的进程退出,由当前进程接管. " + editorIpcUrl);
             }
             catch (Exception)
             {
@@ -364,7 +364,7 @@ namespace kwinhelper
             KLogs.info("打开冲突提示窗口供用户选择  " + localpath);
             //走到这里说明本地文件未最新... 弹窗让用户自己做选择
 
-            OpenConflictDialog.MyDownload done = (string localpath, string spacepath, KabalaUploader.ProgressEventReportDelegate progress) =>
+            OpenConflictDialog.MyDownload download = (string localpath, string spacepath, KabalaUploader.ProgressEventReportDelegate progress) =>
              {
                  try
                  {
@@ -389,7 +389,7 @@ namespace kwinhelper
                      Tray.ShowErrorInfoIgnoreTime("", info);
                  }
              };
-            OpenConflictDialog.MyUpload done3 = (string localpath, string spacepath, KabalaUploader.ProgressEventReportDelegate progress) =>
+            OpenConflictDialog.MyUpload upload = (string localpath, string spacepath, KabalaUploader.ProgressEventReportDelegate progress) =>
              {
                  try
                  {
@@ -417,7 +417,7 @@ namespace kwinhelper
 
             // versions[0] is read only when a swap record exists; with none an empty version
             // string is passed.
-            var openConflictDialog = new OpenConflictDialog(localpath, EditNode, (savenode == null) ? "" : savenode.versions[0].getShowVersion(), done, done3);
+            var openConflictDialog = new OpenConflictDialog(localpath, EditNode, (savenode == null) ? "" : savenode.versions[0].getShowVersion(), download, upload);
             var result = openConflictDialog.ShowDialog();
             if (result == DialogResult.OK) return true;
             return false;
@@ -576,9 +576,9 @@ namespace kwinhelper
             if (RetryIndex >= MaxRetry) return;
             var ofiletime = KStringTools.toLong(KJsonDb.getKey("helper", EditNode.path, "ofiletime"));
             var ofilesize = KStringTools.toLong(KJsonDb.getKey("helper", EditNode.path, "ofilesize"));
-            var cfiletime = KFileTools.getFileSize(localpath);
-            var cfilesize = KFileTools.getModifyTime(localpath);
-            if (ofiletime != cfilesize || ofilesize != cfiletime)
+            var cfilesize = KFileTools.getFileSize(localpath);
+            var cfiletime = KFileTools.getModifyTime(localpath);
+            if (ofiletime != cfiletime || ofilesize != cfilesize)
             {
                 try
                 {

@@ -513,11 +513,11 @@ namespace kwinhelper
                         {
                             try
                             {
-                                String p5 = KJsonTools.getValue(datas, "api");
-                                KLogs.info("助手WebSocket执行参数 API=" + p5);
-                                List<String> p6 = KJsonTools.JsonToObject<List<String>>(KJsonTools.getValue(datas, "paths"));
-                                KLogs.info("助手WebSocket执行参数 PATHS= " + KStringTools.strings2string(p6.ToArray(), ","));
-                                doAnonymousdownload(p5, p6.ToArray());
+                                String api = KJsonTools.getValue(datas, "api");
+                                KLogs.info("助手WebSocket执行参数 API=" + api);
+                                List<String> paths = KJsonTools.JsonToObject<List<String>>(KJsonTools.getValue(datas, "paths"));
+                                KLogs.info("助手WebSocket执行参数 PATHS= " + KStringTools.strings2string(paths.ToArray(), ","));
+                                doAnonymousdownload(api, paths.ToArray());
                             }
                             catch (Exception e)
                             {
@@ -734,18 +734,18 @@ namespace kwinhelper
                 }
             }
             //ProcessBar驱动器文件下载进度提示
-            ProcessWindow pf = new ProcessWindow(writepath, downloadurl, KStringTools.toLong(size), false);
-            var dialog = pf.ShowDialog();
+            ProcessWindow window = new ProcessWindow(writepath, downloadurl, KStringTools.toLong(size), false);
+            var result = window.ShowDialog();
 
-            if (dialog == System.Windows.Forms.DialogResult.Cancel)
+            if (result == System.Windows.Forms.DialogResult.Cancel)
             {
                 KLogs.info("用户取消本次打开行为");
             }
-            else if (dialog == System.Windows.Forms.DialogResult.Abort)
+            else if (result == System.Windows.Forms.DialogResult.Abort)
             {
                 KLogs.info("文件下载被终止");
             }
-            else if (dialog == System.Windows.Forms.DialogResult.OK)
+            else if (result == System.Windows.Forms.DialogResult.OK)
             {
                 Util.setFileOnlyRead(writepath);
                 Tray.ShowSuccessInfo(KLanguage.getValue("k.drivername") + KLanguage.getValue("k.onlinepreview"),

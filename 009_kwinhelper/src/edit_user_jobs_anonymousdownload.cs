@@ -304,11 +304,11 @@ namespace kwinhelper
 				{
 					this.setCurrentProgress(args.dataread, args.datasize, args.speed);
 				};
-				Download new_serverpath = AnonymousApi.askdownload(api, serverpath);
+				Download download = AnonymousApi.askdownload(api, serverpath);
 				// The size is added to currentsize only after the download succeeds. A failed
 				// download adds its entry to errorDatas with the path, message, local path, size
 				// and hash.
-				new KabalaDownload().download(localpath, new_serverpath.url, node.datasize, progressEventReportDelegate, 3, true, null);
+				new KabalaDownload().download(localpath, download.url, node.datasize, progressEventReportDelegate, 3, true, null);
 				this.addResult(this.jobStat.successDatas, new string[]{serverpath, localpath}, node.datasize);
 			}
 			catch (Exception e)
@@ -712,12 +712,12 @@ namespace kwinhelper
 				}
 				// The "data" text is preferred as the error message. errtip, then message, is used
 				// only when data is empty.
-				string ltje = data;
-				if (ltje == null || ltje.Length == 0)
+				string message = data;
+				if (message == null || message.Length == 0)
 				{
-					ltje = tip;
+					message = tip;
 				}
-				throw new Exception("[Code=" + code + "]" + ltje);
+				throw new Exception("[Code=" + code + "]" + message);
 			}
 			if (data == null)
 			{

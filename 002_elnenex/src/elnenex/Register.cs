@@ -42,25 +42,25 @@ namespace elnenex
         /// </summary>
         public int IsMemberOf(string path, uint attributes)
         {
-            string assemblyIpc = "";
+            string ipcUrl = "";
             try
             {
                     int sessionID = Process.GetCurrentProcess().SessionId;
                    
-                    assemblyIpc = "ipc://bratevio" + sessionID + "/iconServiceUploaded";
+                    ipcUrl = "ipc://bratevio" + sessionID + "/iconServiceUploaded";
                 	// Activator.GetObject only builds a proxy. Connection errors surface at the
                 	// uploaded call and are caught below.
-                	bratevio.IconService iconService = (bratevio.IconService)Activator.GetObject(typeof(bratevio.IconService), assemblyIpc);
+                	bratevio.IconService iconService = (bratevio.IconService)Activator.GetObject(typeof(bratevio.IconService), ipcUrl);
                     if (iconService.uploaded(path )  )
                     {
-                        ShellInterop.print("IsMemberOf true=" + path  +  " ipc="+ assemblyIpc);
+                        ShellInterop.print("IsMemberOf true=" + path  +  " ipc="+ ipcUrl);
                         return 0;
                     }
-                   ShellInterop.print("IsMemberOf false=" + path + " ipc=" +assemblyIpc);
+                   ShellInterop.print("IsMemberOf false=" + path + " ipc=" +ipcUrl);
             }
             catch ( Exception ex)
              {
-                   ShellInterop.print("IsMemberOf Exception=" + ex.Message +  " ipc="+ assemblyIpc);
+                   ShellInterop.print("IsMemberOf Exception=" + ex.Message +  " ipc="+ ipcUrl);
              }
             return -1;
         }

@@ -56,10 +56,10 @@ namespace kabala.sdk
         public static string getUidName(string uid)
         {
             try {
-                List<Uid> allUsders = alluserdatas_cache();
-                for (int i = 0; i < allUsders.Count; i++)
+                List<Uid> allUsers = alluserdatas_cache();
+                for (int i = 0; i < allUsers.Count; i++)
                 {
-                    Uid eUID = allUsders[i];
+                    Uid eUID = allUsers[i];
                     if (eUID.uid.Equals(uid))
                     {
                         return eUID.name;
@@ -169,17 +169,17 @@ namespace kabala.sdk
                 }
                 else
                 {
-                    string rayEndpoint = endpoint;
+                    string hostEndpoint = endpoint;
                     if (endpoint.StartsWith("http://"))
                     {
-                        rayEndpoint = endpoint.Substring("http://".Length);
+                        hostEndpoint = endpoint.Substring("http://".Length);
                     }
                     if (endpoint.StartsWith("https://"))
                     {
-                        rayEndpoint = endpoint.Substring("https://".Length);
+                        hostEndpoint = endpoint.Substring("https://".Length);
                     }
-                    urls.Add("http://" + rayEndpoint);
-                    urls.Add("https://" + rayEndpoint);
+                    urls.Add("http://" + hostEndpoint);
+                    urls.Add("https://" + hostEndpoint);
                 }
 
                 for (int i = 0; i < urls.Count; i++)

@@ -969,7 +969,7 @@ namespace kabala.sdk
             List<Spacenode> snodes = null;
             // The page size is also the end test: a page shorter than 100 must be the last one, so
             // one extra empty request is avoided.
-            int pagenum = 100;
+            int pagesize = 100;
             if (querydir)
             {
                 String nextpath = "";
@@ -977,7 +977,7 @@ namespace kabala.sdk
                 {
                     // Results are sorted ascending by path, so the last path of each page is the
                     // key to start the next one; changing the sort would break paging.
-                    snodes = KabalaSpace.querydirs(dirpath, "", 0, pagenum, nextpath, "", true, true);
+                    snodes = KabalaSpace.querydirs(dirpath, "", 0, pagesize, nextpath, "", true, true);
                     if (snodes == null || snodes.Count == 0)
                     {
                         break;
@@ -988,7 +988,7 @@ namespace kabala.sdk
                     {
                         return;
                     }
-                    if (snodes.Count < pagenum)
+                    if (snodes.Count < pagesize)
                     {
                         break;
                     }
@@ -1013,7 +1013,7 @@ namespace kabala.sdk
                 String nextpath = "";
                 while (true)
                 {
-                    snodes = KabalaSpace.queryfiles(dirpath, "", 0, pagenum, nextpath, "", true, true);
+                    snodes = KabalaSpace.queryfiles(dirpath, "", 0, pagesize, nextpath, "", true, true);
                     if (snodes == null || snodes.Count == 0)
                     {
                         break;
@@ -1022,7 +1022,7 @@ namespace kabala.sdk
                     {
                         return;
                     }
-                    if (snodes.Count < pagenum)
+                    if (snodes.Count < pagesize)
                     {
                         break;
                     }

@@ -37,13 +37,13 @@ namespace kabala.sdk.components {
             // Read before branching, although only the picker branch uses it.
             String selectpath = CompKits.GetRecordSelected();
             if (showBrowserDialog) {
-                var ofdf = new FolderBrowserDialog();
+                var folderDialog = new FolderBrowserDialog();
                 if (KFileTools.isDir(selectpath)) {
-                    ofdf.SelectedPath = selectpath;
+                    folderDialog.SelectedPath = selectpath;
                 }
-                DialogResult isok = ofdf.ShowDialog(this);
+                DialogResult isok = folderDialog.ShowDialog(this);
                 if (isok == DialogResult.OK) {
-                    this.selectpath = ofdf.SelectedPath;
+                    this.selectpath = folderDialog.SelectedPath;
                     // Stores the chosen folder itself, whereas the file dialog stores the parent
                     // of the first file.
                     CompKits.SetRecordSelected(this.selectpath);

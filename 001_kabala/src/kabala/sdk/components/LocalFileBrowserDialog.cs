@@ -45,18 +45,18 @@ namespace kabala.sdk.components {
         /// enabled, and its result is copied. Either branch ends with this form closed and
         /// DialogResult set to the picker's result.
         /// </summary>
-        private void LocalBrowserDialog_Load(object sender, EventArgs e) {
+        private void LocalFileBrowserDialog_Load(object sender, EventArgs e) {
             if (showBrowserDialog) {
-                var ofdf = new OpenFileDialog();
-                ofdf.Multiselect = ismultiselect;
+                var fileDialog = new OpenFileDialog();
+                fileDialog.Multiselect = ismultiselect;
                 // Starts in the last remembered folder, but only if it still exists.
                 String selectpath = CompKits.GetRecordSelected();
                 if (KFileTools.isDir(selectpath)) {
-                    ofdf.InitialDirectory = selectpath;
+                    fileDialog.InitialDirectory = selectpath;
                 }
-                DialogResult isok = ofdf.ShowDialog(this);
+                DialogResult isok = fileDialog.ShowDialog(this);
                 if (isok == DialogResult.OK) {
-                    this.selectpath = ofdf.FileNames;
+                    this.selectpath = fileDialog.FileNames;
                     if (this.selectpath != null && this.selectpath.Length > 0) {
                         // Remembers the parent folder of the first chosen file for the next
                         // session.
@@ -112,7 +112,7 @@ namespace kabala.sdk.components {
             this.ClientSize = new System.Drawing.Size(800, 450);
             this.Name = "KabalaBrowserDialog";
             this.Text = "KabalaBrowserDialog";
-            this.Load += new System.EventHandler(this.LocalBrowserDialog_Load);
+            this.Load += new System.EventHandler(this.LocalFileBrowserDialog_Load);
             this.ResumeLayout(false);
 
         }

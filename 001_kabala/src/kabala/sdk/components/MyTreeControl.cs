@@ -137,11 +137,11 @@ namespace kabala.sdk.components
 			createDirItem.Click += new EventHandler(this.Item_newdir_Click);
 			contextMenu.Items.Add(createDirItem);
 			
-			ToolStripItem sharenameItem = new ToolStripMenuItem();
-			sharenameItem.Name ="renname";
-			sharenameItem.Text="重命名";
-			sharenameItem.Click += new EventHandler(this.Item_rename_Click);
-			contextMenu.Items.Add(sharenameItem);
+			ToolStripItem renameItem = new ToolStripMenuItem();
+			renameItem.Name ="renname";
+			renameItem.Text="重命名";
+			renameItem.Click += new EventHandler(this.Item_rename_Click);
+			contextMenu.Items.Add(renameItem);
 			
 			ToolStripSeparator deletesep =new ToolStripSeparator();
 			contextMenu.Items.Add(deletesep);
@@ -238,9 +238,9 @@ namespace kabala.sdk.components
 				if (lastOpenPath!=null && lastOpenPath.Length>0) {
 					
 					TreeNode rootNode = listTreeView[tabControl.SelectedIndex].Nodes[0];
-					String spacename = rootNode.Name;									
+					String rootPath = rootNode.Name;									
 					
-					if (lastOpenPath.StartsWith(spacename)) {
+					if (lastOpenPath.StartsWith(rootPath)) {
 						foreach (TreeNode node in rootNode.Nodes)
 						{
 							if (lastOpenPath.Equals(node.Name)) {
@@ -380,9 +380,9 @@ namespace kabala.sdk.components
 					if (lastOpenPath!=null && lastOpenPath.Length>0) {
 						
 						TreeNode rootNode = listTreeView[0].Nodes[0];
-						String spacename = rootNode.Name;
+						String rootPath = rootNode.Name;
 						
-						if (lastOpenPath.StartsWith(spacename)) {
+						if (lastOpenPath.StartsWith(rootPath)) {
 							foreach (TreeNode node in rootNode.Nodes)
 							{
 								
@@ -481,14 +481,14 @@ namespace kabala.sdk.components
 			selNode.Nodes.Clear();
 			
 			
-			string spaceName = selNode.Name;
+			string dirPath = selNode.Name;
 			
 			// Every folder load becomes the remembered path.
-			setLastOpenPath(spaceName);
+			setLastOpenPath(dirPath);
 			List<Spacenode> lsp = null;
 			try
 			{
-				lsp = KabalaSpace.listdir(spaceName, true, true, true);
+				lsp = KabalaSpace.listdir(dirPath, true, true, true);
 			}catch(Exception e) {
 				KLogs.error(e);
 			}

@@ -215,12 +215,12 @@ namespace kabala.sdk.components
 		    		this.Text= commons.KLanguage.getValue("k.1003");
 									
 			        // The shell "Open" verb starts the program associated with the file.
-			        System.Diagnostics.Process mp3Player = new System.Diagnostics.Process();
-			        mp3Player.StartInfo.FileName=m_localpath;
-			        mp3Player.StartInfo.Verb = "Open";
-			        mp3Player.StartInfo.CreateNoWindow=true;
-			        mp3Player.StartInfo.WindowStyle=ProcessWindowStyle.Maximized;
-			        mp3Player.Start();
+			        System.Diagnostics.Process opener = new System.Diagnostics.Process();
+			        opener.StartInfo.FileName=m_localpath;
+			        opener.StartInfo.Verb = "Open";
+			        opener.StartInfo.CreateNoWindow=true;
+			        opener.StartInfo.WindowStyle=ProcessWindowStyle.Maximized;
+			        opener.Start();
 				}
 				
 				// The final progress stays visible briefly before the window closes.

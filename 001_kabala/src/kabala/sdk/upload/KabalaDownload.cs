@@ -125,11 +125,11 @@ namespace kabala.sdk.upload
             // since the completion checks compare against datasize.
             if (KParam.downencrypt)
             {
-                long ss = KHttpClient.doGetSize(downloadUrl);
-                GetLogger().kinfo("[下载文件] 下载地址声明大小 " + ss + ",文件约定大小:" + datasize);
-                if (ss >= 0)
+                long urlSize = KHttpClient.doGetSize(downloadUrl);
+                GetLogger().kinfo("[下载文件] 下载地址声明大小 " + urlSize + ",文件约定大小:" + datasize);
+                if (urlSize >= 0)
                 {
-                    datasize = ss;
+                    datasize = urlSize;
                 }
             }
 
@@ -217,8 +217,8 @@ namespace kabala.sdk.upload
 					{
 						if (isStop)
 						{
-							long ll = KFileTools.getFileSize(tmpfilepath);
-							GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载过程,外部终止.当前大小: " + ll + ",剩余:" + (datasize - ll));
+							long currentSize = KFileTools.getFileSize(tmpfilepath);
+							GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载过程,外部终止.当前大小: " + currentSize + ",剩余:" + (datasize - currentSize));
 							// Returns from inside the try. The finally block still closes the
 							// streams, and the partial temporary file is kept.
 							return DOWNLOAD_ABORT;
@@ -229,8 +229,8 @@ namespace kabala.sdk.upload
 				}
                 catch (Exception ex)
                 {
-                    long ll = KFileTools.getFileSize(tmpfilepath);
-                    GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载失败,当前大小: " + ll + ",剩余:" + (datasize - ll));
+                    long currentSize = KFileTools.getFileSize(tmpfilepath);
+                    GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载失败,当前大小: " + currentSize + ",剩余:" + (datasize - currentSize));
                     
                     GetLogger().kerror(ex);
 					
@@ -245,8 +245,8 @@ namespace kabala.sdk.upload
                     try{ if (pFileStream != null) pFileStream.Close(); }catch(Exception ex){KLogs.error(ex);}
 				}
 
-                long ll0 = KFileTools.getFileSize(tmpfilepath);
-                GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载结束,当前大小: " + ll0 + ",剩余:" + (datasize - ll0));
+                long finalSize = KFileTools.getFileSize(tmpfilepath);
+                GetLogger().kinfo("[下载文件] 第" + tryCount + "次下载结束,当前大小: " + finalSize + ",剩余:" + (datasize - finalSize));
 				// An attempt counts as successful only if nothing was thrown and the file length
 				// matches exactly, so a short stream leads to a retry.
 				if (threadex == null && KFileTools.getFileSize(tmpfilepath) == datasize)
