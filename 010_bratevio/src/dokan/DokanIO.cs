@@ -477,8 +477,9 @@ namespace bratevio.dokan
         {
             try
             {
-                // Never overwrites: a move onto an existing path is skipped without a message.
-                if (KFileTools.isFile(localpath) && !KFileTools.exists(destpath))
+                // Never overwrites: a move onto an existing path is skipped without a message. A
+                // rename that changes only letter case is no overwrite.
+                if (KFileTools.isFile(localpath) && (!KFileTools.exists(destpath) || string.Equals(localpath, destpath, StringComparison.OrdinalIgnoreCase)))
                 {
                     if (KFileTools.moveFile(localpath, destpath))
                     {

@@ -278,15 +278,14 @@ namespace bratevio.dokan.offline
                 if (com.zalsalio.kabala.commons.KFileTools.isFile(cachePath))
                 {
                     // For Explorer the file goes through DokanIO.MoveLocalFile, and success is
-                    // judged by checking the files afterwards: the old one must be gone and the
-                    // new one must exist. A failed check falls through to Error without a journal
-                    // entry.
-                    // A rename that changes only letter case takes renameFile instead, since the
-                    // new name already exists on a case-insensitive disk and the move is skipped.
-                    if (isWinExplorerProcess && !string.Equals(cachePath, cacheNewPath, StringComparison.OrdinalIgnoreCase))
+                    // judged by checking the files afterwards: the old one must be gone (unless the
+                    // name changes only in letter case, which a case-insensitive disk still finds)
+                    // and the new one must exist. A failed check falls through to Error without a
+                    // journal entry.
+                    if (isWinExplorerProcess)
                     {
                         DokanIO.MoveLocalFile(context.processId, cachePath, cacheNewPath);
-                        if (!com.zalsalio.kabala.commons.KFileTools.isFile(cachePath) && com.zalsalio.kabala.commons.KFileTools.isFile(cacheNewPath))
+                        if ((!com.zalsalio.kabala.commons.KFileTools.isFile(cachePath) || string.Equals(cachePath, cacheNewPath, StringComparison.OrdinalIgnoreCase)) && com.zalsalio.kabala.commons.KFileTools.isFile(cacheNewPath))
                         {
                             fsctrl.AfterRename(context, dokanpath, dokannewpath, true);
                             return NtStatus.Success;
