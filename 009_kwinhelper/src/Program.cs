@@ -493,7 +493,7 @@ namespace kwinhelper
                     {
                         context.Response.StatusCode = 500;
                         context.Response.Close();
-                        return;
+                        continue;
                     }
 
                     System.Net.WebSockets.WebSocket webSocket = webSocketContext.WebSocket;
@@ -618,7 +618,7 @@ namespace kwinhelper
                     {
                         response.AddHeader("Allow", "OPTIONS,POST");
                         response.Close();
-                        return;
+                        continue;
                     }
                     StringBuilder sb = new StringBuilder();
                     if (request.HasEntityBody)

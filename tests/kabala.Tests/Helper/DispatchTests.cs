@@ -57,7 +57,11 @@ namespace kabala.Tests.Helper
 
         private Process Start(string protocol, string sessionUrl)
         {
-            string arg = protocol + Convert.ToBase64String(Encoding.UTF8.GetBytes(sessionUrl));
+            return Start(protocol + Convert.ToBase64String(Encoding.UTF8.GetBytes(sessionUrl)));
+        }
+
+        private Process Start(string arg)
+        {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "kwinhelper.exe") + "\" \"" + arg + "\"")
             {
                 UseShellExecute = false,
@@ -111,6 +115,27 @@ namespace kabala.Tests.Helper
             Assert.NotNull(copy);
             Assert.Contains("/kabalahelper/", copy);
             Assert.Equal("read me", File.ReadAllText(copy));
+        }
+
+        [Fact]
+        public void LocalServerStillAnswersAfterABrowsersPreflight()
+        {
+            Start("khelper://kfseditor/websocket");
+            Func<string, string> send = method =>
+            {
+                var request = System.Net.WebRequest.Create("http://localhost:31211/?jsonpcb=cb&op=none");
+                request.Method = method;
+                request.Timeout = 10000;
+                using (var response = request.GetResponse()) return new StreamReader(response.GetResponseStream()).ReadToEnd();
+            };
+            Stopwatch sw = Stopwatch.StartNew();
+            while (true)
+            {
+                try { send("OPTIONS"); break; }
+                catch (System.Net.WebException) { if (sw.Elapsed.TotalSeconds > 60) throw; Thread.Sleep(500); }
+            }
+
+            Assert.Equal("cb(true)", send("GET"));
         }
 
         public void Dispose()
