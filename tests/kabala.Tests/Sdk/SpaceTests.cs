@@ -212,5 +212,29 @@ namespace kabala.Tests.Sdk
             Assert.Null(KabalaSpace.getnode(node.path));
             Assert.Empty(KabalaSpace.listdir(dir, true, true, true));
         }
+
+        [Fact]
+        public void FolderPickerActsOnTheRightClickedNodeAndListsATickOnce()
+        {
+            string dir = NewDir();
+            var tree = new kabala.sdk.components.MyTreeControl(false, true, true, root);
+            var form = new System.Windows.Forms.Form();
+            form.Controls.Add(tree);
+            form.Show(); // Load lists the top folder
+            var view = tree.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[0].Controls.OfType<System.Windows.Forms.TreeView>().Single();
+            System.Windows.Forms.TreeNode top = view.Nodes[0];
+            System.Windows.Forms.TreeNode folder = top.Nodes.Find(dir, false).Single();
+            var click = typeof(System.Windows.Forms.TreeView).GetMethod("OnNodeMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            view.SelectedNode = top;
+
+            click.Invoke(view, new object[] { new System.Windows.Forms.TreeNodeMouseClickEventArgs(folder, System.Windows.Forms.MouseButtons.Right, 1, 0, 0) });
+            Assert.Same(folder, tree.getSelectNode());
+
+            folder.Checked = true;
+            click.Invoke(view, new object[] { new System.Windows.Forms.TreeNodeMouseClickEventArgs(folder, System.Windows.Forms.MouseButtons.Left, 1, 0, 0) });
+            click.Invoke(view, new object[] { new System.Windows.Forms.TreeNodeMouseClickEventArgs(folder, System.Windows.Forms.MouseButtons.Left, 1, 0, 0) });
+            Assert.Equal(new[] { dir }, tree.getDialogCheckboxs());
+            form.Dispose();
+        }
     }
 }

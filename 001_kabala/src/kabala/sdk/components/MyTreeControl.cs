@@ -104,6 +104,7 @@ namespace kabala.sdk.components
 				treeView.CheckBoxes=b_MutilSelect;
 				treeView.ItemHeight = 24;
 				treeView.NodeMouseClick+=TreeView_NodeMouseClick;
+				treeView.AfterCheck+=TreeView_AfterCheck;
 				
 			    
 				treeView.AfterExpand+=new TreeViewEventHandler(TreeView_AfterExpand);
@@ -453,17 +454,24 @@ namespace kabala.sdk.components
 		{
 			
 			if (e.Button == MouseButtons.Right && this.b_ContextMenu) {
+				// A right click selects the node first, since the menu's commands act on the selected node.
+				e.Node.TreeView.SelectedNode = e.Node;
 				Point point = new Point(e.Node.Bounds.X,e.Node.Bounds.Y+e.Node.Bounds.Height);
 				contextMenu.Show(e.Node.TreeView,point);
 			}
 			
-			// Records the checked state as it is when the click arrives.
+		}
+		
+		/// <summary>
+		/// Records the checked state once the box has changed, by mouse or by key.
+		/// </summary>
+		void TreeView_AfterCheck(object sender, TreeViewEventArgs e)
+		{
 			if (e.Node.Checked) {
-				selectPathList.Add(e.Node.Name);
+				if (!selectPathList.Contains(e.Node.Name)) selectPathList.Add(e.Node.Name);
 			}else{
 				selectPathList.Remove(e.Node.Name);
 			}
-			
 		}
 		
 		/// <summary>
