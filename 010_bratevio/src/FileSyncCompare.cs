@@ -374,9 +374,9 @@ namespace bratevio
                 kinfo("[上传对比] 查询本地路径信息开始,上次查询时间=" + KTimeTools.ConvertUnixToDateTime(lastUpTime));
                 localChildrenList = FileSyncCompare.FindDirectoryChildren(localdir, SyncDirLastTimes.ContainsKey(localdir) ? SyncDirLastTimes[localdir] : 0);
                 kinfo("[上传对比] 查询本地路径信息结束，查询个数=" + localChildrenList.Count);
-                // Stored right after the local scan, before the cloud query and compare, so if
-                // this call later fails the next run still starts from this new time.
-                SyncDirLastTimes[localdir] = KTimeTools.GetUnixTime();
+                // Taken right after the local scan, but stored only once the compare has
+                // succeeded, so the entries of a failed run are scanned again next time.
+                long scanTime = KTimeTools.GetUnixTime();
                 kinfo("[上传对比] 将本地路径转换为服务器路径");
                 if (localChildrenList != null)
                 {
@@ -448,6 +448,7 @@ namespace bratevio
 
                 // Upload-only compare never produces delete lists, so null is passed for both.
                 stat.setDiffObject(downloadFileList, uploadFileList, null, downloadEmptyDirList, null);
+                SyncDirLastTimes[localdir] = scanTime;
 
             }
             catch (Exception e)
