@@ -257,6 +257,11 @@ namespace bratevio
                         break;
                     }
                 }
+                // Cleared before a new driver's compare starts, which writes them afresh.
+                //删除本地执行日志
+                FileExecLogs.deleteDirExecLog(localpath);
+                //删除节点信息
+                FileSyncInfo.removeDirInfos(localpath);
                 // Only status 1 creates a new driver. Any other status leaves the config stored
                 // but with no running driver, which acts as a disable.
                 if (status == 1)
@@ -311,10 +316,6 @@ namespace bratevio
                     }
                     ).Start();
                 }
-                //删除本地执行日志
-                FileExecLogs.deleteDirExecLog(localpath);
-                //删除节点信息
-                FileSyncInfo.removeDirInfos(localpath);
             }
             return result;
         }
