@@ -50,6 +50,7 @@ namespace bratevio.filesync
                 flag = KJsonTools.getValue(map, "flag").Equals("true", StringComparison.CurrentCultureIgnoreCase);
                 showTray = KJsonTools.getValue(map, "showTray").Equals("true", StringComparison.CurrentCultureIgnoreCase);
                 this.time = KStringTools.toLong(time);
+                param = KJsonTools.Json2Map(KJsonTools.getValue(map, "param")) ?? param;
             }
         }
         public string id { get; set; }

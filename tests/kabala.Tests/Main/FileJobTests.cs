@@ -101,6 +101,16 @@ namespace kabala.Tests.Main
         }
 
         [Fact]
+        public void TaskReadBackFromTheQueueKeepsItsParameters()
+        {
+            var doc = new FileSyncDocument(local + "/p.txt", cloud + "/p.txt", ConsumerType.UploadFile);
+            doc.addParam("from", "watcher");
+
+            // tx_param as the queue stores it and getSyncTask reads it back.
+            Assert.Equal("watcher", new FileSyncDocument(KJsonTools.Json2Map(doc.ToString()), "0").getParam("from"));
+        }
+
+        [Fact]
         public void SameOnBothSidesIsNotQueued()
         {
             string file = Local("c.txt", "same");
