@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using bratevio.dokan;
@@ -104,6 +105,18 @@ namespace kabala.Tests.Offline
             Assert.Equal(SyncResult.RENAME, OfflineSyncHelper.DoSyncExplorerRenameFile(new OfflineSyncHelper.Logger() { path = dokanpath, newpath = renamed, op = "rename", isfile = true }));
             Assert.Equal(SyncResult.MOVE, OfflineSyncHelper.DoSyncExplorerMoveFile(new OfflineSyncHelper.Logger() { path = renamed, newpath = dir + "\\" + name, op = "move", isfile = true }));
             Assert.NotNull(KabalaSpace.getnode_strictly(DokanPath.ParseSpaceFromDokan(dir + "\\" + name), false));
+        }
+
+        [Fact]
+        public void ChangedFileFollowsTheRenameOrMoveOfItsFolder()
+        {
+            // A folder "a" that holds a copy of "My files": only the leading "/My files/a" is the folder.
+            var written = new OfflineSyncHelper.Logger() { path = "/My files/a/My files/a.txt", op = "writefile", isfile = true };
+            var renamed = new OfflineSyncHelper.Logger() { path = "/My files/a", newpath = "/My files/b", op = "rename", isfile = false };
+            var moved = new OfflineSyncHelper.Logger() { path = "/My files/a", newpath = "/My files/z/a", op = "move", isfile = false };
+
+            Assert.Contains("/My files/b/My files/a.txt", OfflineSyncHelper.GetFileChangedLoggers(new List<OfflineSyncHelper.Logger> { written, renamed }));
+            Assert.Contains("/My files/z/a/My files/a.txt", OfflineSyncHelper.GetFileChangedLoggers(new List<OfflineSyncHelper.Logger> { written, moved }));
         }
     }
 }

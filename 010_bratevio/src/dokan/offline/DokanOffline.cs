@@ -343,13 +343,12 @@ namespace bratevio.dokan.offline
             for (int i = 0; i < finalpaths.Count; i++)
             {
                 // The trailing "/" keeps a sibling such as "/a/bc" from matching when "/a/b" is
-                // renamed. Replace rewrites every occurrence of oldpath in the string, not only
-                // the prefix.
+                // renamed. Only the prefix is rewritten.
                 if (finalpaths[i].StartsWith(oldpath + "/"))
                 {
                     // Only the last segment changes. Renaming "/a/b" to "c" turns "/a/b/x" into
                     // "/a/c/x".
-                    string finalpath = finalpaths[i].Replace(oldpath, KFileTools.getParentPath(oldpath) + "/" + newname);
+                    string finalpath = KFileTools.getParentPath(oldpath) + "/" + newname + finalpaths[i].Substring(oldpath.Length);
                     finalpaths[i] = finalpath;
                 }
             }
@@ -365,7 +364,7 @@ namespace bratevio.dokan.offline
             {
                 if (finalpaths[i].StartsWith(oldpath + "/"))
                 {
-                    finalpaths[i] = finalpaths[i].Replace(oldpath, newpath);
+                    finalpaths[i] = newpath + finalpaths[i].Substring(oldpath.Length);
                 }
             }
         }
