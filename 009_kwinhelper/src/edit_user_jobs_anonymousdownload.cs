@@ -90,6 +90,11 @@ namespace kwinhelper
 							this.serverfolders.Add(node.path);
 						}
 					}
+					else
+					{
+						// Not found or not asked: an error of the job, which handleError asks again.
+						this.jobStat.errorDatas.Add(new string[]{serverpathArray[i], commons.KLanguage.getValue("e.filedownloaderr"), "", "0", ""});
+					}
 				}
 			}
 		}

@@ -118,6 +118,20 @@ namespace kabala.Tests.Helper
         }
 
         [Fact]
+        public void AnonymousDownloadCountsAPathItCannotFindAsAnError()
+        {
+            string folder = KabalaSpace.mkdir("@team/" + Guid.NewGuid().ToString("N"), null).path;
+            string a = Upload(folder + "/a.txt", "shared");
+            var share = KJsonTools.Json2Map(ResponseJSON.toDataString(KHttpSignture.DoPost(KabalaSession.parseSpaceApiOfSpath(folder), new Dictionary<string, object> { { "op", "doshare" }, { "dirpath", folder } }, true)));
+            var job = new kwinhelper.AnonymousDownloadJobImpl(KJsonTools.getValue(share, "api"), dir, new[] { a, folder + "/gone.txt" });
+
+            job.start();
+
+            Assert.Equal("shared", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.Equal(folder + "/gone.txt", job.stat().errorDatas.Single()[0]);
+        }
+
+        [Fact]
         public void LocalServerStillAnswersAfterABrowsersPreflight()
         {
             Start("khelper://kfseditor/websocket");
