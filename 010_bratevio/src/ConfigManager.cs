@@ -172,7 +172,7 @@ namespace bratevio {
             KXmlTools.setElement(path, "/kabala/proxy/useproxy", useproxy);
             KXmlTools.setElement(path, "/kabala/proxy/address", address);
             KXmlTools.setElement(path, "/kabala/proxy/username", username);
-            KXmlTools.setElement(path, "/kabala/proxy/password", password);
+            KXmlTools.setElement(path, "/kabala/proxy/password", KCodeTools.desbase64Encrypt(password));
 
             if (language.Length > 0) {
                 KParam.DefaultLanguage = language;
@@ -203,7 +203,7 @@ namespace bratevio {
             config.Add("useproxy", KXmlTools.getElement(path, "/kabala/proxy/useproxy"));
             config.Add("address", KXmlTools.getElement(path, "/kabala/proxy/address"));
             config.Add("username", KXmlTools.getElement(path, "/kabala/proxy/username"));
-            config.Add("password", KXmlTools.getElement(path, "/kabala/proxy/password"));
+            config.Add("password", KCodeTools.desbase64Decrypt(KXmlTools.getElement(path, "/kabala/proxy/password")));
             return config;
         }
 
@@ -240,7 +240,7 @@ namespace bratevio {
             if (useproxy.Equals("true", StringComparison.CurrentCultureIgnoreCase)) {
                 var address = KXmlTools.getElement(path, "/kabala/proxy/address");
                 var username = KXmlTools.getElement(path, "/kabala/proxy/username");
-                var password = KXmlTools.getElement(path, "/kabala/proxy/password");
+                var password = KCodeTools.desbase64Decrypt(KXmlTools.getElement(path, "/kabala/proxy/password"));
                 KParam.UseProxy = true;
                 KParam.ProxyUrl = address;
                 KParam.ProxyUsername = username;

@@ -124,6 +124,15 @@ namespace kabala.Tests.Main
             }
         }
 
+        [Fact]
+        public void FirstConfigKeepsTheProxyPasswordOutOfTheFile()
+        {
+            new ConfigManager().saveFirstConfig("{\"language\":\"\",\"showendpoint\":\"true\",\"useproxy\":\"false\",\"address\":\"\",\"username\":\"u\",\"password\":\"proxy-secret\"}");
+
+            Assert.DoesNotContain("proxy-secret", File.ReadAllText(ConfigManager.getKUserPath()));
+            Assert.Equal("proxy-secret", new ConfigManager().getFirstConfig()["password"]);
+        }
+
         /// <summary>Removes the user.xml the login wrote beside the test assembly, and points the data folders back at the temp folder.</summary>
         public void Dispose()
         {
