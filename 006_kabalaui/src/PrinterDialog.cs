@@ -622,13 +622,15 @@ namespace kabala.ui
                             else
                             {
                                 KDialogTools.message(this._filename + " 文件加载失败");
-                                btn_print.Enabled = false;
+                                btn_print.Enabled = true;
+                                btn_cancel.Visible = true;
                             }
 
                         }
                         catch (Exception error)
                         {
                             btn_print.Enabled = true;
+                            btn_cancel.Visible = true;
                             KDialogTools.message(error.ToString());
                         }
                     }));
