@@ -404,15 +404,15 @@ namespace kabala.ui
 
             //单双面
             printerSettings.Duplex = Duplex.Simplex;
-            // Duplex.Horizontal is paired with the long-edge option and Duplex.Vertical with
-            // short-edge.
+            // Duplex.Vertical is long-edge binding and Duplex.Horizontal short-edge (for portrait
+            // pages).
             if (this.radbtn_duplex_long.Checked)  //双面长边
             {
-                printerSettings.Duplex = Duplex.Horizontal;
+                printerSettings.Duplex = Duplex.Vertical;
             }
             else if (this.radbtn_duplex_short.Checked)
             {
-                printerSettings.Duplex = Duplex.Vertical;
+                printerSettings.Duplex = Duplex.Horizontal;
             }
             // PageSettings is built from printerSettings after Duplex is set, so it is bound to
             // the chosen printer.
