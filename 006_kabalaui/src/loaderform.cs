@@ -15,8 +15,8 @@ namespace kabala.ui
         }
 
         /// <summary>
-        /// The action runs on a new thread. If it throws, the error is logged and the overlay form
-        /// stays open.
+        /// The action runs on a new thread. The overlay form closes when it ends; if it throws,
+        /// the error is logged too.
         /// </summary>
         public void Loader(LoaderAction action)
         {
@@ -24,13 +24,19 @@ namespace kabala.ui
             new System.Threading.Thread(new System.Threading.ThreadStart(() => {
                 try
                 {
-                    action.Invoke();
-                    loader.Invoke(new MethodInvoker(() => {
-                        cmd.HideOpaqueLayer();
-                        loader.Hide();
-                        loader.Close();
-                        loader.Dispose();
-                    }));
+                    try
+                    {
+                        action.Invoke();
+                    }
+                    finally
+                    {
+                        loader.Invoke(new MethodInvoker(() => {
+                            cmd.HideOpaqueLayer();
+                            loader.Hide();
+                            loader.Close();
+                            loader.Dispose();
+                        }));
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -184,5 +184,22 @@ namespace kabala.Tests.Ui
             Assert.Equal(2, stat.successDatas.Count);
             Assert.Empty(KabalaSpace.listdir(docs, true, true, true));
         }
+
+        [Fact]
+        public void LoaderOverlayClosesWhenItsWorkFails()
+        {
+            var loader = new LoaderForm();
+            loader.Show();
+
+            loader.Loader(() => { throw new IOException("the work failed"); });
+
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!loader.IsDisposed && sw.Elapsed.TotalSeconds < 10)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.True(loader.IsDisposed);
+        }
     }
 }
