@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -30,7 +30,8 @@ namespace bratevio.dokan {
             Extensions.ReadFile(handle, buffer, bufferLength, out bytesRead);
         }
 
-        private static readonly ConcurrentDictionary<int, object> _fileLocks = new ConcurrentDictionary<int, object>();
+        // Weakly keyed: an entry goes with its handle.
+        private static readonly ConditionalWeakTable<Microsoft.Win32.SafeHandles.SafeFileHandle, object> _fileLocks = new ConditionalWeakTable<Microsoft.Win32.SafeHandles.SafeFileHandle, object>();
 
         /// <summary>
         /// 写入缓冲区
@@ -39,7 +40,7 @@ namespace bratevio.dokan {
             if (handle == null)
                 throw new Exception("非法的文件写入");
             // 为不同文件创建独立的锁对象
-            var lockObj = _fileLocks.GetOrAdd(handle.GetHashCode(), key => new object());
+            var lockObj = _fileLocks.GetValue(handle, key => new object());
             // Only writes that resolve to the same lock object are serialized; the seek and the
             // write must stay inside one critical section, or another thread could move the file
             // pointer between them and the data would land at the wrong offset.
