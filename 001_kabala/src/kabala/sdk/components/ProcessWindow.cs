@@ -26,7 +26,7 @@ namespace kabala.sdk.components
 		public static DialogResult OpenDialog(Form mainForm, string localpath, string downloadurl,long size, bool isopen) {
 			DialogResult result = DialogResult.Cancel;
 			MethodInvoker method = delegate {
-				ProcessWindow window = new ProcessWindow(localpath,downloadurl,size,false);
+				ProcessWindow window = new ProcessWindow(localpath,downloadurl,size,isopen);
 			    window.Visible=false;
 				result = window.ShowDialog();
 			};
