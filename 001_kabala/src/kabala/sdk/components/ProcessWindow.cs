@@ -188,11 +188,8 @@ namespace kabala.sdk.components
 					        // For example, 512 of 2048 bytes read gives 25.
 					        int postion = (int)(currentsize * 100 / args.datasize);
 					        
-					        if (postion > 100)
-					            this.progressUI.Value = 100;
-					        else
-					            this.progressUI.Value = postion;
-							this.progressUI.Update();
+					        // The bar is set on the window's thread; setProgress caps it at 100.
+					        if (this.form.IsHandleCreated) this.form.BeginInvoke(new MethodInvoker(delegate { setProgress(postion); }));
 						};
 					
 				  	download = new KabalaDownload();
@@ -203,7 +200,7 @@ namespace kabala.sdk.components
 				    	KLogs.info("[ProcessWindow] 传输被外部终止",m_localpath,m_downloadurl,l_size);
 				    	DialogResult = DialogResult.Abort;
 				    }else {
-							progressUI.Value=100;
+							if (this.form.IsHandleCreated) this.form.BeginInvoke(new MethodInvoker(delegate { setProgress(100); }));
 							DialogResult = DialogResult.OK;
 				    }
 					
@@ -212,7 +209,7 @@ namespace kabala.sdk.components
 				}
 				if (b_isOpen && DialogResult==DialogResult.OK) {
 		    		
-		    		this.Text= commons.KLanguage.getValue("k.1003");
+		    		if (this.form.IsHandleCreated) this.form.BeginInvoke(new MethodInvoker(delegate { setTitle(commons.KLanguage.getValue("k.1003")); }));
 									
 			        // The shell "Open" verb starts the program associated with the file.
 			        System.Diagnostics.Process opener = new System.Diagnostics.Process();
