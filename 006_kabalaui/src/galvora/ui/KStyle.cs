@@ -16,16 +16,15 @@ namespace kabala.ui
         public static Color mainColor = ParseColor("09a2ff");
 
         /// <summary>
-        /// Takes hex with or without a leading '#'. Alpha is always 255 for the hex forms. A null
+        /// Takes hex with or without a leading '#', or a colour name. Alpha is always 255 for the hex forms. A null
         /// string throws at TrimStart.
         /// </summary>
         public static Color ParseColor(string color)
         {
             int r, g, b = 0;
             color = color.TrimStart('#');
-            // Any letter from g to z is stripped after lowercasing, so "#ff00zz" becomes "ff00". A
-            // four-character result does not match either hex case and falls through to FromName.
-            color = Regex.Replace(color.ToLower(), "[g-zG-Z]", "");
+            // A letter from g to z makes it a colour name such as "red", looked up as it is.
+            if (Regex.IsMatch(color, "[g-zG-Z]")) return Color.FromName(color);
             char[] charSplit;
             switch (color.Length)
             {
@@ -44,9 +43,7 @@ namespace kabala.ui
                     b = Convert.ToInt32(charSplit[4].ToString() + charSplit[5].ToString(), 16);
                     return Color.FromArgb(r, g, b);
                 default:
-                    // Lengths other than 3 or 6 are treated as a known colour name. By this point,
-                    // letters g through z have already been removed, so most names are altered
-                    // before lookup.
+                    // Hex of other lengths is no known colour name: FromName gives an empty colour.
                     return Color.FromName(color);
             }
         }
