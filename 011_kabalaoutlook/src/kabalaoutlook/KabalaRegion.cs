@@ -181,7 +181,7 @@ namespace kabalaoutlook
             progressUI.setTitle("正在加载邮件");
             foreach (Microsoft.Office.Interop.Outlook.MailItem item in mailItems)
             {
-                var filepath = path + "/" + item.Subject;
+                var filepath = path + "/" + KStringTools.parseNameString(item.Subject);
                 if (mailItems.Count == 1)
                 {
                     String filename = KStringTools.parseNameString(mailItems[0].Subject);

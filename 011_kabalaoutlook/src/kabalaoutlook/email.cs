@@ -119,7 +119,7 @@ namespace kabalaoutlook
             string path = System.IO.Path.GetTempPath();
             string filedir = path + System.IO.Path.GetRandomFileName();
             com.zalsalio.kabala.commons.KFileTools.createDirs(filedir);
-            String filename = mailItem.Subject + ".txt";
+            String filename = com.zalsalio.kabala.commons.KStringTools.parseNameString(mailItem.Subject) + ".txt";
             String filepath = null;
             String uploadpath = this.textBoxpath.Text+"/" +filename;
             try

@@ -95,14 +95,15 @@ namespace kabala.Tests.Outlook
         public void SaveMailsAsMsgPutsEachMailInTheChosenFolder()
         {
             string folder = NewFolder();
-            List<MailItem> mails = new List<MailItem> { Mail("mail one"), Mail("mail two") };
+            // A subject with characters a name cannot hold is saved under a name without them.
+            List<MailItem> mails = new List<MailItem> { Mail("mail one"), Mail("mail two"), Mail("re: 1/2") };
 
             Thread t = JobWindows.Start(() => MailControl.SaveEamilToSpace(mails, "msg"));
             PickFolder(folder);
 
             Assert.Equal("邮件归档成功", AnswerMessage());
             Assert.True(t.Join(JobWindows.Timeout));
-            Assert.Equal(new[] { "mail one.msg", "mail two.msg" }, KabalaSpace.listdir(folder, true, true, true).Select(n => KFileTools.getName(n.path)).OrderBy(n => n));
+            Assert.Equal(new[] { "mail one.msg", "mail two.msg", "re  1 2.msg" }, KabalaSpace.listdir(folder, true, true, true).Select(n => KFileTools.getName(n.path)).OrderBy(n => n));
         }
 
         [Fact]
