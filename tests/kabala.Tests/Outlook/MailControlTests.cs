@@ -146,7 +146,6 @@ namespace kabala.Tests.Outlook
             {
                 dialog.Invoke((MethodInvoker)(() =>
                 {
-                    // Visible already while its Load still builds the buttons and the trees.
                     Button ok = All<Button>(dialog).FirstOrDefault(b => b.Text == commons.KLanguage.getValue("k.ok"));
                     TreeView tree = All<TreeView>(dialog).FirstOrDefault(v => v.Nodes.Count > 0 && folder.StartsWith(v.Nodes[0].Name + "/"));
                     if (ok == null || tree == null || tree.Nodes[0].Nodes[folder] == null) return;
@@ -167,7 +166,7 @@ namespace kabala.Tests.Outlook
             {
                 try
                 {
-                    box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                    box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && JobWindows.IsShown(f));
                 }
                 catch (InvalidOperationException)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using com.zalsalio.kabala.commons;
@@ -42,7 +43,18 @@ namespace kabala.Tests.Ui
             return Finish(Start(() => KabalaUI.ShowUI(job)), job);
         }
 
-        /// <summary>The first open, visible form of type T, polled until Timeout.</summary>
+        private static readonly FieldInfo ShownRaised = typeof(Form).GetField("shown_raised", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>
+        /// Mono's form is Visible while its Load runs and its window is mapped, and raises Shown after that. A click in
+        /// between closes the form inside its own show, which can leave the X driver waiting for ever.
+        /// </summary>
+        public static bool IsShown(Form f)
+        {
+            return f.IsHandleCreated && f.Visible && (bool)ShownRaised.GetValue(f);
+        }
+
+        /// <summary>The first open form of type T that is shown, polled until Timeout.</summary>
         public static T WaitForm<T>() where T : Form
         {
             DateTime end = DateTime.Now.AddMilliseconds(Timeout);
@@ -51,7 +63,7 @@ namespace kabala.Tests.Ui
                 T form = null;
                 try
                 {
-                    form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible);
+                    form = Application.OpenForms.OfType<T>().FirstOrDefault(IsShown);
                 }
                 catch (InvalidOperationException)
                 {
