@@ -77,6 +77,9 @@ namespace com.zalsalio.kabala.commons
                 }
                 catch (Exception e)
                 {
+                    // Only a damaged database is rebuilt. Any other failure, such as the lock
+                    // another process holds, goes to the outer catch and leaves the folder alone.
+                    if (!e.Message.StartsWith("Corruption")) throw;
                     KLogs.error(e);
 
                     //数据损坏的处理
@@ -144,6 +147,9 @@ namespace com.zalsalio.kabala.commons
                 }
                 catch (Exception e)
                 {
+                    // Only a damaged database is rebuilt. Any other failure, such as the lock
+                    // another process holds, goes to the outer catch and leaves the folder alone.
+                    if (!e.Message.StartsWith("Corruption")) throw;
                     KLogs.error(e);
 
                     //数据损坏的处理

@@ -1,6 +1,8 @@
 // Stands in for the LevelDB .NET binding: a small persistent key-value store in one folder.
 // The folder holds one append-only log (put/delete records); opening replays it into memory and
-// rewrites it without the dead records.
+// rewrites it without the dead records. As LevelDB, a folder is opened by one DB at a time (in this
+// process: Mono does not enforce file locks between processes) until Close. Errors read as
+// LevelDB's: "Corruption: ..." for a damaged log, "IO error: ..." for the lock.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,11 +14,13 @@ namespace LevelDB
     public class DB : IEnumerable<KeyValuePair<string, string>>
     {
         private const byte OpPut = 1, OpDelete = 2;
+        private static readonly HashSet<string> locked = new HashSet<string>();
         private readonly Dictionary<string, string> data = new Dictionary<string, string>();
         private readonly object sync = new object();
         private readonly Encoding encoding;
         private FileStream log;
         private BinaryWriter writer;
+        private readonly string lockPath;
 
         public DB(Options options, string folder, Encoding encoding)
         {
@@ -27,20 +31,45 @@ namespace LevelDB
             if (!File.Exists(file) && (options == null || !options.CreateIfMissing))
                 throw new IOException("no database in " + folder);
             Directory.CreateDirectory(folder);
+            lockPath = Path.GetFullPath(folder);
+            lock (locked)
+                if (!locked.Add(lockPath))
+                    throw new IOException("IO error: lock " + Path.Combine(folder, "LOCK") + ": already held by process");
+            try
+            {
+                Open(file);
+            }
+            catch
+            {
+                lock (locked) locked.Remove(lockPath);
+                throw;
+            }
+        }
+
+        private void Open(string file)
+        {
+            string folder = Path.GetDirectoryName(file);
             int records = 0;
             if (File.Exists(file))
             {
                 // A damaged log throws here: the caller decides what to do with the folder.
                 using (var reader = new BinaryReader(File.OpenRead(file), encoding))
                 {
-                    while (reader.BaseStream.Position < reader.BaseStream.Length)
+                    try
                     {
-                        byte op = reader.ReadByte();
-                        string key = reader.ReadString();
-                        if (op == OpPut) data[key] = reader.ReadString();
-                        else if (op == OpDelete) data.Remove(key);
-                        else throw new InvalidDataException("damaged database " + folder);
-                        records++;
+                        while (reader.BaseStream.Position < reader.BaseStream.Length)
+                        {
+                            byte op = reader.ReadByte();
+                            string key = reader.ReadString();
+                            if (op == OpPut) data[key] = reader.ReadString();
+                            else if (op == OpDelete) data.Remove(key);
+                            else throw new InvalidDataException("Corruption: damaged database " + folder);
+                            records++;
+                        }
+                    }
+                    catch (EndOfStreamException)
+                    {
+                        throw new InvalidDataException("Corruption: damaged database " + folder);
                     }
                 }
             }
@@ -97,6 +126,7 @@ namespace LevelDB
                 writer.Close();
                 writer = null;
                 log = null;
+                lock (locked) locked.Remove(lockPath);
             }
         }
 

@@ -22,6 +22,13 @@ namespace kabala.Tests.Commons
             Assert.Null(KLeveldb.get("reopen", "a"));
             Assert.Equal(new[] { "b" }, KLeveldb.alldatas("reopen").Select(kv => kv.Key));
             Assert.Contains("reopen", KLeveldb.alldatabase());
+
+            // While another holder has the table's lock, the open fails and the data stays.
+            KLeveldb.close("reopen");
+            var other = new LevelDB.DB(new LevelDB.Options(), System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("leveldb.data.home"), "reopen"), System.Text.Encoding.UTF8);
+            Assert.Equal("", KLeveldb.get("reopen", "b"));
+            other.Close();
+            Assert.Equal("{\"x\":2}", KLeveldb.get("reopen", "b"));
         }
 
         [Fact]
