@@ -92,7 +92,12 @@ namespace kabalaoutlook
 
         private void 重命名ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            listView1.SelectedItems[0].Remove();
+            MyInputDialog dialog = new MyInputDialog("重命名", "请输入新名称：", listView1.SelectedItems[0].Text);
+            if (dialog.ShowDialog() == DialogResult.OK && dialog.Value.Length > 0)
+            {
+                listView1.SelectedItems[0].Text = dialog.Value;
+            }
+            dialog.Dispose();
         }
 
         private void 新建联系人ToolStripMenuItem_Click(object sender, EventArgs e)

@@ -125,6 +125,35 @@ namespace kabala.Tests.Outlook
             Assert.Equal(KFileTools.getMD5(file), node.datahash);
         }
 
+        [Fact]
+        public void RecipientRenameKeepsTheContactUnderTheNewName()
+        {
+            string[] names = null;
+            Thread t = JobWindows.Start(() =>
+            {
+                email form = new email();
+                ListView list = All<ListView>(form).Single();
+                list.Items.Add(new ListViewItem(new[] { "alice", "@u1/alice" }));
+                form.Show();
+                Handler("button2_Click").Invoke(form, new object[] { null, EventArgs.Empty }); // the next step shows the list
+                list.Items[0].Selected = true;
+                Handler("重命名ToolStripMenuItem_Click").Invoke(form, new object[] { null, EventArgs.Empty });
+                names = list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+                form.Dispose();
+            });
+            MyInputDialog dialog = JobWindows.WaitForm<MyInputDialog>();
+            dialog.Invoke((MethodInvoker)(() => dialog.Controls.OfType<TextBox>().Single().Text = "Alice B"));
+            JobWindows.Click(dialog, "确定");
+
+            Assert.True(t.Join(JobWindows.Timeout));
+            Assert.Equal(new[] { "Alice B" }, names);
+        }
+
+        private static MethodInfo Handler(string name)
+        {
+            return typeof(email).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
+        }
+
         private string NewFolder()
         {
             fx.Use(fx.Admin);
