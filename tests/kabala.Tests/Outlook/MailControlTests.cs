@@ -188,7 +188,7 @@ namespace kabala.Tests.Outlook
         }
 
         /// <summary>Waits for the message box, presses its button and gives its text.</summary>
-        private static string AnswerMessage()
+        internal static string AnswerMessage()
         {
             Form box = null;
             for (DateTime end = DateTime.Now.AddMilliseconds(JobWindows.Timeout); box == null && DateTime.Now < end; Thread.Sleep(50))

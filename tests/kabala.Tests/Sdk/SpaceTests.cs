@@ -234,6 +234,21 @@ namespace kabala.Tests.Sdk
             click.Invoke(view, new object[] { new System.Windows.Forms.TreeNodeMouseClickEventArgs(folder, System.Windows.Forms.MouseButtons.Left, 1, 0, 0) });
             click.Invoke(view, new object[] { new System.Windows.Forms.TreeNodeMouseClickEventArgs(folder, System.Windows.Forms.MouseButtons.Left, 1, 0, 0) });
             Assert.Equal(new[] { dir }, tree.getDialogCheckboxs());
+
+            // The rename of a shown folder lists its children again under the new path.
+            KabalaSpace.mkdir(dir + "/sub", null);
+            folder.Expand();
+            string name = Guid.NewGuid().ToString("N");
+            Thread user = kabala.Tests.Ui.JobWindows.Start(() =>
+            {
+                var input = kabala.Tests.Ui.JobWindows.WaitForm<kabala.sdk.components.MyInputDialog>();
+                input.Invoke((System.Windows.Forms.MethodInvoker)(() => input.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = name));
+                kabala.Tests.Ui.JobWindows.Click(input, "确定");
+                kabala.Tests.Outlook.MailControlTests.AnswerMessage();
+            });
+            tree.GetType().GetMethod("Item_rename_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tree, new object[] { null, EventArgs.Empty });
+            Assert.True(user.Join(kabala.Tests.Ui.JobWindows.Timeout));
+            Assert.Equal(new[] { root + "/" + name + "/sub" }, folder.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Name));
             form.Dispose();
         }
     }

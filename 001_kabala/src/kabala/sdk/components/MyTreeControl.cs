@@ -323,6 +323,10 @@ namespace kabala.sdk.components
 			            // would give it.
 			            selectNode.Name = KFileTools.getParentPath(selectNode.Name)+"/"+i_name;
                         selectNode.Text = i_name;
+                        // Shown children still carry the old path: they are listed again under the new one.
+                        if (selectNode.IsExpanded) {
+                            addLoad(selectNode,61);
+                        }
                         MessageBox.Show("重命名成功");				    
 			        }
 			    }catch(Exception ex) {
