@@ -325,9 +325,13 @@ namespace kabala.ui
                     using (Process process = Process.Start(psi))
                     {
                         // This blocks the worker thread until SumatraPDF exits. -exit-when-done
-                        // makes it exit once the job is spooled. The exit code is not checked, so
-                        // any exit is reported as success.
+                        // makes it exit once the job is spooled. A failed print exits with an
+                        // error code, which is shown as an error instead of success.
                         process.WaitForExit();
+                        if (process.ExitCode != 0)
+                        {
+                            throw new Exception("文件打印失败(" + process.ExitCode + ")");
+                        }
                     }
                     // 发送成功
                     this.Invoke((MethodInvoker)delegate
