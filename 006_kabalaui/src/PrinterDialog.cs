@@ -590,26 +590,26 @@ namespace kabala.ui
                 System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                 {
 
-                    // The worker thread only posts this block back to the UI thread, so the
-                    // download and the confirmation prompts run on the UI thread. The thread
-                    // exists to let this click handler return before that work starts.
-                    this.BeginInvoke((Action)(() =>
+                    // The size query and the download run on this worker thread, so the dialog
+                    // stays responsive and shows the progress. The printing and the controls are
+                    // handed to the UI thread.
+                    try
                     {
-                        try
+                        // 加载文件解析的进行...
+
+                        string workdir = commons.KUserProfile.GetUserWorkTemp() + "/" + KTimeTools.getTimeString("yyyyMMddHHmmss");
+                        EnsureInsideFolder(workdir, _filename);
+                        _localfile = workdir + "/" + _filename;
+                        // A size of zero or less means the caller did not supply one, so the
+                        // server is asked for it before the download starts.
+                        if (_filesize <= 0)
                         {
-                            // 加载文件解析的进行...
+                            _filesize = KHttpClient.doGetSize(this._downurl);
+                        }
 
-                            string workdir = commons.KUserProfile.GetUserWorkTemp() + "/" + KTimeTools.getTimeString("yyyyMMddHHmmss");
-                            EnsureInsideFolder(workdir, _filename);
-                            _localfile = workdir + "/" + _filename;
-                            // A size of zero or less means the caller did not supply one, so the
-                            // server is asked for it before the download starts.
-                            if (_filesize <= 0)
-                            {
-                                _filesize = KHttpClient.doGetSize(this._downurl);
-                            }
-
-                            if (doDownloadUrl(_localfile, _downurl, _filesize))
+                        if (doDownloadUrl(_localfile, _downurl, _filesize))
+                        {
+                            this.Invoke((MethodInvoker)delegate
                             {
                                 SendFileToPrinterForSumatraPDF(_localfile, delegate ()
                                 {
@@ -622,26 +622,32 @@ namespace kabala.ui
 
 
                                 });
-                            }
-                            else
+                            });
+                        }
+                        else
+                        {
+                            this.Invoke((MethodInvoker)delegate
                             {
                                 KDialogTools.message(this._filename + " 文件加载失败");
                                 btn_print.Enabled = true;
                                 btn_cancel.Visible = true;
-                            }
-
+                            });
                         }
-                        catch (Exception error)
+
+                    }
+                    catch (Exception error)
+                    {
+                        this.Invoke((MethodInvoker)delegate
                         {
                             btn_print.Enabled = true;
                             btn_cancel.Visible = true;
                             KDialogTools.message(error.ToString());
-                        }
-                    }));
+                        });
+                    }
 
                 }));
-                // The posted work runs on the UI thread anyway, so the STA apartment here only
-                // affects the short-lived worker.
+                // The printing is handed to the UI thread, so the STA apartment here only
+                // affects the download.
                 t.SetApartmentState(System.Threading.ApartmentState.STA);
                 t.IsBackground = true;
                 t.Start();
@@ -674,11 +680,10 @@ namespace kabala.ui
                 string prefix = "加载打印文件";
                 KabalaUploader.ProgressEventReportDelegate dele = delegate (object sender, ProgressEventArgs args)
                 {
-                    // The two branches look reversed. Normal progress (at most 100%) shows the
-                    // total as both the done and total amounts, and only an over-100% reading
-                    // shows the real count. A datasize of 0 makes the long division throw
-                    // DivideByZeroException.
-                    if ((int)(args.dataread * 100 / args.datasize) > 100)
+                    // Normal progress (at most 100%) shows the amount done and the total; an
+                    // over-100% reading shows the total as both. A datasize of 0 makes the long
+                    // division throw DivideByZeroException.
+                    if ((int)(args.dataread * 100 / args.datasize) <= 100)
                     {
                         lab_process.Text = prefix + "(" + KStringTools.formatSize(args.dataread) + "/" + KStringTools.formatSize(args.datasize) + ")";
 
@@ -696,7 +701,8 @@ namespace kabala.ui
 
 
                 KabalaDownload download = new KabalaDownload();
-                long txresult = download.download(localfile, downurl, downsize, dele, 3, true, "");
+                // The download runs on the worker thread: the progress is shown on the UI thread.
+                long txresult = download.download(localfile, downurl, downsize, delegate (object sender, ProgressEventArgs args) { this.Invoke(dele, sender, args); }, 3, true, "");
                 // Only an explicit abort counts as failure here. Every other return value of
                 // download is treated as success and printing goes ahead.
                 if (txresult == KabalaDownload.DOWNLOAD_ABORT)
